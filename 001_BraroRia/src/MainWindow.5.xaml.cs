@@ -1,0 +1,176 @@
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using BraroRia.AppServices;
+using BraroRia.Core;
+using BraroRia.Diagnostics;
+using BraroRia.Localization;
+using BraroRia.Miners;
+using BraroRia.Networking;
+using BraroRia.Storage;
+
+namespace BraroRia;
+
+public partial class MainWindow
+{
+    private async void Start(object sender, RoutedEventArgs e)
+    {
+        // Both flags are needed because the handler awaits StopAsync below, and a second click
+        // during that await would otherwise start a second scan.
+        if (scan is not null || scanPreparing)
+            return;
+        // This is reset in the finally even when stopping fails. No await follows before scan is
+        // assigned, so no click can slip in between.
+        scanPreparing = true;
+        try
+        {
+            try
+            {
+                recoveryStop?.Cancel();
+                // If stopping the old queue throws, the new scan is abandoned rather than run
+                // beside it.
+                if (initialReadings is not null)
+                { await initialReadings.StopAsync(); initialReadings.Dispose(); initialReadings = null; }
+            }
+            catch (Exception ex) { ScanState.Text = $"Could not stop previous readings: {ex.Message}"; return; }
+        }
+        finally { scanPreparing = false; }
+        IReadOnlyList<string> ranges;
+        try
+        {
+            ranges = ScanPlan.Parse(RangeInput.Text);
+            // Typed ranges are adopted only after they parse.
+            AdoptTypedRanges();
+        }
+        catch (Exception ex) { LocalizedMessageBox.Show(this, ex.Message, "IP ranges"); return; }
+        // Saving the range text is best effort, and a failure never blocks the scan.
+        try { Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!); File.WriteAllText(SettingsPath, RangeInput.Text); } catch { }
+        // Start invalidates all work from the previous scan and refresh cycle.
+        watchedAddresses = ranges;
+        generation++;
+        refresh?.Cancel();
+        monitor.Stop();
+        MonitorButton.SetResourceReference(ContentControl.ContentProperty, "StartMonitoring");
+        // Linked to lifetime, so closing the app also cancels the scan.
+        scan = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        var token = scan.Token;
+        SetBusy(true);
+        Miners.Clear();
+        Found.Text = "0";
+        RecoverySummary.Text = "Miner data saves automatically while scanning. Recovery configurations prepare after readings.";
+        Checked.Text = $"0 / {ranges.Count:N0}";
+        ProgressText.Text = "0%";
+        ProgressPhase.Text = "Finding IPs";
+        var scanCompleted = false;
+        var allDevices = ScanMode.SelectedIndex == 1;
+        watchAllDevices = allDevices;
+        FoundCaption.Text = allDevices ? "Devices found" : BraroRia.Localization.LanguageService.Text("MinersFound");
+        using var diagnostics = new ScanDiagnostics(new { settings.ConcurrentScans, settings.FastTimeoutMs, settings.RetryTimeoutMs, settings.RetryPasses, settings.DeepRecovery }, ranges, allDevices ? "all-devices" : "miners");
+        adapter.DiscoveryTrace = (protocol, endpoint, stage, outcome) => diagnostics.Write(new { stage = "protocol", ip = endpoint, protocol, phase = stage, outcome });
+        Footer.ToolTip = diagnostics.FilePath is null ? "Scan diagnostics unavailable" : "Scan log: " + diagnostics.FilePath;
+        var timer = Stopwatch.StartNew();
+        var phase = new Progress<MinerScanPhase>(p => Dispatcher.Invoke(() =>
+        {
+            ProgressText.Text = $"{p.Percent:F0}%";
+            ProgressPhase.Text = p.Message;
+            ProgressBar.IsIndeterminate = p.Indeterminate;
+            if (p.Indeterminate)
+                ProgressBar.Maximum = 100;
+            diagnostics.Write(new
+            {
+                stage = "phase",
+                phase = p.Message,
+                percent = p.Percent,
+                workers = p.ActiveWorkers,
+                selected = p.ProcessedHosts,
+                pass = p.Pass,
+                passes = p.TotalPasses,
+                passScanned = p.PassScanned,
+                passRemaining = p.PassRemaining,
+                found = p.Found,
+                identified = p.Identified,
+                devices = p.Devices,
+                elapsedSeconds = p.ElapsedSeconds,
+                estimatedRemainingSeconds = p.EstimatedRemainingSeconds,
+                requests = p.Requests,
+                successes = p.Successes,
+                timeouts = p.Timeouts,
+                refused = p.Refused,
+                errors = p.Errors,
+                restarts = p.WorkerRestarts
+            });
+        }));
+        var progress = new Progress<ScanProgress>(p => Dispatcher.Invoke(() =>
+        {
+            // Late reports from a cancelled scan are dropped so they don't overwrite the stopped
+            // state.
+            if (token.IsCancellationRequested)
+                return;
+            Checked.Text = $"{p.Checked:N0} / {p.TotalSelected:N0}";
+            // A zero total shows 0. For example, 250 checked of 1,000 selected gives 25.
+            ProgressBar.Value = p.TotalSelected == 0 ? 0 : p.Checked * 100d / p.TotalSelected;
+            if (!p.Indeterminate && FindingPhase && ProgressPhase.Text == BraroRia.Localization.LanguageService.Text("CheckingSelectedAddresses"))
+            {
+                ProgressBar.IsIndeterminate = false;
+                ProgressBar.Maximum = 100;
+            }
+            TimeSpan elapsed = timer.Elapsed;
+            // While selected progress isn't shown yet, the bar sits at 1 of 100 with the text
+            // "Working".
+            if (!ScanDisplay.ShowsSelectedProgress(FindingPhase, p.Checked, p.TotalSelected, elapsed.TotalSeconds))
+            {
+                ProgressText.Text = BraroRia.Localization.LanguageService.Text("Working");
+                ProgressBar.IsIndeterminate = false;
+                ProgressBar.Value = 1;
+            }
+        }));
+        // The cancellation token is ignored, so a save runs even after the scan stops.
+        async Task SaveReading(Miner m, CancellationToken ct) => await SaveAsync(m, null);
+        try
+        {
+            // Each miner joins the reading worker the instant its identity is read.
+            initialReadings = new MinerReadingQueue(ReadMinerAsync, SaveReading, lifetime.Token, 8, 6000);
+            // Concurrency is clamped to 1–32. A setting of 0 runs 1 worker, and 100 runs 32.
+            await MinerScanPipeline.RunAsync(ranges,
+                async (ip, timeout, deep, attemptToken) => await adapter.ProbeAsync(ip, timeout, attemptToken, deep),
+                adapter.DiscoverAsync,
+                initialReadings.Enqueue,
+                SaveReading, progress, token, allDevices,
+                Math.Clamp(settings.ConcurrentScans, 1, 32), timeoutMs: 6000, phaseProgress: phase, deepRecovery: true);
+            // No more miners are enqueued after this, but readings already queued keep running.
+            initialReadings.Complete();
+            diagnostics.Write(new { stage = "complete", elapsedMs = timer.ElapsedMilliseconds, devices = Miners.Count, ips = Miners.Select(m => m.Ip).ToArray() });
+            scanCompleted = true;
+            LastScanSeconds = timer.Elapsed.TotalSeconds;
+            ProgressText.Text = "100%"; ProgressPhase.Text = "Complete";
+            Found.Text = Miners.Count.ToString("N0");
+            Checked.Text = $"{ranges.Count:N0} / {ranges.Count:N0}";
+            ScanState.Text = $"{Miners.Count:N0} responding IPs · {Miners.Count(m => m.IsSupported):N0} miners identified · {LastScanSeconds:F1}s total";
+            Footer.Text = "Double-click an IP to open its dashboard. Select supported miners for Pools & Workers.";
+            // Newly connected miners are searched for starting from the end of this scan.
+            lastNewMinerSweep = DateTimeOffset.UtcNow;
+            monitor.Start();
+            MonitorButton.SetResourceReference(ContentControl.ContentProperty, "StopMonitoring");
+            MonitorButton.ToolTip = "Updates readings and continuously searches the scanned ranges for newly connected devices.";
+            Footer.Text = "Live monitoring is on. Newly connected miners will be added automatically; stop monitoring to pause.";
+        }
+        catch (OperationCanceledException) { ScanState.Text = $"Stopped after {timer.Elapsed.TotalSeconds:F1}s · partial results retained"; ProgressPhase.Text = "Stopped"; }
+        catch (Exception ex) { ScanState.Text = "Scan failed: " + ex.Message; }
+        finally
+        {
+            // The trace lambda writes to diagnostics, which is disposed when this method exits.
+            adapter.DiscoveryTrace = null;
+            // Success retains the scanner connection used by monitoring; every other
+            // outcome stops it immediately so abandoned scans cannot overlap a restart.
+            if (!scanCompleted && initialReadings is not null)
+                await initialReadings.StopAsync();
+            // Clearing scan here reopens the guard at the top of Start.
+            scan.Cancel(); scan.Dispose(); scan = null; SetBusy(false);
+            // Pool recovery is checked only after a completed scan, once the busy state is
+            // cleared.
+            if (scanCompleted)
+                CheckPoolRecoveryAfterScanAsync();
+        }
+    }
+}
