@@ -79,7 +79,7 @@ public sealed class MinerMaintenanceService : IDisposable
     }
 
     public Task<IceRiverResetResult> FactoryResetAsync(
-        Miner miner, int count, string confirmation, CancellationToken token)
+        Miner miner, int count, string confirmation, CancellationToken token = default)
     {
         if (!SupportsFactoryReset(miner))
             throw new NotSupportedException(
@@ -198,7 +198,7 @@ public sealed class MinerMaintenanceService : IDisposable
             ? antminer : new IceRiverConfigurationClient(ice);
 
     public async Task<PoolRecoveryBackup> CapturePoolsAsync(
-        Miner miner, CancellationToken token)
+        Miner miner, CancellationToken token = default)
     {
         // Verify the miner's identity before reading pool credentials.
         await VerifyIdentityAsync(miner, token).ConfigureAwait(false);
@@ -217,7 +217,7 @@ public sealed class MinerMaintenanceService : IDisposable
     }
 
     public async Task<PoolWriteResult> RestorePoolsAsync(
-        Miner miner, PoolRecoveryBackup backup, CancellationToken token)
+        Miner miner, PoolRecoveryBackup backup, CancellationToken token = default)
     {
         // Checked before any network call; the MAC is compared with '-' read as ':' and case
         // ignored.
@@ -255,7 +255,9 @@ public sealed class MinerMaintenanceService : IDisposable
         /// </summary>
         public async Task SubmitPoolsAsync(string ip, JsonArray pools, CancellationToken token)
         {
-            await owner.VerifyIdentityAsync(miner, token).ConfigureAwait(false);
+            // A failed re-check happens before anything is sent.
+            try { await owner.VerifyIdentityAsync(miner, token).ConfigureAwait(false); }
+            catch (Exception ex) when (!token.IsCancellationRequested) { throw new PoolSubmissionNotSentException(ex.Message); }
             await inner.SubmitPoolsAsync(ip, pools, token).ConfigureAwait(false);
         }
     }

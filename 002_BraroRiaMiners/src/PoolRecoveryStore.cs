@@ -15,7 +15,7 @@ public sealed class PoolRecoveryStore
 
     private static string MacKey(string mac)
     {
-        var text = mac.Replace(":", "").Replace("-", "").ToUpperInvariant();
+        var text = SavedProfileConnection.Normalize(mac);
         if (text.Length != 12 || text.Any(c => !Uri.IsHexDigit(c))) throw new ArgumentException("Invalid hardware address.");
         return text;
     }

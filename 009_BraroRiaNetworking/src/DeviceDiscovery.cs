@@ -38,6 +38,16 @@ public sealed class DeviceDiscovery
         if (!alive) return null;
         return new Miner { Ip = ip, IsAsic = false, DeviceType = "Unidentified device", Model = "Identifying device…", IdentityStatus = "IP is responding; miner identity is not yet verified", ResponseMs = watch.Elapsed.TotalMilliseconds, Status = "IP found — identifying", Algorithm = "—" };
     }
+    /// <summary>
+    /// A presence check with the retry budget when timeoutMs is 0; a found device is enriched with
+    /// its host name before found receives it.
+    /// </summary>
+    public async Task<Miner?> FindAsync(string ip, int timeoutMs, Action<Miner>? found, CancellationToken token)
+    {
+        var device = await DiscoverAsync(ip, timeoutMs > 0 ? timeoutMs : 1200, true, token).ConfigureAwait(false);
+        if (device is not null) { await EnrichAsync(device, token).ConfigureAwait(false); found?.Invoke(device); }
+        return device;
+    }
     public static async Task EnrichAsync(Miner device, CancellationToken token)
     {
         // The reverse lookup is capped at one second. The name is kept only when it differs from

@@ -3,8 +3,8 @@ using System.Diagnostics;
 using BraroRia.Core;
 
 namespace BraroRia.Networking;
-public sealed record ScanProgress(int Checked,int Total,int Found,int Pass,int PassDone,int PassTotal,string CurrentIp,TimeSpan Elapsed);
-public sealed record ScanResult(int Checked,int Found,TimeSpan Elapsed);
+public sealed record ScanProgress(int Checked,int Total,int Found,int Pass,int PassDone,int PassTotal,string CurrentIp,TimeSpan Elapsed){public ScanProgress(int Checked,int Total):this(Checked,Total,0,0,0,0,"",TimeSpan.Zero){}}
+public sealed record ScanResult(int Checked,int Found,TimeSpan Elapsed){public int Total{get;init;}}
 public sealed class FastScanner
 {
     /// <summary>
@@ -96,6 +96,6 @@ public sealed class FastScanner
         // per probe.
         if (responsive is not null && pending.Count > 0 && addresses.Count <= 512)
             pending=await ProbeRound(pending,retryPasses+4,Math.Min(16,concurrency),Math.Max(2500,retryTimeoutMs)).ConfigureAwait(false);
-        return new ScanResult(checkedCount, foundCount, watch.Elapsed);
+        return new ScanResult(checkedCount, foundCount, watch.Elapsed) { Total = addresses.Count };
     }
 }

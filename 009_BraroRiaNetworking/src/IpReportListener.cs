@@ -73,6 +73,7 @@ public sealed class MinerReadingQueue:IDisposable{
  catch(OperationCanceledException)when(token.IsCancellationRequested){}})).ToArray();Completion=Task.WhenAll(workers);}
  public Task Enqueue(Core.Miner miner,CancellationToken token){token.ThrowIfCancellationRequested();return queue.Writer.WriteAsync(MinerScanPipeline.Clone(miner),token).AsTask();}
  public void Complete() => queue.Writer.TryComplete();
+ public async Task CompleteAsync(){ Complete(); await Completion.ConfigureAwait(false); }
  /// <summary>
  /// Miners still queued when this is called are dropped, not read.
  /// </summary>

@@ -47,7 +47,7 @@ public static class MinerScanPipeline {
       Interlocked.Increment(ref responding);Phase();if(allDevices)await publish(row,t).ConfigureAwait(false);
       await pending.Writer.WriteAsync(row,t).ConfigureAwait(false);
      },
-     progress,ct,identities,650,900,1,preferredEndpoints:priority,precheckCount:identities).ConfigureAwait(false);
+     progress,ct,identities,650,900,1,preferredAddresses:priority,retryConcurrency:identities).ConfigureAwait(false);
    pending.Writer.TryComplete();
    await Task.WhenAll(identityWorkers).ConfigureAwait(false);
    // Retries is completed only after every identity worker has stopped writing to it.

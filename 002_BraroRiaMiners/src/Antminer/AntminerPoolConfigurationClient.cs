@@ -30,6 +30,14 @@ public interface IPoolConfigurationTransport
 /// ApplyAsync takes this to mean nothing reached the miner, so the result reports Submitted as
 /// false and skips readback.
 /// </summary>
+/// <summary>The Antminer maintenance calls: reboot, identity check and factory reset.</summary>
+public interface IAntminerConfigurationTransport
+{
+    Task RebootAsync(string ip, CancellationToken token);
+    Task VerifyIdentityAsync(string ip, string expectedMac, CancellationToken token);
+    Task<IceRiverResetResult> FactoryResetAsync(string ip, string expectedMac, CancellationToken token);
+}
+
 public sealed class PoolSubmissionNotSentException(string message) : InvalidOperationException(message);
 
 public sealed class AntminerConfigurationClient(Func<string, NetworkCredential?> credentials,

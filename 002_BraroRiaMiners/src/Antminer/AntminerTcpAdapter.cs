@@ -204,8 +204,10 @@ public sealed class AntminerTcpAdapter : IMinerAdapter
         }
         // Pools and summary are started before the identity request is awaited, so the three
         // requests overlap.
-        var pools = WebJson(miner.Ip, "pools.cgi", token);
-        var summary = WebJson(miner.Ip, "summary.cgi", token);
+        // A failed CGI reads as "{}", so one missing page does not throw through the WhenAll below.
+        async Task<string> Optional(Task<string> read) { try { return await read.ConfigureAwait(false); } catch (Exception) when (!token.IsCancellationRequested) { return "{}"; } }
+        var pools = Optional(WebJson(miner.Ip, "pools.cgi", token));
+        var summary = Optional(WebJson(miner.Ip, "summary.cgi", token));
         // On failure, identity stays "{}", which makes ApplyIdentity leave the fields alone. Only
         // the status text records the cause.
         string identity = "{}"; try { identity = await WebJson(miner.Ip, "get_system_info.cgi", token).ConfigureAwait(false); } catch (Exception ex) when (!token.IsCancellationRequested) { miner.IdentityStatus = ex is UnauthorizedAccessException ? "Update Antminer credentials in Settings" : "Identity endpoint unavailable"; }

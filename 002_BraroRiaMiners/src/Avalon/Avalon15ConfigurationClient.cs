@@ -139,12 +139,12 @@ public sealed class Avalon15ConfigurationClient : IPoolConfigurationTransport, I
         // Validated before any device traffic.
         ValidatePlan(ip, new JsonObject { ["pools"] = pools.DeepClone() });
         if (!snapshots.TryGetValue(ip, out var expected))
-            throw new InvalidOperationException("Review Avalon settings before saving.");
+            throw new Antminer.PoolSubmissionNotSentException("Review Avalon settings before saving.");
         // Logs in and rereads everything. Any difference from the reviewed state, including
         // SoftOFF or MAC, aborts the save.
         var fresh = await Current(ip, token).ConfigureAwait(false);
         if (!JsonNode.DeepEquals(fresh, expected))
-            throw new InvalidOperationException("Avalon settings changed. Review again.");
+            throw new Antminer.PoolSubmissionNotSentException("Avalon settings changed. Review again.");
         // Only mode and power_level are resent from the fresh state, alongside the nine pool
         // fields.
         var fields = new Dictionary<string, string> { ["mode"] = fresh["mode"]!.ToString(), ["power_level"] = fresh["power_level"]!.ToString() };

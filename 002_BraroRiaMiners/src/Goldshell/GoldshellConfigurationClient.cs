@@ -60,7 +60,7 @@ public sealed class GoldshellConfigurationClient : IPoolConfigurationTransport
         // Saving needs an earlier read of this ip, an unchanged device pool list and the same slot
         // count. The count check keeps desired[i] valid in the loop below.
         if (!snapshots.TryGetValue(ip, out var expected) || !JsonNode.DeepEquals(fresh, expected) || desired.Count != fresh.Count)
-            throw new InvalidOperationException("Goldshell pool list changed before submission. Review again.");
+            throw new Antminer.PoolSubmissionNotSentException("Goldshell pool list changed before submission. Review again.");
         // Starts from the raw device response so that the flags stripped from desired keep their
         // device values. Only keys present in desired are overwritten.
         var prepared = (JsonArray)current!.DeepClone();

@@ -71,7 +71,7 @@ public sealed class IPolloConfigurationClient(IPolloApi api) : Antminer.IPoolCon
         await CheckPending(ip, token).ConfigureAwait(false);
         var current = Stable(await apiClient.ReadAsync(ip, "uci", "get", new() { ["config"] = "cgminer" }, token).ConfigureAwait(false));
         // No snapshot means this IP was never reviewed. Either way, a fresh ReadAsync is needed.
-        if (!snapshots.TryGetValue(ip, out var snapshot) || !JsonNode.DeepEquals(current, snapshot)) throw new InvalidOperationException("iPollo configuration changed; review again.");
+        if (!snapshots.TryGetValue(ip, out var snapshot) || !JsonNode.DeepEquals(current, snapshot)) throw new Antminer.PoolSubmissionNotSentException("iPollo configuration changed; review again.");
         var algo = current["ipollo-settings"]!["default"]!["algo"]!.ToString();
         var changes = new JsonObject();
         // Only fields that differ are sent, under the firmware's own key names.
@@ -81,7 +81,7 @@ public sealed class IPolloConfigurationClient(IPolloApi api) : Antminer.IPoolCon
         if (changes.Count == 0) return;
         var device = await apiClient.DeviceInfoAsync(ip, token).ConfigureAwait(false); var engine = device["cgminer"]?.ToString() ?? ""; if (engine is not ("0" or "1")) throw new InvalidDataException("iPollo engine state could not be checked.");
         // Without direct commit, a stopped engine is refused here rather than started.
-        var directCommit = await apiClient.CanCommitPoolsAsync(ip, token).ConfigureAwait(false); if (!directCommit && engine == "0") throw new InvalidOperationException("This iPollo firmware requires Save & Apply. Use its dashboard while the mining engine is stopped; the app will not start it automatically.");
+        var directCommit = await apiClient.CanCommitPoolsAsync(ip, token).ConfigureAwait(false); if (!directCommit && engine == "0") throw new Antminer.PoolSubmissionNotSentException("This iPollo firmware requires Save & Apply. Use its dashboard while the mining engine is stopped; the app will not start it automatically.");
         await apiClient.StagePoolsAsync(ip, changes, token).ConfigureAwait(false);
         if (directCommit)
         {

@@ -275,7 +275,7 @@ public sealed class WhatsMinerConfigurationClient : IPoolConfigurationTransport
         // Re-reading gets a fresh form token and lets the current pools be compared with the
         // reviewed snapshot. This throws if ReadAsync was never called for this IP.
         var page = ParseForm(await api.ReadWebAsync(ip, "/cgi-bin/luci/admin/network/btminer", token).ConfigureAwait(false));
-        if (!snapshots.TryGetValue(ip, out var old) || !JsonNode.DeepEquals(old, page.desired)) throw new InvalidOperationException("WhatsMiner configuration changed. Review again.");
+        if (!snapshots.TryGetValue(ip, out var old) || !JsonNode.DeepEquals(old, page.desired)) throw new Antminer.PoolSubmissionNotSentException("WhatsMiner configuration changed. Review again.");
         for (int i = 0; i < 3; i++)
         {
             // Only the nine pool fields are replaced; token, coin type and submit flags come from
