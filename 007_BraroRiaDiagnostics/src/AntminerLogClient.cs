@@ -141,7 +141,7 @@ public sealed class AntminerLogClient : IMinerLogClient
             firmware = Value("firmware_version");
         }
 
-        var path = kind == MinerLogKind.ControllerLog ? "cgi-bin/log.cgi" : "cgi-bin/hlog.cgi";
+        var path = kind == MinerLogKind.Current ? "cgi-bin/log.cgi" : "cgi-bin/hlog.cgi";
         var body = await GetTextAsync(path, MaxBytes).ConfigureAwait(false);
         var trimmed = body.TrimStart();
         // An HTML page or a JSON object or array is rejected, even when it came back with a

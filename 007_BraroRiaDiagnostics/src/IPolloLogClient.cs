@@ -15,7 +15,7 @@ public sealed class IPolloLogClient : IMinerLogClient
     public async Task<MinerLogSnapshot> ReadAsync(string ip,MinerLogKind kind,CancellationToken cancellationToken)
     {
         if(!IPAddress.TryParse(ip,out IPAddress? address)||address.AddressFamily!=AddressFamily.InterNetwork||IPAddress.IsLoopback(address)||address.Equals(IPAddress.Any)||address.GetAddressBytes()[0]>=224) throw new ArgumentException("Choose the miner's local IPv4 address.");
-        if(kind!=MinerLogKind.Kernel && kind!=MinerLogKind.Error) throw new ArgumentException("Choose a supported log source.");
+        if(kind!=MinerLogKind.Current && kind!=MinerLogKind.History) throw new ArgumentException("Choose a supported log source.");
         using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(cancellationToken); timeout.CancelAfter(TimeSpan.FromSeconds(35));
         var token=timeout.Token;
         // A supplied handler replaces these defaults. The cookie container carries the login
@@ -55,10 +55,10 @@ public sealed class IPolloLogClient : IMinerLogClient
         string deviceJson=(await Send("cgi-bin/luci/admin/ipollo_main/ipollo_devinfo/cmapi",null,256*1024).ConfigureAwait(false)).Body;
         using JsonDocument device=JsonDocument.Parse(deviceJson);JsonElement root=device.RootElement;
         if(!root.TryGetProperty("Model",out JsonElement model)||model.ValueKind!=JsonValueKind.String||!model.GetString()!.StartsWith("iPollo",StringComparison.OrdinalIgnoreCase)||!root.TryGetProperty("OSVERSION",out JsonElement firmware)||firmware.ValueKind!=JsonValueKind.String) throw new InvalidDataException("iPollo device identity was not verified; no log command was sent.");
-        string command=kind==MinerLogKind.Kernel?"/bin/dmesg -r":"/bin/cat /tmp/errorlog.txt";
+        string command=kind==MinerLogKind.Current?"/bin/dmesg -r":"/bin/cat /tmp/errorlog.txt";
         string text=(await Send("cgi-bin/cgi-exec",new(){["sessionid"]=session.Groups[1].Value,["command"]=command},8*1024*1024).ConfigureAwait(false)).Body;
         ValidateLog(text,kind);
-        return new MinerLogSnapshot(text,model.GetString()!,firmware.GetString()!,ip,kind,kind==MinerLogKind.Kernel?"iPollo dashboard Running Log (kernel ring buffer; boot-relative timestamps, not a complete mining log)":"iPollo dashboard Error Log (retained coded events; not a complete history archive; epoch dates decoded as UTC)");
+        return new MinerLogSnapshot(text,model.GetString()!,firmware.GetString()!,ip,kind,kind==MinerLogKind.Current?"iPollo dashboard Running Log (kernel ring buffer; boot-relative timestamps, not a complete mining log)":"iPollo dashboard Error Log (retained coded events; not a complete history archive; epoch dates decoded as UTC)");
     }
     private static bool IsController(string body)=>body.Contains("/luci-static/ipolloeth/",StringComparison.OrdinalIgnoreCase)&&Regex.IsMatch(body,"<title>\\s*iPollo\\s*-\\s*LuCI\\s*</title>",RegexOptions.IgnoreCase,TimeSpan.FromMilliseconds(100));
     public static void ValidateLog(string text,MinerLogKind kind)
@@ -67,7 +67,7 @@ public sealed class IPolloLogClient : IMinerLogClient
         string[] lines=text.Split('\n').Where(l=>!string.IsNullOrWhiteSpace(l)).ToArray();
         // A kernel line looks like "<6>[   12.345]". An error line starts with ten digits, then
         // ":number:number".
-        string pattern=kind==MinerLogKind.Kernel ? "^(?:<\\d+>)?\\[\\s*\\d+(?:\\.\\d+)?\\]" : "^\\d{10}:\\d+(?:\\.\\d+)?:\\d+";
+        string pattern=kind==MinerLogKind.Current ? "^(?:<\\d+>)?\\[\\s*\\d+(?:\\.\\d+)?\\]" : "^\\d{10}:\\d+(?:\\.\\d+)?:\\d+";
         // An HTML body means a login or error page, not a log. At least one line must match.
         if(text.Contains("<html",StringComparison.OrdinalIgnoreCase)||!lines.Any(l=>Regex.IsMatch(l.Trim(),pattern,RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(100)))) throw new InvalidDataException("iPollo returned an unsupported log format; no other data was substituted.");
     }

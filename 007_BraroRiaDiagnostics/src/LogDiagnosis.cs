@@ -276,7 +276,7 @@ public static class LogDiagnosis
     private static string Summary(MinerLogSnapshot snapshot, IReadOnlyList<LogFinding> findings)
     {
         var sb = new StringBuilder("QUICK SUMMARY — WHAT NEEDS CHECKING\n");
-        sb.AppendLine(snapshot.Kind == LogSourceKind.Current
+        sb.AppendLine(snapshot.Kind == MinerLogKind.Current
             ? "Based on this current log; a recorded problem may already have cleared."
             : "Past/imported log only — this does not tell us what is wrong right now.");
         // Only hardware findings without a later success count as actionable. Recovered findings
@@ -362,7 +362,7 @@ public static class LogDiagnosis
         var findings = Analyze(snapshot, date);
         var sb = new StringBuilder();
         sb.AppendLine($"OFFLINE EXPLANATION — {RuleVersion}");
-        sb.AppendLine(snapshot.Kind == LogSourceKind.Current
+        sb.AppendLine(snapshot.Kind == MinerLogKind.Current
             ? "Scope: entries in the miner's current log; recorded events may already have recovered."
             : "Scope: historical/imported evidence. These entries do NOT establish the miner's current condition.");
         sb.AppendLine("This is log interpretation, not a physical repair diagnosis. A missing chip or chain does not prove a damaged board.\n");
