@@ -7,6 +7,7 @@ using BraroRia.Miners.IceRiver;
 using BraroRia.Miners.NerdQaxe;
 using BraroRia.Miners.WhatsMiner;
 using BraroRia.Core;
+using BraroRia.Networking;
 
 namespace BraroRia.Miners;
 
@@ -126,6 +127,42 @@ public sealed class MinerFleet : IDisposable
         "NerdQaxe" => nerd.RefreshAsync(m, token),
         _ => cgminer.RefreshAsync(m, token)
     };
+
+    public async Task RefreshAsync(Miner m, int timeoutMs, CancellationToken token)
+    {
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+        deadline.CancelAfter(timeoutMs);
+        await RefreshAsync(m, deadline.Token).ConfigureAwait(false);
+    }
+
+    Task running = Task.CompletedTask;
+
+    /// <summary>
+    /// Returns once the last fast discovery has ended, however it ended.
+    /// </summary>
+    public async Task WaitForIdleAsync(CancellationToken token)
+    {
+        try { await running.WaitAsync(token).ConfigureAwait(false); }
+        catch (Exception) when (!token.IsCancellationRequested) { }
+    }
+
+    /// <summary>
+    /// The scan pipeline over this fleet: a presence check on ports 80, 4028 and 443, then the
+    /// protocol race, then the details. Each miner goes to discovered once identified (as does
+    /// every responding device when allDevices is set), and to miner once its details are read.
+    /// </summary>
+    public Task<ScanResult> DiscoverFastAsync(IReadOnlyList<string> addresses, int detailsTimeoutMs, bool allDevices, int maximumParallelism,
+        IProgress<ScanProgress>? progress, IEnumerable<string>? preferredAddresses, CancellationToken cancellationToken,
+        IProgress<MinerScanPhase>? phaseProgress, Func<Miner, CancellationToken, Task> miner, Func<Miner, CancellationToken, Task> discovered)
+    {
+        var presence = new DeviceDiscovery([80, 4028, 443]);
+        var identified = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>(StringComparer.Ordinal);
+        var scan = MinerScanPipeline.RunAsync(addresses, presence.DiscoverAsync, async (ip, timeout, retry, ct) => (await DiscoverAsync(ip, timeout, retry, ct).ConfigureAwait(false))!,
+            EnrichAsync, (m, ct) => m.IsAsic && !identified.TryAdd(m.Ip, true) ? miner(m, ct) : discovered(m, ct),
+            progress!, cancellationToken, allDevices, maximumParallelism, preferredAddresses, detailsTimeoutMs, phaseProgress);
+        running = scan;
+        return scan;
+    }
 
     public void Dispose()
     {

@@ -27,7 +27,7 @@ public sealed class MobilePoolRoutes : IDisposable {
     /// All or nothing: one unsupported miner rejects the whole selection. This includes non-ASIC
     /// devices and Avalon models that SupportsModel refuses.
     /// </summary>
-    public MobilePoolRoutes(MobileSession session,IReadOnlyList<Miner> selected,bool restartNerd=false) { if(selected.Any(m=>(!m.IsAsic||m.DeviceType is not ("Antminer" or "IceRiver" or "Goldshell" or "WhatsMiner" or "iPollo" or "Avalon" or "iBeLink"))||(m.DeviceType=="Avalon"&&!Avalon15ConfigurationClient.SupportsModel(m.Model)))) throw new ArgumentException("Use the manufacturer interface for NerdQaxe and Avalon Nano. Use the manufacturer interface for NerdQaxe and Avalon Nano. Select supported miners. Avalon editing supports 15XP controllers with supported firmware; Nano editing remains deferred.");
+    public MobilePoolRoutes(MobileSession session,IReadOnlyList<Miner> selected,bool restartNerd=false) { if(selected.Any(m=>(!m.IsAsic||m.DeviceType is not ("Antminer" or "IceRiver" or "Goldshell" or "WhatsMiner" or "iPollo" or "Avalon" or "iBeLink" or "NerdQaxe"))||(m.DeviceType=="Avalon"&&!Avalon15ConfigurationClient.SupportsModel(m.Model)))) throw new ArgumentException("Use the manufacturer interface for Avalon Nano. Select supported miners. Avalon editing supports 15XP controllers with supported firmware; Nano editing remains deferred.");
         // Credentials are resolved per device IP through the session, keyed by vendor name.
         gold=new((HttpMessageHandler?)null){Credentials=ip=>session.LoginFor("Goldshell",ip)};
         ice=new((HttpMessageHandler?)null){Credentials=ip=>session.LoginFor("IceRiver",ip)};

@@ -20,7 +20,7 @@ public sealed class MobileSession : IDisposable {
     /// The last matching override wins, so a newer per-IP login replaces an older one. Otherwise
     /// the brand default is used, or null for an unknown brand.
     /// </summary>
-    public NetworkCredential? LoginFor(string brand, string ip) => LoginOverrides.LastOrDefault(p => p.Brand == brand && p.Ip == ip)?.Credential ?? Logins.GetValueOrDefault(brand);
+    public NetworkCredential? LoginFor(string? brand, string ip) => LoginOverrides.LastOrDefault(p => (brand == null || p.Brand == brand) && p.Ip == ip)?.Credential ?? (brand == null ? null : Logins.GetValueOrDefault(brand));
     public bool Busy { get; private set; }
     public bool Monitoring => monitor != null;
     public string Status { get; private set; } = "Connect to the miners' Wi-Fi, add a range, then scan.";
@@ -68,6 +68,18 @@ public sealed class MobileSession : IDisposable {
         discovered?.Invoke(Clone(miner));
         return miner;
     }
+    /// <summary>
+    /// The brand that answers at this address with the given login, tried on every protocol.
+    /// </summary>
+    public static async Task<string> IdentifyAsync(string ip, NetworkCredential? login) {
+        using var probe=new MinerFleet(); Func<string,NetworkCredential?> credentials=_=>login;
+        probe.Credentials=probe.GoldshellCredentials=probe.IceRiverCredentials=probe.WhatsMinerCredentials=probe.IPolloCredentials=probe.IBeLinkCredentials=credentials;
+        return (await probe.DiscoverAsync(ip,2500,true,CancellationToken.None))?.DeviceType ?? "No supported miner";
+    }
+    /// <summary>
+    /// LookupAsync that gives null when nothing answers.
+    /// </summary>
+    public async Task<Miner?> IdentifyMinerAsync(string ip) { try { return await LookupAsync(ip,lifetime.Token); } catch(IOException) { return null; } }
     public Task WaitForInitialReadingsAsync()=>initialReadings?.Completion ?? Task.CompletedTask;
     public async Task ScanAsync(string expression,bool allDevices=false) {
         // Any earlier scan is cancelled first. The new token is linked to lifetime, so Dispose
@@ -76,7 +88,7 @@ public sealed class MobileSession : IDisposable {
         ScanProgress? latest=null; MinerScanPhase? latestPhase=null; var publicationGate=new object(); bool batchPublications=true; int completedReadings=0;
         // Only the latest report is kept. The pump publishes at most one progress update per tick
         // however often the fleet reports.
-        var progress=new InlineProgress<ScanProgress>(p=>Interlocked.Exchange(ref latest,p)); var phases=new InlineProgress<MinerScanPhase>(p=>{DetailsTotal=p.Identified; Interlocked.Exchange(ref latestPhase,p);});
+        var progress=new InlineProgress<ScanProgress>(p=>Interlocked.Exchange(ref latest,p)); var phases=new InlineProgress<MinerScanPhase>(p=>Interlocked.Exchange(ref latestPhase,p)); bool completed=false;
         var publications=new ConcurrentQueue<Miner>();
         var pumpStop=new CancellationTokenSource(); IReadOnlyList<string> addresses=Array.Empty<string>();
         // Flushes every 150 ms. Cancelling pumpStop ends the loop quietly.
@@ -92,7 +104,7 @@ public sealed class MobileSession : IDisposable {
                 foreach(var snapshot in rows) { var match=Miners.FirstOrDefault(m=>m.Ip==snapshot.Ip); if(match==null) { if(allDevices || snapshot.IsAsic) Miners.Add(snapshot); } else if(match!=snapshot) Apply(match,snapshot); }
                 if(p!=null){Progress=p;CheckedAddresses=p.Checked;TotalAddresses=p.Total;Status=$"{p.Checked:N0}/{p.Total:N0} IPs checked · {Miners.Count(m=>m.IsAsic)} miners. Checking the rest of the range.";}
                 // When both arrive in one flush, the phase text replaces the progress text.
-                if(phase!=null)Status=$"{CheckedAddresses:N0}/{TotalAddresses:N0} IPs checked · {phase.Identified} miners · {phase.Retrying} slow devices retrying. Remaining identity checks avoid missing miners; readings load separately.";
+                if(phase!=null){DetailsTotal=phase.Identified;Status=$"{CheckedAddresses:N0}/{TotalAddresses:N0} IPs checked · {phase.Identified} miners · {phase.Retrying} slow devices retrying. Remaining identity checks avoid missing miners; readings load separately.";}
             });
         }
         // Throwing here passes cancellation back into the discovery call. Data is saved before it
@@ -113,11 +125,11 @@ public sealed class MobileSession : IDisposable {
             await Change(()=>{ var match=Miners.FirstOrDefault(m=>m.Ip==snapshot.Ip); if(match!=null) Apply(match,snapshot); DetailsCompleted=Volatile.Read(ref completedReadings);});
         }
         try {
-            addresses=DiscoveryTargets.Parse(expression, maximumAddresses:65534);
+            addresses=ScanPlan.Parse(expression);
             if(addresses.Count==0) throw new IOException("Enter one IPv4 address, a CIDR range, or an inclusive last-octet range such as 192.168.1.100-200.");
             // Miners is cleared only after parsing succeeds, so an invalid range keeps the
             // previous results.
-            await Change(()=>{CheckedAddresses=0; TotalAddresses=addresses.Count; Miners.Clear(); Status=$"Scanning {addresses.Count:N0} addresses…";}); var pump=PumpAsync();
+            await Change(()=>{ScanCompleted=false; watchedAddresses=addresses; CheckedAddresses=0; TotalAddresses=addresses.Count; Miners.Clear(); Status=$"Scanning {addresses.Count:N0} addresses…";}); var pump=PumpAsync();
             await fleet.WaitForIdleAsync(scan.Token);
             var result=await fleet.DiscoverFastAsync(addresses,2500,allDevices:allDevices,maximumParallelism:ScanParallelism(allDevices,Concurrency),progress:progress,preferredAddresses:PreferredAddresses,cancellationToken:scan.Token,phaseProgress:phases,miner:DeliverAsync,discovered:PublishSoonAsync);
             // Forces a final progress update from the result, in case the last report was never
@@ -127,13 +139,19 @@ public sealed class MobileSession : IDisposable {
             // once.
             await pumpStop.CancelAsync(); await pump; await FlushAsync();
             await Change(()=>{ lock(publicationGate) { while(publications.TryDequeue(out var queued)) { var match=Miners.FirstOrDefault(m=>m.Ip==queued.Ip); if(match==null) Miners.Add(queued); else Apply(match,queued); } batchPublications=false; DetailsCompleted=Volatile.Read(ref completedReadings); } });
-            await Change(()=>Status=$"{Miners.Count} found · {addresses.Count:N0} IPs · {result.Elapsed.TotalSeconds:F1}s discovery. Readings continue in the background.");
+            // Miners whose details ran out of time are read again in the background, with the
+            // longer per-miner deadline of the reading queue.
+            var partial=(await SnapshotAsync()).Where(m=>m.IsAsic&&m.IdentityStatus=="Identified — some details unavailable").ToList();
+            initialReadings?.Dispose(); initialReadings=new MinerReadingQueue(fleet.EnrichAsync,DeliverAsync,scan.Token);
+            foreach(var row in partial) await initialReadings.Enqueue(row,scan.Token);
+            await Change(()=>{ReadingDetails=partial.Count>0; DetailsTotal+=partial.Count; Status=$"{Miners.Count} found · {addresses.Count:N0} IPs · {result.Elapsed.TotalSeconds:F1}s discovery. Readings continue in the background.";});
+            completed=true;
         } catch(OperationCanceledException) {
             // The pump is cancelled but not awaited. Status changes only when the whole session is
             // being disposed.
             var cancelled=lifetime.IsCancellationRequested; await pumpStop.CancelAsync();
             await Change(()=>{ Busy=false; if(cancelled)Status="Scan stopped; partial results retained.";});
-        } finally { if(Busy) await Change(()=>Busy=false); if(initialReadings!=null) await initialReadings.CompleteAsync(); }
+        } finally { if(Busy) await Change(()=>Busy=false); if(initialReadings!=null) await initialReadings.CompleteAsync(); await Change(()=>{ReadingDetails=false; ScanCompleted=completed && !scan.IsCancellationRequested;}); }
     }
     /// <summary>
     /// Requests are clamped to 1..32, so the default 64 runs as 32.
@@ -196,7 +214,7 @@ public sealed class MobileSession : IDisposable {
     /// as false.
     /// </summary>
     public async Task StopMonitoringAsync(){ if(monitor==null)return; monitor.Cancel(); if(monitorTask!=null) try{await monitorTask;}catch(OperationCanceledException){} monitor.Dispose(); monitor=null; monitorTask=null; await Change();}
-    public static Miner Clone(Miner m)=>new(){Ip=m.Ip,DeviceType=m.DeviceType,IsAsic=m.IsAsic,Model=m.Model,Name=m.Name,Serial=m.Serial,Mac=m.Mac,Firmware=m.Firmware,Algorithm=m.Algorithm,IdentityStatus=m.IdentityStatus,Hashrate=m.Hashrate,AverageHashrate=m.AverageHashrate,HashrateUnit=m.HashrateUnit,AverageHashrateUnit=m.AverageHashrateUnit,Temperature=m.Temperature,Uptime=m.Uptime,UptimeSeconds=m.UptimeSeconds,Worker=m.Worker,Pool=m.Pool,Fans=m.Fans,StatsJson=m.StatsJson,Details=m.Details,Status=m.Status,LastRead=m.LastRead};
+    public static Miner Clone(Miner m)=>MinerScanPipeline.Clone(m);
     /// <summary>
     /// Identity only moves from non-ASIC to ASIC, never back.
     /// </summary>
