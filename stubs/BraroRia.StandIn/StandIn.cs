@@ -26,13 +26,14 @@ public sealed class Rig(string brand, string ip, int index)
     public void Reset() { Pools = [("", "", ""), ("", "", ""), ("", "", "")]; Restart(); }
 }
 
-public static class StandIn
+public static partial class StandIn
 {
-    static readonly string[] Brands = ["Antminer", "Goldshell", "NerdQaxe", "iBeLink"];
+    static readonly string[] Brands = ["Antminer", "Avalon", "Goldshell", "IceRiver", "WhatsMiner", "NerdQaxe", "iBeLink", "iPollo"];
     /// <summary>The logins of the program's default settings, per brand.</summary>
     static readonly Dictionary<string, (string User, string Pass)> Logins = new()
     {
-        ["Antminer"] = ("root", "root"), ["Goldshell"] = ("admin", "123456789"), ["iBeLink"] = ("root", "root")
+        ["Antminer"] = ("root", "root"), ["Goldshell"] = ("admin", "123456789"), ["iBeLink"] = ("root", "root"),
+        ["Avalon"] = ("root", "root"), ["IceRiver"] = ("admin", "12345678"), ["WhatsMiner"] = ("admin", "admin"), ["iPollo"] = ("root", "root")
     };
 
     /// <summary>"Brand=ip" picks the brand; a bare address takes the next brand in order.</summary>
@@ -46,13 +47,18 @@ public static class StandIn
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => { foreach (var r in rigs) k.Listen(IPAddress.Parse(r.Ip), 80); });
+        var certificate = SelfSigned();
+        builder.WebHost.ConfigureKestrel(k =>
+        {
+            foreach (var r in rigs) k.Listen(IPAddress.Parse(r.Ip), 80);
+            foreach (var r in rigs.Where(r => r.Brand == "WhatsMiner")) k.Listen(IPAddress.Parse(r.Ip), 443, o => o.UseHttps(certificate));
+        });
         var app = builder.Build();
         var byIp = rigs.ToDictionary(r => r.Ip);
         app.Run(context => Http(byIp[context.Connection.LocalIpAddress!.ToString()], context));
         await app.StartAsync();
         var stop = new CancellationTokenSource();
-        var listeners = rigs.Where(r => r.Brand == "Antminer").Select(r => { var l = new TcpListener(IPAddress.Parse(r.Ip), 4028); l.Start(); _ = Tcp(r, l, stop.Token); return l; }).ToList();
+        var listeners = rigs.Where(r => r.Brand is "Antminer" or "Avalon" or "WhatsMiner").Select(r => { var l = new TcpListener(IPAddress.Parse(r.Ip), 4028); l.Start(); _ = Tcp(r, l, stop.Token); return l; }).ToList();
         return new Running(app, stop, listeners);
     }
 
@@ -73,8 +79,10 @@ public static class StandIn
                 {
                     var stream = client.GetStream(); var buffer = new byte[4096];
                     var n = await stream.ReadAsync(buffer, token);
-                    var command = JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, n))?["command"]?.ToString();
-                    await stream.WriteAsync(Encoding.UTF8.GetBytes(Cgminer(rig, command).ToJsonString() + "\0"), token);
+                    var request = JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, n));
+                    var command = (request?["command"] ?? request?["cmd"])?.ToString();
+                    var answer = rig.Brand switch { "Avalon" => AvalonApi(rig, command), "WhatsMiner" => WhatsMinerApi(rig, command), _ => Cgminer(rig, command) };
+                    await stream.WriteAsync(Encoding.UTF8.GetBytes(answer.ToJsonString() + "\0"), token);
                 }
             }, token);
         }
@@ -86,9 +94,11 @@ public static class StandIn
         "stats" => new() { ["STATS"] = new JsonArray(new JsonObject { ["Type"] = "Antminer S19" }, new JsonObject { ["GHS 5s"] = rig.Rate(95000), ["GHS av"] = rig.Rate(95000), ["temp_max"] = 64, ["fan1"] = 5400, ["fan2"] = 5460, ["Elapsed"] = (int)rig.Uptime }) },
         "version" => new() { ["VERSION"] = new JsonArray(new JsonObject { ["Type"] = "Antminer S19" }) },
         "summary" => new() { ["SUMMARY"] = new JsonArray(new JsonObject { ["GHS 5s"] = rig.Rate(95000), ["Elapsed"] = (int)rig.Uptime }) },
-        "pools" => new() { ["POOLS"] = new JsonArray([.. rig.Pools.Where(p => p.Url.Length > 0).Select(p => new JsonObject { ["URL"] = p.Url, ["User"] = p.User, ["Status"] = "Alive" })]) },
+        "pools" => CgminerPools(rig),
         _ => new() { ["STATUS"] = new JsonArray(new JsonObject { ["STATUS"] = "E", ["Msg"] = "Invalid command" }) }
     };
+
+    static JsonObject CgminerPools(Rig rig) => new() { ["POOLS"] = new JsonArray([.. rig.Pools.Where(p => p.Url.Length > 0).Select(p => new JsonObject { ["URL"] = p.Url, ["User"] = p.User, ["Status"] = "Alive" })]) };
 
     static JsonArray PoolArray(Rig rig, bool flags = false) => new([.. rig.Pools.Select((p, i) =>
     {
@@ -110,6 +120,10 @@ public static class StandIn
         "Goldshell" => Goldshell(rig, c),
         "NerdQaxe" => NerdQaxe(rig, c),
         "iBeLink" => IBeLink(rig, c),
+        "Avalon" => Avalon(rig, c),
+        "IceRiver" => IceRiver(rig, c),
+        "WhatsMiner" => WhatsMiner(rig, c),
+        "iPollo" => IPollo(rig, c),
         _ => Text(c, "", 404)
     };
 

@@ -10,7 +10,7 @@ namespace BraroRia.Tests;
 /// <summary>The stand-in miners on loopback, started once for the tests that need sockets.</summary>
 public sealed class StandInMiners : IAsyncLifetime
 {
-    public List<Rig> Rigs { get; } = StandIn.StandIn.Assign(["127.0.0.11", "127.0.0.13", "127.0.0.16", "127.0.0.17"]);
+    public List<Rig> Rigs { get; } = StandIn.StandIn.Assign(Enumerable.Range(11, 8).Select(i => "127.0.0." + i));
     public string Range => string.Join("; ", Rigs.Select(r => r.Ip));
     IAsyncDisposable? running;
     public async Task InitializeAsync() => running = await StandIn.StandIn.StartAsync(Rigs);
@@ -32,10 +32,10 @@ public class SessionTests(StandInMiners standIn)
         await session.ScanAsync(standIn.Range);
         Assert.True(session.ScanCompleted, session.Status);
         Assert.False(session.Busy);
-        Assert.Equal(["Antminer", "Goldshell", "NerdQaxe", "iBeLink"], session.Miners.OrderBy(m => m.IpSortKey).Select(m => m.DeviceType));
+        Assert.Equal(["Antminer", "Avalon", "Goldshell", "IceRiver", "WhatsMiner", "NerdQaxe", "iBeLink", "iPollo"], session.Miners.OrderBy(m => m.IpSortKey).Select(m => m.DeviceType));
         Assert.All(session.Miners, m => Assert.True(double.IsFinite(m.Hashrate), m.Ip + " " + m.IdentityStatus));
         Assert.Equal(standIn.Rigs[0].Mac, session.Miners.Single(m => m.DeviceType == "Antminer").Mac);
-        Assert.Equal(4, session.ScanArchive.ListScans().Count);
+        Assert.Equal(8, session.ScanArchive.ListScans().Count);
     }
 
     [Fact]
@@ -54,7 +54,7 @@ public class SessionTests(StandInMiners standIn)
     public async Task MonitoringRefreshesAndFindsNewMiners()
     {
         using var session = Session();
-        await session.ScanAsync(standIn.Rigs[2].Ip + "; " + standIn.Rigs[3].Ip);
+        await session.ScanAsync(standIn.Rigs[5].Ip + "; " + standIn.Rigs[6].Ip);
         var nerd = session.Miners.Single(m => m.DeviceType == "NerdQaxe");
         var first = nerd.LastRead;
         var ibelink = session.Miners.Single(m => m.DeviceType == "iBeLink");
@@ -71,8 +71,8 @@ public class SessionTests(StandInMiners standIn)
     public async Task OneAddressIsIdentified()
     {
         using var session = Session();
-        Assert.Equal("Goldshell", await MobileSession.IdentifyAsync(standIn.Rigs[1].Ip, session.LoginFor("Goldshell", standIn.Rigs[1].Ip)));
-        var miner = await session.IdentifyMinerAsync(standIn.Rigs[2].Ip);
+        Assert.Equal("Goldshell", await MobileSession.IdentifyAsync(standIn.Rigs[2].Ip, session.LoginFor("Goldshell", standIn.Rigs[2].Ip)));
+        var miner = await session.IdentifyMinerAsync(standIn.Rigs[5].Ip);
         Assert.Equal("NerdQAxe++", miner!.Model);
         Assert.Null(await session.IdentifyMinerAsync("127.0.0.99"));
     }
@@ -95,7 +95,7 @@ public class SessionTests(StandInMiners standIn)
     public async Task PoolRoutesReviewAndApplyAcrossBrands()
     {
         using var session = Session();
-        await session.ScanAsync(standIn.Rigs[1].Ip + "; " + standIn.Rigs[2].Ip);
+        await session.ScanAsync(string.Join(";", standIn.Rigs.Skip(1).Select(r => r.Ip)));
         using var routes = new MobilePoolRoutes(session, session.Miners.ToList(), restartNerd: true);
         foreach (var miner in session.Miners)
         {
@@ -103,8 +103,8 @@ public class SessionTests(StandInMiners standIn)
             var result = await routes.Service.ApplyAsync(plan, default);
             Assert.True(result.Verified, miner.DeviceType + ": " + result.Status);
         }
-        Assert.All(standIn.Rigs.Skip(1).Take(2), r => Assert.Equal(("stratum+tcp://backup.example:4444", "rig.9"), (r.Pools[1].Url, r.Pools[1].User)));
-        Assert.Equal(1, standIn.Rigs[2].Restarts);
+        Assert.All(standIn.Rigs.Skip(1), r => Assert.Equal(("stratum+tcp://backup.example:4444", "rig.9"), (r.Pools[1].Url, r.Pools[1].User)));
+        Assert.Equal(1, standIn.Rigs[5].Restarts);
         Assert.Throws<ArgumentException>(() => new MobilePoolRoutes(session, [new Miner { Ip = "127.0.0.50", DeviceType = "Unknown" }]));
     }
 
@@ -122,6 +122,10 @@ public class SessionTests(StandInMiners standIn)
         var restored = await service.RestorePoolsAsync(miner!, backup);
         Assert.True(restored.Verified, restored.Status);
         Assert.Equal(backup.Configuration["pools"]![0]!["url"]!.ToString(), rig.Pools[0].Url);
+        var ice = await session.IdentifyMinerAsync(standIn.Rigs[3].Ip);
+        await service.RestartAsync(ice!, default);
+        await service.FactoryResetAsync(ice!, 1, "RESET 1");
+        Assert.Equal(("", 2), (standIn.Rigs[3].Pools[0].Url, standIn.Rigs[3].Restarts));
         session.LoginOverrides.Add(new("Antminer", rig.Ip, new("root", "wrong")));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.RestartAsync(miner!, default));
     }
