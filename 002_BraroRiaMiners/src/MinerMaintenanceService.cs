@@ -100,9 +100,10 @@ public sealed class MinerMaintenanceService : IDisposable
     {
         // Miners are deduplicated by MAC, with '-' read as ':' and case ignored; the first one
         // listed wins.
-        var eligible = miners.Where(m => SupportsFactoryReset(m) && !store.IsAutomaticPaused(m.Mac))
-            .GroupBy(m => m.Mac.Replace('-', ':'), StringComparer.OrdinalIgnoreCase)
-            .Select(g => g.First()).ToList();
+        var groups = miners.Where(m => SupportsFactoryReset(m) && !store.IsAutomaticPaused(m.Mac))
+            .GroupBy(m => m.Mac.Replace('-', ':'), StringComparer.OrdinalIgnoreCase).ToList();
+        var eligible = groups.Select(g => g.First()).ToList();
+        foreach (var g in groups.Where(g => g.Count() > 1)) store.Record(g.Key, SavedProfileState.Ambiguous, "Several miners report this MAC: " + string.Join(", ", g.Select(m => m.Ip)));
         var candidates = new ConcurrentBag<PoolRecoveryCandidate>();
         int done = 0, ready = 0, failed = 0;
         var gate = new object();
@@ -126,16 +127,18 @@ public sealed class MinerMaintenanceService : IDisposable
                     {
                         candidates.Add(new PoolRecoveryCandidate(miner, backup));
                         backed = true;
+                        store.Record(miner.Mac, SavedProfileState.ReadyToRestore, "Current pools differ from the saved profile", miner.Ip);
                     }
                     else
                     {
-                        try { store.Load(miner.Mac); backed = true; }
+                        try { store.Load(miner.Mac); backed = true; store.Record(miner.Mac, SavedProfileState.Online, "Current pools match the saved profile", miner.Ip); }
                         catch (FileNotFoundException) { }
                     }
                 }
                 // Caller cancellation propagates instead of counting as a per-miner failure.
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-                catch (Exception) { }
+                catch (InvalidDataException ex) when (ex.Message.StartsWith("Recovery brand")) { store.Record(miner.Mac, SavedProfileState.Mismatch, ex.Message, miner.Ip); }
+                catch (Exception ex) { store.Record(miner.Mac, SavedProfileState.CheckFailed, ex.Message, miner.Ip); }
                 // The counters and the report share the lock, so each progress snapshot is
                 // consistent.
                 lock (gate)

@@ -12,10 +12,28 @@ public sealed record SavedProfileEntry(
     SavedMinerScan? Scan)
 {
     public string Kind => Backup is null ? "Saved scan data" : "Recovery settings";
+    /// <summary>
+    /// The last scan, monitoring or recovery check report for this MAC in this run.
+    /// </summary>
+    public SavedProfileState State { get; init; } = SavedProfileState.NotChecked;
+    public string Detail { get; init; } = "Not checked since the app started";
+    /// <summary>
+    /// The file this entry was read from: the recovery profile, else the saved scan.
+    /// </summary>
+    public string SourcePath { get; init; } = "";
+    public string Address => Description;
+    public string MacAddress => Mac;
+    public string LastKnownIp => PreviousIp;
+    public DateTimeOffset? LastSeen => Scan?.LastSeen;
+    public string CurrentIp { get; init; } = "—";
+    public SavedProfileOverview Overview => new(Scan is { HasPoolSettings: true } s ? $"Pools: {s.Pools} · worker {s.Worker}" : "Compact model; pool/summary not collected", -1, -1);
     public string Description => Scan is { } m ? $"{m.Model} · {m.Mac}\nLast IP: {m.LastIp}\nPool addresses: {(m.HasPoolSettings ? m.Pools : "Not available yet")}\nReported worker: {(m.HasPoolSettings ? m.Worker : "Not available yet")}\nSerial: {m.Serial}\nFirmware: {m.Firmware}\nLast seen: {m.LastSeen.ToLocalTime():g}\n\n" +
         (Backup is null ? "Scan data contains only fields reported by the miner. Automatic restoration is not available for this saved scan record." : "Complete recovery settings are also saved.")
         : "Complete recovery settings are saved for this miner.";
 }
+
+public enum SavedProfileState { Online, Offline, NotSeen, NotChecked, ReadyToRestore, CheckFailed, Unsupported, Ambiguous, Mismatch, PreserveCurrentPool }
+public sealed record SavedProfileOverview(string Summary, long PoolAccepted, long PoolRejected);
 
 public sealed record SavedProfileConnection(string State, string CurrentIp, string LastSeen, Miner? Miner)
 {
@@ -23,6 +41,7 @@ public sealed record SavedProfileConnection(string State, string CurrentIp, stri
     /// Must match the exact string From produces.
     /// </summary>
     public bool Online => State == "Online";
+    public string Detail => LastSeen;
     public static SavedProfileConnection From(SavedProfileEntry profile, IEnumerable<Miner> miners, DateTimeOffset now)
     {
         var key = Normalize(profile.Mac);

@@ -36,7 +36,7 @@ public sealed class PoolRecoveryStore
         return bytes;
     }
 
-    private static void Validate(PoolRecoveryBackup backup)
+    internal static void Validate(PoolRecoveryBackup backup)
     {
         MacKey(backup.Mac);
         var pools = backup.Configuration["pools"] as JsonArray;
@@ -284,6 +284,8 @@ public sealed class PoolRecoveryStore
         try { key = MacKey(miner.Mac); } catch (ArgumentException) { return; }
         // All-zero and all-FF addresses are not real hardware addresses and are skipped.
         if (key is "000000000000" or "FFFFFFFFFFFF") return;
+        var offline = miner.Status.Contains("unreachable", StringComparison.OrdinalIgnoreCase) || miner.Status.Contains("offline", StringComparison.OrdinalIgnoreCase);
+        Record(miner.Mac, offline ? SavedProfileState.Offline : SavedProfileState.Online, $"{miner.Status} · {miner.LastRead.ToLocalTime():g}", miner.Ip);
         lock (gate)
         {
             if (IsAutomaticPaused(miner.Mac)) return;
@@ -365,19 +367,51 @@ public sealed class PoolRecoveryStore
             return Directory.GetFiles(directory, "*.amtscan").Select(path => LoadScan(Path.GetFileNameWithoutExtension(path))).OrderBy(p => p.Model).ThenBy(p => p.Mac).ToList();
         }
     }
+    readonly System.Collections.Concurrent.ConcurrentDictionary<string, (SavedProfileState State, string Detail, string Ip)> states = new();
+    /// <summary>
+    /// Records what the last scan, monitoring pass or recovery check found for this MAC; ListProfiles
+    /// reports it. Kept for this run only.
+    /// </summary>
+    public void Record(string mac, SavedProfileState state, string detail, string ip = "—")
+    {
+        try { states[MacKey(mac)] = (state, detail, ip); } catch (ArgumentException) { }
+    }
+    /// <summary>
+    /// After a completed scan, every saved MAC that the scan did not find is recorded as not seen.
+    /// </summary>
+    public void RecordUnseen(IEnumerable<Miner> found)
+    {
+        var seen = found.Select(m => SavedProfileConnection.Normalize(m.Mac)).ToHashSet();
+        foreach (var profile in ListProfiles().Where(p => !seen.Contains(MacKey(p.Mac))))
+            Record(profile.Mac, SavedProfileState.NotSeen, "Not found by the last scan");
+    }
+    public string ReadRedactedPublicIdentity(string path)
+    {
+        var mac = string.Join(":", Enumerable.Range(0, 6).Select(i => MacKey(Path.GetFileNameWithoutExtension(path)).Substring(i * 2, 2)));
+        if (path.EndsWith(".amtscan", StringComparison.Ordinal)) return ListProfiles().First(p => MacKey(p.Mac) == MacKey(mac)).Description;
+        var backup = Load(mac);
+        // Pool passwords are never shown.
+        return $"{backup.Brand} {backup.Model}\nMAC {backup.Mac}\nSaved IP {backup.PreviousIp}\nSaved {backup.SavedAt.ToLocalTime():g}\n" + string.Join("\n", backup.PoolStatusSummary()) + "\nPool passwords are stored but not shown.";
+    }
+    /// <summary>
+    /// Deletes the profile and scan of the MAC the file belongs to, and pauses automatic saving
+    /// for it.
+    /// </summary>
+    public void Delete(string path) => Forget(Path.GetFileNameWithoutExtension(path), true);
     public IReadOnlyList<SavedProfileEntry> ListProfiles()
     {
         lock (gate)
         {
-            var result = ListScans().ToDictionary(p => MacKey(p.Mac), p => new SavedProfileEntry(p.Mac, p.Model, p.LastIp, p.LastSeen, null, p));
+            var result = ListScans().ToDictionary(p => MacKey(p.Mac), p => new SavedProfileEntry(p.Mac, p.Model, p.LastIp, p.LastSeen, null, p) { SourcePath = ScanPath(p.Mac) });
             foreach (var backup in List())
             {
                 result.TryGetValue(MacKey(backup.Mac), out var scan);
                 // A saved profile replaces the scan-only entry for the same address. It takes the
                 // address from the last scan when there is one and uses SavedAt as its date.
-                result[MacKey(backup.Mac)] = new SavedProfileEntry(backup.Mac, backup.Model, scan?.PreviousIp ?? backup.PreviousIp, backup.SavedAt, backup, scan?.Scan);
+                result[MacKey(backup.Mac)] = new SavedProfileEntry(backup.Mac, backup.Model, scan?.PreviousIp ?? backup.PreviousIp, backup.SavedAt, backup, scan?.Scan) { SourcePath = ProfilePath(backup.Mac) };
             }
-            return result.Values.OrderBy(p => p.Model).ThenBy(p => p.Mac).ToList();
+            return result.Values.Select(p => states.TryGetValue(MacKey(p.Mac), out var s) ? p with { State = s.State, Detail = s.Detail, CurrentIp = s.Ip } : p)
+                .OrderBy(p => p.Model).ThenBy(p => p.Mac).ToList();
         }
     }
 }

@@ -101,6 +101,12 @@ public sealed class Miner : Observable
     public string StatsJson { get; set; } = "";
     public string Uptime { get; set; } = "—";
     public string Worker { get; set; } = "—";
+    public bool IsAvalonFamily => DeviceType == "Avalon" || Model.StartsWith("Avalon", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// The heading and lines an identified miner is shown with.
+    /// </summary>
+    public string IdentityTitle => $"{DeviceType} · {Model}";
+    public string IdentityDetails => $"IP {Ip} · MAC {Mac}\nSerial {Serial} · Firmware {Firmware}\nWorker {Worker} · Pool {Pool1}";
     /// <summary>
     /// Units are copied before values, so the display notifications raised by the value setters
     /// already use the new unit. Copying the other AverageHashrateUnit stores its resolved unit,

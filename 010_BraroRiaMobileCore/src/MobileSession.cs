@@ -151,7 +151,7 @@ public sealed class MobileSession : IDisposable {
             // being disposed.
             var cancelled=lifetime.IsCancellationRequested; await pumpStop.CancelAsync();
             await Change(()=>{ Busy=false; if(cancelled)Status="Scan stopped; partial results retained.";});
-        } finally { if(Busy) await Change(()=>Busy=false); if(initialReadings!=null) await initialReadings.CompleteAsync(); await Change(()=>{ReadingDetails=false; ScanCompleted=completed && !scan.IsCancellationRequested;}); }
+        } finally { if(Busy) await Change(()=>Busy=false); if(initialReadings!=null) await initialReadings.CompleteAsync(); await Change(()=>{ReadingDetails=false; ScanCompleted=completed && !scan.IsCancellationRequested;}); if(ScanCompleted) try{ScanArchive.RecordUnseen(await SnapshotAsync());}catch(Exception){} }
     }
     /// <summary>
     /// Requests are clamped to 1..32, so the default 64 runs as 32.
@@ -166,7 +166,7 @@ public sealed class MobileSession : IDisposable {
         // the 5 s mark, so it runs each time.
         var nextDiscovery=DateTimeOffset.UtcNow.AddSeconds(5);
         try{
-        while(!ct.IsCancellationRequested){try{ var rows=await SnapshotAsync(); await Parallel.ForEachAsync(rows.Where(r=>r.IsAsic),new ParallelOptions{MaxDegreeOfParallelism=4,CancellationToken=ct},async(row,token)=>{try{var copy=Clone(row); await fleet.RefreshAsync(copy,3500,token); await dispatch(()=>Apply(row,copy));}catch(Exception){await dispatch(()=>row.Status="Temporarily unreachable — last reading retained");}});
+        while(!ct.IsCancellationRequested){try{ var rows=await SnapshotAsync(); await Parallel.ForEachAsync(rows.Where(r=>r.IsAsic),new ParallelOptions{MaxDegreeOfParallelism=4,CancellationToken=ct},async(row,token)=>{try{var copy=Clone(row); await fleet.RefreshAsync(copy,3500,token); await dispatch(()=>Apply(row,copy)); SaveScanData(copy);}catch(Exception){await dispatch(()=>row.Status="Temporarily unreachable — last reading retained"); ScanArchive.Record(row.Mac,SavedProfileState.Offline,"Unreachable at the last monitoring pass",row.Ip);}});
                 if(DateTimeOffset.UtcNow>=nextDiscovery){await DiscoverNewMinersAsync(ct);nextDiscovery=DateTimeOffset.UtcNow.AddSeconds(5);}
             await Change(()=>Status=$"Live monitoring · {Miners.Count} known miners · {DateTime.Now:HH:mm:ss}. New miners are added automatically.");
             }catch(OperationCanceledException) when(ct.IsCancellationRequested){throw;}catch(Exception){await Change(()=>Status="Monitoring interrupted; retaining readings and retrying.");} await Task.Delay(TimeSpan.FromSeconds(seconds),ct);}

@@ -199,7 +199,7 @@ public class MinersTests
             JsonNode.Parse("{\"SUMMARY\":[{\"MHS 5s\":3600.5,\"MHS av\":3590,\"Elapsed\":60}]}")!.AsObject(),
             JsonNode.Parse("{\"DEVS\":[{\"Temperature\":60},{\"Temperature\":66}]}")!.AsObject(),
             JsonNode.Parse("{\"POOLS\":[{\"URL\":\"stratum+tcp://e:1\",\"User\":\"w\"}]}")!.AsObject());
-        Assert.Equal(("iPollo V1", 3600.5, "MH/s", 66, "w", "Mining"), (miner.Model, miner.Hashrate, miner.HashrateUnit, miner.Temperature, miner.Worker, miner.Status));
+        Assert.Equal(("iPollo V1", "3600.50 MH/s", 66, "w", "Mining"), (miner.Model, miner.HashrateDisplay, miner.Temperature, miner.Worker, miner.Status));
         Assert.Throws<InvalidDataException>(() => IPolloAdapter.Parse(Ip, new JsonObject { ["Model"] = "Other" }, new(), new(), new()));
     }
 

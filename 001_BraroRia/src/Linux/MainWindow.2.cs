@@ -77,11 +77,18 @@ public sealed partial class MainWindow : LocalizedWindow
             rows.Children.Clear();
             // Each Remove button captures its own row, so deleting one entry never touches the
             // others. The list is then rebuilt from preferences.
-            foreach (var row in preferences.Ranges) rows.Children.Add(Row(new CheckBox{IsChecked=row.Selected,Content=row.Expression,Width=280}, Button("Remove", () => { preferences.Ranges.Remove(row); SaveRanges(); Update(); })));
+            foreach (var row in preferences.Ranges) rows.Children.Add(RangeRow(row));
         }
+        // A tick is saved through Enabled, replacing the record in place.
+        Control RangeRow(RangeSelection item) { var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 }; var tick = new CheckBox { IsChecked = item.Enabled }; tick.IsCheckedChanged += (_,_) => { var i = preferences.Ranges.IndexOf(item); if (i >= 0) preferences.Ranges[i] = item = item with { Enabled = tick.IsChecked == true }; SaveRanges(); }; var remove = new Button { Content = "Remove" }; remove.Click += (_,_) => { preferences.Ranges.Remove(item); SaveRanges(); Update(); }; row.Children.Add(tick); row.Children.Add(new TextBlock { Text = item.Expression, Width = 500 }); row.Children.Add(remove); return row; }
         // The whole comma-separated input is validated before any piece is stored, so one bad
         // piece adds nothing. Empty pieces are dropped and the rest are trimmed.
-        async Task Add() { try { ScanPlan.Parse(input.Text?.Trim()??""); foreach (string piece in (input.Text??"").Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries)) preferences.Ranges.Add(new(piece, true)); SaveRanges(); input.Text=""; Update(); } catch(Exception e) { await Message("Range", e.Message); } }
+        async Task Add() { try { ScanPlan.Parse(input.Text?.Trim()??""); foreach (string piece in (input.Text??"").Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries)) {
+            // Re-adding an existing expression moves it to the top, enabled, instead of
+            // duplicating it. Only the 128 most recent ranges are kept.
+            preferences.Ranges.RemoveAll(r => r.Expression == piece);
+            preferences.Ranges.Insert(0, new RangeSelection(piece, true)); }
+            preferences.Ranges = preferences.Ranges.Take(128).ToList(); SaveRanges(); input.Text=""; Update(); } catch(Exception e) { await Message("Range", e.Message); } }
         Update();
         string header = "IP ranges";
         var detectPanel = new StackPanel { Spacing = 12 };
@@ -90,7 +97,7 @@ public sealed partial class MainWindow : LocalizedWindow
         // Every stored range is unticked first. Detected ranges that already exist, compared
         // case-insensitively, are ticked again and new ones are appended ticked. With no detected
         // network, every range ends up unticked.
-        detectPanel.Children.Add(Row(Button("Add range",Add),Button("Detect local networks",()=>{var existing=new HashSet<string>(preferences.Ranges.Select(r=>r.Expression),StringComparer.OrdinalIgnoreCase);foreach(var p in preferences.Ranges)p.Selected=false;foreach(var r in DetectRanges()){bool found=existing.Contains(r.Expression);if(found)preferences.Ranges.First(p=>p.Expression.Equals(r.Expression,StringComparison.OrdinalIgnoreCase)).Selected=true;else preferences.Ranges.Add(r);SaveRanges();Update();}})));
+        detectPanel.Children.Add(Row(Button("Add range",Add),Button("Detect local networks",()=>{var existing=new HashSet<string>(preferences.Ranges.Select(r=>r.Expression),StringComparer.OrdinalIgnoreCase);preferences.Ranges=preferences.Ranges.Select(p=>p with{Enabled=false}).ToList();foreach(var r in DetectRanges()){bool found=existing.Contains(r.Expression);if(found){var i=preferences.Ranges.FindIndex(p=>p.Expression.Equals(r.Expression,StringComparison.OrdinalIgnoreCase));preferences.Ranges[i]=preferences.Ranges[i] with{Enabled=true};}else preferences.Ranges.Add(r);}SaveRanges();Update();})));
         detectPanel.Children.Add(rows);
         await Dialog(header, detectPanel);
     }
@@ -138,15 +145,14 @@ public sealed partial class MainWindow : LocalizedWindow
         var seconds = new TextBox { Text = preferences.MonitorSeconds.ToString() };
         void LoadLogin()
         {
-            // With no brand selected, the Antminer login is shown. An unknown key leaves both
-            // boxes unchanged.
-            if (session.Logins.TryGetValue((string?)brand.SelectedItem ?? "Antminer", out var login))
-            {
-                user.Text = login.User;
-                pass.Text = login.Password;
-            }
+            // With no brand selected, the Antminer login is shown. A login saved for the typed IP
+            // wins over the brand's; with none stored, both boxes are cleared.
+            var login = session.LoginFor((string?)brand.SelectedItem ?? "Antminer", target.Text?.Trim() ?? "");
+            user.Text = login?.UserName;
+            pass.Text = login?.Password;
         }
         brand.SelectionChanged += (_, _) => LoadLogin();
+        target.LostFocus += (_, _) => LoadLogin();
         LoadLogin();
         string header = "Settings & miner logins";
         var settingsPanel = new StackPanel { Spacing = 12 };
@@ -157,10 +163,21 @@ public sealed partial class MainWindow : LocalizedWindow
         settingsPanel.Children.Add(target);
         settingsPanel.Children.Add(user);
         settingsPanel.Children.Add(pass);
-        settingsPanel.Children.Add(Button("Save miner login", () =>
+        settingsPanel.Children.Add(Button("Save miner login", async () =>
         {
-            string name = (string?)brand.SelectedItem ?? "Antminer";
-            session.Logins[target.Text?.Trim() is { Length: > 0 } ip ? $"{name}@{ip}" : name] = new NetworkCredential(user.Text?.Trim() ?? "", pass.Text ?? "");
+            try
+            {
+                string name = (string?)brand.SelectedItem ?? "Antminer";
+                if (string.IsNullOrWhiteSpace(user.Text)) throw new ArgumentException("Enter a username.");
+                var credential = new NetworkCredential(user.Text.Trim(), pass.Text ?? "");
+                var ip = target.Text?.Trim() ?? "";
+                // Parse only validates the address. A brand and IP pair holds at most one override,
+                // and an empty IP sets the brand-wide login instead.
+                if (ip.Length > 0) { IpRange.Parse(ip); session.LoginOverrides.RemoveAll(p => p.Brand == name && p.Ip == ip); session.LoginOverrides.Add(new(name, ip, credential)); }
+                else session.Logins[name] = credential;
+                await Message("Login saved", "Miner login is active for this session only.");
+            }
+            catch (Exception ex) { await Message("Login", ex.Message); }
         }));
         settingsPanel.Children.Add(Text("Concurrent IP probes (1–128)", 13));
         settingsPanel.Children.Add(parallel);
@@ -179,8 +196,10 @@ public sealed partial class MainWindow : LocalizedWindow
                 await Message("Monitoring", "Use 5–300 seconds.");
                 return;
             }
+            // The session gets the new concurrency as well, so it takes effect without a restart.
             preferences.Concurrency = p;
             preferences.MonitorSeconds = s;
+            session.Concurrency = p;
             preferences.Save();
             await Message("Saved", "Preferences saved.");
         }));
@@ -192,7 +211,7 @@ public sealed partial class MainWindow : LocalizedWindow
 
     private async Task Finder()
     {
-        if (ActivateTool("IP Finder"))
+        if (ActivateTool("BraroRia — IP Finder"))
         {
             return;
         }
@@ -205,7 +224,7 @@ public sealed partial class MainWindow : LocalizedWindow
         var output = new StackPanel { Spacing = 9 };
         var state = Text("Start listening, then press a compatible miner's IP button. Use IP Report/IPFOUND, not Reset.", 14);
         var manual = new TextBox { Watermark = "Manual miner IP" };
-        IpFinderListener? listener = null;
+        CancellationTokenSource? listener = null;
         var filter = new ReportBurstFilter();
         // This empty action is a placeholder. The real handler is attached through Click further
         // down.
@@ -219,46 +238,56 @@ public sealed partial class MainWindow : LocalizedWindow
             // match the comparisons below.
             selectedBrand = (string?)brand.SelectedItem ?? "Auto — all supported miners";
             instructions.Text = IpFinderBrands.Instructions(selectedBrand);
-            if (listener?.IsListening == true)
-            {
-                // Changing brand while listening rescans the current lease with the new choice.
-                listener.ScanCurrentLease();
-            }
+            output.Children.Clear();
+            // Resetting the filter lets reports suppressed under the old brand show again.
+            filter = new ReportBurstFilter();
         };
+        // "Use IP" puts the identified miner in the table beside the others, or refreshes its row.
+        Border Card(Miner miner) => new Border{BorderBrush=Brushes.Gray,BorderThickness=new Thickness(1),Padding=new Thickness(8),Child=new StackPanel{Spacing=4,Children={Text(miner.IdentityTitle,14),Text(miner.IdentityDetails,12),Button("Use IP",()=>{if(session.Miners.FirstOrDefault(m=>m.Ip==miner.Ip) is { } row)row.IdentifyAs(miner);else session.Miners.Add(miner);RefreshRows();state.Text=$"{miner.Ip} added to the miner table.";})}}};
         void Show(string pair)
         {
             // Each entry reads "ip — matches", so the first space-separated token is the IP. The
             // finally block resets the prompt even when identification or the scan fails.
-            var item = Button(pair, () => Dispatcher.UIThread.Post(async () =>{try{string ip=pair.Split(' ')[0].Trim();var login=session.LoginFor(selectedBrand=="Auto — all supported miners"?null:selectedBrand, ip);string brandName=await MobileSession.IdentifyAsync(ip,login);manual.Text=ip;await Dispatcher.UIThread.InvokeAsync(() => state.Text=$"Selected {ip}");await session.ScanAsync(ip,true);var miner=session.Miners.FirstOrDefault(m=>m.Ip==ip);await Dispatcher.UIThread.InvokeAsync(()=>{RefreshRows();});if(miner!=null){await Dispatcher.UIThread.InvokeAsync(()=>output.Children.Add(new Border{BorderBrush=Brushes.Gray,BorderThickness=new Thickness(1),Padding=new Thickness(8),Child=new StackPanel{Spacing=4,Children={Text(miner.IdentityTitle,14),Text(miner.IdentityDetails,12)}}}));}else await Dispatcher.UIThread.InvokeAsync(()=>output.Children.Add(new TextBox{Text=$"IP: {ip}\n{brandName} — WAN address not identified",IsReadOnly=true,TextWrapping=TextWrapping.Wrap}));}catch(Exception x){await Message("IP Finder",x.Message);}finally{await Dispatcher.UIThread.InvokeAsync(()=>state.Text="Press another miner's IP button.");}}));
-            Dispatcher.UIThread.Post(() => output.Children.Add(item)); }
-        void Toggle()
+            var item = Button(pair, () => Dispatcher.UIThread.Post(async () =>{try{string ip=pair.Split(' ')[0].Trim();var login=session.LoginFor(selectedBrand=="Auto — all supported miners"?null:selectedBrand, ip);string brandName=await MobileSession.IdentifyAsync(ip,login);manual.Text=ip;await Dispatcher.UIThread.InvokeAsync(() => state.Text=$"Selected {ip}");var miner=await session.IdentifyMinerAsync(ip);if(miner!=null){await Dispatcher.UIThread.InvokeAsync(()=>output.Children.Insert(0,Card(miner)));}else await Dispatcher.UIThread.InvokeAsync(()=>output.Children.Add(new TextBox{Text=$"IP: {ip}\n{brandName} — WAN address not identified",IsReadOnly=true,TextWrapping=TextWrapping.Wrap}));}catch(Exception x){await Message("IP Finder",x.Message);}finally{await Dispatcher.UIThread.InvokeAsync(()=>state.Text="Press another miner's IP button.");}}));
+            output.Children.Insert(0, item); }
+        async Task Toggle()
         {
+            // A second click only cancels. The running call's finally block resets the state.
+            if (listener is not null) { listener.Cancel(); return; }
+            listener = new CancellationTokenSource();
+            // A fresh filter keeps earlier bursts from hiding reports in this run.
+            filter = new ReportBurstFilter();
+            toggle.Content = "Stop IP Finder";
+            reportsStop = listener;
             try
             {
-                if (listener == null)
+                await IpReportListener.ListenAllAsync(r =>
                 {
-                    // Errors raised while reporting a burst are swallowed, so one bad report does
-                    // not disturb the listener.
-                    listener = IpFinderListener.Start(async ip => {var login=session.LoginFor(selectedBrand=="Auto — all supported miners"?null:selectedBrand, ip);return await MobileSession.IdentifyAsync(ip,login);}, async report => {try{string types=string.Join(",",report.Matches);await Dispatcher.UIThread.InvokeAsync(() => Show($"{report.Ip} — {types}"));}catch{}}, error => Dispatcher.UIThread.Post(() => state.Text = error.Message), DesktopPreferences.Folder, filter);
-                    listener.Flush();
-                    toggle.Content = "Stop IP Finder";
-                }
-                else
-                {
-                    listener.Flush();
-                    listener.Dispose();
-                    listener = null;
-                    toggle.Content = "Start IP Finder";
-                    state.Text = "Idle.";
-                }
+                    // Reports are filtered where they arrive, and only accepted ones are posted to
+                    // the UI thread.
+                    if (!IpFinderBrands.Matches(selectedBrand, r.Brand) || !filter.Accept(r.Brand, r.Ip, r.Mac, r.Received)) return;
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        Show($"{r.Ip} — {r.Brand} · MAC {r.Mac} · {r.Received:HH:mm:ss}");
+                        // The newest 100 lines are kept, and the oldest drops off the bottom.
+                        if (output.Children.Count > 100) output.Children.RemoveAt(output.Children.Count - 1);
+                    });
+                }, listener.Token, (ports, errors) => Dispatcher.UIThread.Post(() => state.Text = $"Listening on UDP {string.Join(", ", ports)}. " + string.Join("; ", errors)), null);
             }
-            catch (Exception e)
+            catch (OperationCanceledException) { }
+            catch (Exception e) { state.Text = $"Listener error: {e.Message}"; }
+            finally
             {
-                state.Text = $"Listener error: {e.Message}";
+                // This runs after a stop or an error, so the next click starts a new listener.
+                listener.Dispose();
+                listener = null;
+                reportsStop = null;
+                toggle.Content = "Start IP Finder";
+                state.Text = "Idle.";
             }
         }
         // Marking the click handled keeps it from bubbling further.
-        toggle.Click += (_, ev) => { ev.Handled=true; Toggle(); };
+        toggle.Click += async (_, ev) => { ev.Handled=true; await Toggle(); };
 
         string header = "IP Finder";
         var toolPanel = new StackPanel { Spacing = 12 };
@@ -269,12 +298,11 @@ public sealed partial class MainWindow : LocalizedWindow
         toolPanel.Children.Add(Text("Physical protocols: Antminer, WhatsMiner, IceRiver, Goldshell and iBeLink. Repeated packets are grouped into a report burst.", 13));
         toolPanel.Children.Add(toggle);
         toolPanel.Children.Add(manual);
-        toolPanel.Children.Add(Button("Read IP + MAC", async () => { try { if (await session.IdentifyMinerAsync(manual.Text?.Trim() ?? "") is { } m) Dispatcher.UIThread.Post(() => output.Children.Add(new TextBox { Text = $"IP: {m.Ip}\nMAC: {m.Mac}\n{m.DeviceType}", IsReadOnly = true, TextWrapping = TextWrapping.Wrap })); else await Message("IP Finder", "No miner found."); } catch (Exception e) { await Message("IP Finder", e.Message); } }));
+        toolPanel.Children.Add(Button("Read IP + MAC", async () => { try { if (await session.IdentifyMinerAsync(manual.Text?.Trim() ?? "") is { } m) Dispatcher.UIThread.Post(() => output.Children.Insert(0, Card(m))); else await Message("IP Finder", "No miner found."); } catch (Exception e) { await Message("IP Finder", e.Message); } }));
         toolPanel.Children.Add(output);
         Window window = MakeDialog(header, toolPanel);
-        // Closing with an active listener is cancelled once. The posted Toggle stops and clears
-        // the listener, so the second Close goes through.
-        window.Closing += (_, e) => { if (listener != null) { e.Cancel=true; Dispatcher.UIThread.Post(() => { Toggle(); window.Close(); }); } };
+        // Closing stops an active listener.
+        window.Closing += (_, _) => listener?.Cancel();
         await OpenToolAsync(window);
         await monitoringStop;
     }

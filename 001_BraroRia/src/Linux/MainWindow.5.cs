@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BraroRia.Core;
-using BraroRia.Diagnostics.Avalonia;
+using BraroRia.Diagnostics;
 using BraroRia.Miners;
 using BraroRia.Miners.Antminer;
 using BraroRia.Mobile.Core;

@@ -28,16 +28,16 @@ public sealed partial class MainWindow : LocalizedWindow
     {
         var filterBuilder = new StringBuilder();
 
-        // Lowercases the query, keeps letters and digits, turns each run of space, hyphen,
-        // underscore or colon into one space, and drops every other character. Example:
-        // "AA:BB--cc" becomes "aa bb cc".
+        // Lowercases the query, keeps letters, digits, dots and colons (so IP and MAC searches
+        // match), turns each run of space, hyphen or underscore into one space, and drops every
+        // other character. Example: "AA:BB--cc" becomes "aa:bb cc".
         foreach (char character in query.ToLowerInvariant())
         {
-            if (char.IsLetterOrDigit(character))
+            if (char.IsLetterOrDigit(character) || character is '.' or ':')
             {
                 filterBuilder.Append(character);
             }
-            else if (character is ' ' or '-' or '_' or ':' &&
+            else if (character is ' ' or '-' or '_' &&
                      filterBuilder.Length > 0 &&
                      filterBuilder[^1] != ' ')
             {
@@ -222,8 +222,8 @@ public sealed partial class MainWindow : LocalizedWindow
             // fields list therefore stays in slot order, and pools past the slot count get no row.
             for (int index = 0; index < PoolRecoveryBackup.MinerPoolSlots; index++)
             {
-                var entry = editableBackup.Configuration.Pools.ElementAtOrDefault(index) ?? new SavedPoolEntry();
-                var field = EditableProfileRow(index + 1, entry.Url, entry.User);
+                var entry = editableBackup.Configuration["pools"]?[index];
+                var field = EditableProfileRow(index + 1, entry?["url"]?.ToString() ?? "", entry?["user"]?.ToString() ?? "");
                 editableSection.Children.Add(field.Container);
                 fields.Add((field.Pool, field.Worker));
             }
@@ -325,5 +325,25 @@ public sealed partial class MainWindow : LocalizedWindow
         };
 
         _ = dialog.ShowDialog(this);
+    }
+
+    List<SavedProfileEntry> SavedProfilesAtStartup() => poolRecovery.ListProfiles().ToList();
+    static StackPanel MinerInfoSection(string title, IEnumerable<(string Label, string Value)> rows)
+    {
+        var section = new StackPanel { Spacing = 4 };
+        section.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeight.Bold });
+        foreach (var (label, value) in rows) section.Children.Add(new TextBlock { Text = $"{label}: {value}", TextWrapping = TextWrapping.Wrap });
+        return section;
+    }
+    static (Border Border, string Label) StateBadge(string state)
+    {
+        var label = state switch { "Online" => "Online now", "Offline" => "Offline", "Not seen" => "Not seen in the current list", _ => "Not checked recently" };
+        return (new Border { Background = Brush.Parse(state == "Online" ? "#DDF3E4" : "#F6EBDD"), CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 4), HorizontalAlignment = HorizontalAlignment.Left, Child = new TextBlock { Text = label } }, label);
+    }
+    static (Control Container, TextBox Pool, TextBox Worker) EditableProfileRow(int number, string url, string user)
+    {
+        var pool = new TextBox { Text = url, Watermark = "Pool server address" };
+        var worker = new TextBox { Text = user, Watermark = $"Pool {number} worker" };
+        return (new StackPanel { Spacing = 4, Children = { new TextBlock { Text = $"Pool {number}", FontWeight = FontWeight.SemiBold }, pool, worker } }, pool, worker);
     }
 }

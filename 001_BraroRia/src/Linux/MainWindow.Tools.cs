@@ -45,9 +45,9 @@ public sealed partial class MainWindow
         // succeeds.
         var apply = Button("Apply reviewed changes", () => { });
         apply.IsEnabled = false;
-        // A null value means the review is stale, and Apply then does nothing.
-        List<PoolChangePlan>? plans = new List<PoolChangePlan>();
-        StratumRoutes? routes = null;
+        // An empty list means the review is stale, and Apply then does nothing.
+        List<PoolChangePlan> plans = new List<PoolChangePlan>();
+        MobilePoolRoutes? routes = null;
         var busy = false;
         // This is cancelled when the window closes or through stopPoolWork. It is disposed only
         // after the window has closed.
@@ -60,6 +60,23 @@ public sealed partial class MainWindow
             IsChecked = true
         };
         var workerPreview = Text("", 14);
+        string WorkerAt(int index, int first, int width) => PoolConfigurationService.WorkerName(WorkerNumbering.Prefix(worker.Text ?? "", numbered.IsChecked == true, separator.IsChecked == true), index, first, width, numbered.IsChecked == true);
+        void Preview()
+        {
+            separator.IsEnabled = digits.IsEnabled = start.IsEnabled = !busy && numbered.IsChecked == true;
+            if (!int.TryParse(start.Text, out var first) || !int.TryParse(digits.Text, out var width)) { workerPreview.Text = "Enter whole numbers for Start and Number digits."; return; }
+            try
+            {
+                // Shows up to three names, plus the last when there are more. For example, with 5
+                // miners it shows indexes 0, 1, 2 and last 4.
+                workerPreview.Text = string.IsNullOrWhiteSpace(worker.Text)
+                    ? "Preview: enter a worker name to see assignments."
+                    : "Preview: " + string.Join(" / ", Enumerable.Range(0, Math.Min(3, miners.Count)).Select(i => WorkerAt(i, first, width))) + (miners.Count > 3 ? " … last: " + WorkerAt(miners.Count - 1, first, width) : "");
+            }
+            catch (Exception ex) { workerPreview.Text = ex.Message; }
+        }
+        // Any change to the apply inputs discards built plans, so stale plans cannot be applied.
+        void Changed() { plans.Clear(); apply.IsEnabled = false; }
         workerPreview.Foreground = Brush.Parse("#007E87");
         workerPreview.FontWeight = FontWeight.SemiBold;
         foreach (var input in new[] { worker, start, digits })
@@ -73,18 +90,10 @@ public sealed partial class MainWindow
             flag.IsCheckedChanged += (_, _) => Changed();
         // Plans and routes belong to one slot, so changing the slot throws them away and forces a
         // new review.
-        slot.SelectionChanged += (_, _) => { plans = null; apply.IsEnabled = false; routes?.Dispose(); routes = null; Message("Reread required", "Review again after changing slots."); };
-        var preset = new PoolPresetPicker(value =>
-        {
-            var parts = value.Split('\t');
-            // Only tab-separated values with exactly three parts are used, and only the first part
-            // becomes the address. Any other value is ignored.
-            if (parts.Length == 3)
-            {
-                url.Text = parts[0];
-                worker.Text = RoutingPlanner.CaseAware(miners, slot.SelectedIndex, "account", "exampleaccount.worker01");
-            }
-        });
+        slot.SelectionChanged += (_, _) => { plans.Clear(); apply.IsEnabled = false; routes?.Dispose(); routes = null; Message("Reread required", "Review again after changing slots."); };
+        // The picker hands over the chosen preset's address, which fills the pool address. It is
+        // ignored while changes are running.
+        var preset = new PoolPresetPicker(address => { if (busy) return; url.Text = address; poolFlag.IsChecked = true; });
         var review = Button("Review changes", () => { });
         var fields = new Control[] { preset, slot, poolFlag, workerFlag, passwordFlag, numbered, separator, restart, url, worker, secret, start, digits };
         review.Click += async (_, _) =>
@@ -95,110 +104,82 @@ public sealed partial class MainWindow
             try
             {
                 if (!await Confirm("Send credentials?", $"Send current credentials from Settings to all {miners.Count} selected ASICs and read current pool settings?")) return;
-                routes = await RoutingPlanner.CreateAsync(session.Miners, miners, slot.SelectedIndex);
-                // Dry-run plans are for preview only. A non-numeric Start or Number digits falls
-                // back to 1, so "abc" gives 1.
-                plans = miners.Select(miner => routes.Planner.PlanSlot(miner, slot.SelectedIndex, new PoolChangeOptions(poolFlag.IsChecked == true, workerFlag.IsChecked == true, passwordFlag.IsChecked == true, url.Text ?? "", worker.Text ?? "", secret.Text ?? "", numbered.IsChecked == true, int.TryParse(start.Text, out var parsedStart) ? parsedStart : 1, int.TryParse(digits.Text, out var parsedDigits) ? parsedDigits : 1, separator.IsChecked == true, dryRun: true))).ToList();
-                // The list is built before the device notes below are inserted, so those notes
-                // never count as changes or affect the checks.
-                var changes = plans.SelectMany(p => p.Changes).ToList();
-                foreach (var plan in plans.Where(plan => plan.Miner.DeviceType == "WhatsMiner" && plan.Changes.Count > 0))
-                    plan.Changes.Insert(0, "Reads the miner's fixed ownership/control passwords and uses the signed 16 KiB config API");
-                foreach (var plan in plans.Where(plan => plan.Miner.DeviceType == "NerdQaxe" && plan.Changes.Count > 0))
-                    plan.Changes.Insert(0, "Creates a fresh NerdQaxe web session and gets a one-time CSRF token");
-                // If any miner would skip its pool password, the whole review is blocked and Apply
-                // stays disabled.
-                var missingPassword = changes.Any(change => change.StartsWith("Skips ") && change.EndsWith("pool password"));
-                if (missingPassword) { result.Text = string.Join(Environment.NewLine, "Some miners cannot preserve their password with this type."); apply.IsEnabled = false; return; }
-                var warnings = changes.Where(change => change.StartsWith("WARNING:")).Distinct().ToList();
-                // With nothing to change, Apply stays disabled because it was switched off when
-                // the review started.
-                if (changes.Count == 0) { result.Text = "No reviewed change is needed on the selected miners."; return; }
+                // The previous route set is disposed before it is replaced. The restart toggle is
+                // read once here and applies to the whole review.
+                routes?.Dispose();
+                routes = new MobilePoolRoutes(session, miners, restart.IsChecked == true);
+                // A bad start number or digit count stops the review with a message.
+                if (!int.TryParse(start.Text, out int first) || !int.TryParse(digits.Text, out int width))
+                    throw new ArgumentException("Enter a valid start number and digit count.");
+                plans.Clear();
+                var lines = new List<string>();
+                for (int i = 0; i < miners.Count; i++)
+                {
+                    var plan = await routes.Service.ReviewAsync(miners[i].Ip, new PoolChangeRequest
+                    {
+                        Slot = slot.SelectedIndex,
+                        Url = poolFlag.IsChecked == true ? url.Text?.Trim() ?? "" : null,
+                        Worker = workerFlag.IsChecked == true ? WorkerAt(i, first, width) : null,
+                        Password = passwordFlag.IsChecked == true ? secret.Text ?? "" : null
+                    }, stop.Token);
+                    plans.Add(plan);
+                    lines.Add($"{miners[i].Ip}\nPool: {plan.OldUrl} → {plan.NewUrl}\nWorker: {plan.OldWorker} → {plan.NewWorker}");
+                }
                 var note = miners.Any(m => m.DeviceType == "Avalon") ? Environment.NewLine + miners.Count(m => m.DeviceType == "Avalon") + " Avalon selections will need a manual reboot afterwards." : "";
-                result.Text = string.Join(Environment.NewLine, warnings.Select(w => "WARNING: " + w).Concat(changes).Distinct()) + note + Environment.NewLine + "This reread was saved to the Routing screen.";
-                apply.IsEnabled = true;
-                await ReportAsync("Pool preview", $"slot {slot.SelectedIndex + 1}, {changes.Count} reviewed actions for {miners.Count} selected miners");
+                result.Text = string.Join("\n\n", lines) + note;
+                // Apply is enabled only when every selected miner produced a plan.
+                apply.IsEnabled = plans.Count == miners.Count;
+                await ReportAsync("Pool preview", $"slot {slot.SelectedIndex + 1}, {plans.Count} reviewed miners of {miners.Count} selected");
             }
             catch (OperationCanceledException) { }
-            catch (Exception error) { result.Text = "Review error: " + error.Message; apply.IsEnabled = false; } finally { busy = false; review.IsEnabled = true; }
+            catch (Exception error) { plans.Clear(); result.Text = "Review error: " + error.Message; apply.IsEnabled = false; } finally { busy = false; review.IsEnabled = true; Preview(); }
         };
         apply.Click += async (_, _) =>
         {
-            // Apply needs a review that is still valid. Changing the slot sets plans to null.
-            if (busy || plans is null) return;
-            busy = true; review.IsEnabled = false;
+            // Apply needs a review that is still valid. Any change of the inputs empties plans.
+            if (busy || routes is null || plans.Count == 0) return;
+            busy = true; review.IsEnabled = false; apply.IsEnabled = false;
             result.Text = "Verifying that no selected miner changed since review...";
+            var results = new List<PoolWriteResult>();
+            // The count is taken before the loop because the finally block clears plans. The
+            // summary compares results against it.
+            int selected = plans.Count;
             try
             {
                 if (!await Confirm("Apply pool changes?", $"Change pool slot {slot.SelectedIndex + 1} on {plans.Count} selected ASICs?")) return;
                 if (!await Confirm("Apply pool changes?", "This may interrupt mining, replace only the chosen pool slot, rewrite the live configuration file and save it. Continue?")) return;
-                using var http = new MinerHttpClient();
-                var current = new List<PoolChangePlan>();
-                var currentMiners = new List<Miner>();
-                // Each reviewed miner is probed again. If any miner disappeared, changed type or
-                // changed its pools, the exception is thrown before anything is written.
-                foreach (var reviewed in plans)
+                // Miners are written one at a time, in IP order. Each apply re-reads the miner and
+                // refuses when it changed since review, then reads the pools back.
+                foreach (var plan in plans.ToList())
                 {
-                    var refreshed = await new MinerProbe(http).ProbeIpAsync(reviewed.Miner.Ip, stop.Token, deep: true);
-                    if (refreshed is null || refreshed.DeviceType != reviewed.Miner.DeviceType) throw new InvalidOperationException($"{reviewed.Miner.Ip} changed type or disappeared");
-                    // Miners and fresh plans are added in the same loop, so index N in
-                    // currentMiners matches index N in plans.
-                    currentMiners.Add(refreshed);
-                    var planner = new PoolChange(http, refreshed, routes!, result.Text);
-                    current.Add(planner.PlanSlot(refreshed, slot.SelectedIndex, new PoolChangeOptions(poolFlag.IsChecked == true, workerFlag.IsChecked == true, passwordFlag.IsChecked == true, url.Text ?? "", worker.Text ?? "", secret.Text ?? "", numbered.IsChecked == true, int.TryParse(start.Text, out var parsedStart) ? parsedStart : 1, int.TryParse(digits.Text, out var parsedDigits) ? parsedDigits : 1, separator.IsChecked == true)));
-                    if (!RoutingPlanner.SameValidPools(reviewed, refreshed)) throw new InvalidOperationException($"{reviewed.Miner.Ip} pool configuration changed since review");
+                    stop.Token.ThrowIfCancellationRequested();
+                    results.Add(await routes.Service.ApplyAsync(plan, stop.Token));
+                    result.Text = string.Join("\n\n", results.Select(o => $"{o.Ip}: {o.Status}"));
                 }
-                // The fresh plans are built without dryRun and replace the reviewed ones.
-                plans = current;
-                var outcomes = new List<PoolApplyMinerResult>();
-                // Miners are changed one at a time, in IP order.
-                for (var index = 0; index < plans.Count; index++)
-                {
-                    var outcome = await new PoolChange(http, currentMiners[index], routes!, result.Text).ApplyAsync(plans[index]);
-                    outcomes.Add(outcome);
-                }
-                var applyResult = PoolApplyResult.From(outcomes);
-                // Only miners whose outcome reports a change are counted here, matched by IP.
-                // Miners that were already current are left out.
-                var changedMiners = currentMiners.Where(miner => outcomes.Any(outcome => outcome.Ip == miner.Ip && outcome.Changed)).ToList();
-                // The post-apply check has its own 45-second limit, separate from stop. When there
-                // are no plans it counts as passed.
-                var verification = plans.Count > 0
-                    ? await new PoolChange(http, currentMiners[0], routes!, result.Text).VerifyApplyAsync(plans, new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(45)).Token)
-                    : PoolApplyVerification.Passed;
-                var verificationText = $"Verified {applyResult.VerifiedChanged} changed miners; {applyResult.AlreadyCurrent} were already current; {verification.Verified} post-apply reads confirmed. {verification.Mismatches} mismatches, {verification.TransportFailures} transport failures.";
-                // Mismatches and transport failures both mark the run as partial, the same way
-                // apply errors do.
-                var blockingVerificationFailures = verification.Mismatches + verification.TransportFailures;
-                var summary = applyResult.TotalErrors > 0 || blockingVerificationFailures > 0
-                    ? $"Partially finished: {applyResult.NewlyVerified} of {applyResult.TotalMiners} changed miners apply-verified, {applyResult.ErrorCount} miner-apply errors, {blockingVerificationFailures} post-check problems."
-                    : (applyResult.RejectedCount == 0 ? "Verified successfully." : $"{applyResult.VerifiedChanged} changed miners verified, {applyResult.AlreadyCurrent} already matched since review, {applyResult.RejectedCount} or more changes rejected.");
+                var changedMiners = miners.Where(miner => results.Any(outcome => outcome.Ip == miner.Ip && outcome.Submitted)).ToList();
                 // This uses IsAvalonFamily, which is wider than the exact "Avalon" type used for
                 // the review note.
                 var rebootTargets = changedMiners.Where(miner => miner.IsAvalonFamily).ToList();
                 var restartTargets = changedMiners.Where(miner => miner.DeviceType == "NerdQaxe").ToList();
-                var reboot = rebootTargets.Count == 0 ? "" : Environment.NewLine + Environment.NewLine + $"Please manually reboot {rebootTargets.Count} changed miners ({string.Join(", ", rebootTargets.Select(m => $"{m.Ip} {SortedText.ModelFor(m)}"))}). The app will not start them automatically.";
+                var reboot = rebootTargets.Count == 0 ? "" : Environment.NewLine + Environment.NewLine + $"Please manually reboot {rebootTargets.Count} changed miners ({string.Join(", ", rebootTargets.Select(m => $"{m.Ip} {m.Model}"))}). The app will not start them automatically.";
                 // This note appears only when the box is ticked and at least one NerdQaxe actually
                 // changed.
-                var restartNote = restart.IsChecked == true && restartTargets.Count > 0 ? Environment.NewLine + $"Requested openssl NerdQaxe restart for {restartTargets.Count} changed miners." : "";
-                // At most three verification details are shown.
-                var rejectionDetail = verification.Details.Length == 0 ? "" : Environment.NewLine + string.Join(Environment.NewLine, verification.Details.Take(3));
-                result.Text = result.Text + Environment.NewLine + Environment.NewLine + summary + Environment.NewLine + verificationText + rejectionDetail + reboot + restartNote;
-                await ReportAsync("Pool apply", $"slot {slot.SelectedIndex + 1}: {applyResult.VerifiedChanged}/{applyResult.TotalMiners} changed verified, {applyResult.AlreadyCurrent} already current, {applyResult.ErrorCount} apply errors; {verification.Verified} post-checks, {verification.Mismatches} mismatches, {verification.TransportFailures} transport failures");
-                if (changedMiners.Any(miner => miner.IsAvalonFamily)) await Message("Avalon reboot required", $"I applied and verified these pools. Press the WPS button on each changed Avalon miner, or reboot it, before expecting it to mine to them.\n\nMiners that should be restarted:\n{string.Join(Environment.NewLine, changedMiners.Select(m => $"{m.Ip} {SortedText.ModelFor(m)}"))}");
-                if (applyResult.TotalErrors > 0) await Message("Some changes were not verified", $"{applyResult.TotalErrors} miner(s) reported an apply error or rejected a change. Avalon volatile pools may also need a reboot before they are active.");
+                var restartNote = restart.IsChecked == true && restartTargets.Count > 0 ? Environment.NewLine + $"Requested NerdQaxe restart for {restartTargets.Count} changed miners." : "";
+                result.Text = result.Text + Environment.NewLine + Environment.NewLine + PoolBatchSummary.Describe(results, selected) + reboot + restartNote;
+                await ReportAsync("Pool apply", $"slot {slot.SelectedIndex + 1}: {results.Count(r => r.Verified)}/{selected} verified, {results.Count(r => r.Submitted && !r.Verified)} not verified, {results.Count(r => !r.Submitted && !r.Verified)} not applied");
+                if (rebootTargets.Count > 0) await Message("Avalon reboot required", $"I applied and verified these pools. Press the WPS button on each changed Avalon miner, or reboot it, before expecting it to mine to them.\n\nMiners that should be restarted:\n{string.Join(Environment.NewLine, rebootTargets.Select(m => $"{m.Ip} {m.Model}"))}");
+                if (results.Any(r => !r.Verified)) await Message("Some changes were not verified", PoolBatchSummary.Describe(results, selected));
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested)
             {
                 result.Text += Environment.NewLine + Environment.NewLine +
                     "Cancelled by the user. Unverified miners must be checked read-only; do not retry until they are known to match this review.";
-                // After a cancel Apply stays off, but Review is turned back on in finally, so the
-                // only way forward is a new review.
-                apply.IsEnabled = false;
                 await ReportAsync("Pool apply", "cancelled by the user");
-                await Message("Cancel requested", "The cancellation request reached the apply operation. Any miner that may have received a change is now marked for verification; retrying is disabled until this review is rebuilt.");
+                await Message("Cancel requested", PoolBatchSummary.Describe(results, selected));
             }
-            catch (Exception error) { result.Text = "Apply error: " + error.Message; await ReportAsync("Pool apply error", error.Message); } finally { busy = false; review.IsEnabled = true; }
+            catch (Exception error) { result.Text += Environment.NewLine + "Interrupted: " + error.Message + ". Check miners before retrying."; await ReportAsync("Pool apply error", error.Message); }
+            // A review is needed again after every apply, so Apply stays off.
+            finally { plans.Clear(); busy = false; review.IsEnabled = true; Preview(); }
         };
         var panel = new StackPanel { Spacing = 10 };
         panel.Children.Add(Text(miners.Any(m => m.DeviceType == "Avalon") ? "Avalon 15XP: saved pools may need a manual reboot to activate. No automatic reboot or start is requested." : "Configure protected miner dashboard credentials in Settings before reviewing.", 13));
@@ -226,10 +207,17 @@ public sealed partial class MainWindow
         var footer = panel;
         Grid.SetRow(footer, 3); scrollable.Children.Add(footer);
         win.Content = new ScrollViewer { Content = scrollable, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
-        // Closing cancels any review or apply in progress and is never blocked.
-        win.Closing += (_, e) => { stop.Cancel(); e.Cancel = false; };
+        win.Closing += (_, e) =>
+        {
+            if (!busy) return;
+            stop.Cancel();
+            // Closing while busy cancels the queue but keeps the window open until active requests
+            // finish.
+            e.Cancel = true;
+            result.Text = "Stopping queued changes. Wait for active requests to finish, then close. Check unverified miners before retrying.";
+        };
         poolEditorOpen = true;
-        poolWorkActive = () => !win.IsEnabled;
+        poolWorkActive = () => busy;
         stopPoolWork = () => stop.Cancel();
         Update();
         // The editor state is cleared and routes are disposed however the window ends.
@@ -237,6 +225,10 @@ public sealed partial class MainWindow
         }
         finally { stop.Dispose(); }
     }
+    /// <summary>
+    /// Reports the outcome of a pool review or apply in the main window's status line.
+    /// </summary>
+    Task ReportAsync(string title, string text) { status.Text = title + ": " + text; return Task.CompletedTask; }
     async Task HelpAbout() {
         var panel = new StackPanel { Spacing = 12 }; panel.Children.Add(Text($"BraroRia · " + NotificationsWindow.InstalledVersion, 20)); panel.Children.Add(Text("Your all-in-one ASIC mining platform", 16));
         var win = MakeDialog("Help & About", panel);
@@ -270,7 +262,7 @@ public sealed partial class MainWindow
     async Task Policies(bool requireAcceptance) {
         var panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(Text("Your all-in-one ASIC mining platform", 24)); panel.Children.Add(Text("Use only on miners and networks you own or are authorized to administer.", 16));
-        panel.Children.Add(Text(ReadBundle("TERMS.txt"), 13)); panel.Children.Add(Text(ReadBundle("PRIVACY.txt"), 13));
+        panel.Children.Add(Text(Policy("TERMS.txt"), 13)); panel.Children.Add(Text(Policy("PRIVACY.txt"), 13));
         var win = MakeDialog("Terms & privacy", panel);
         if (requireAcceptance) {
             // The accepted policy version and a round-trip UTC timestamp are saved before approved
@@ -286,7 +278,7 @@ public sealed partial class MainWindow
         }
         await win.ShowDialog(this);
     }
-    static TextBlock Text(string text, double size) => new() { Text = text, FontSize = size, Foreground = Brush.Parse("#18333F"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+    static TextBlock Text(string text, double size = 14) => new() { Text = text, FontSize = size, Foreground = Brush.Parse("#18333F"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
     /// <summary>
     /// Every child's margin is overwritten to space the wrapped controls.
     /// </summary>

@@ -76,6 +76,7 @@ public sealed partial class MainWindow:LocalizedWindow
             // The introduction is shown once for each version string. If saving fails, it shows
             // again on the next start.
             if(preferences.IntroductionVersion!="1.2.0"){await new IntroductionWindow().ShowDialog(this);preferences.IntroductionVersion="1.2.0";try{preferences.Save();}catch{}}
+            await PromptSavedProfilesOnStartup();
             await UpdateService.Current.CheckAsync();
         };
         var updateTimer=new Avalonia.Threading.DispatcherTimer{ Interval=TimeSpan.FromHours(1)};

@@ -234,7 +234,7 @@ public sealed partial class MainWindow : LocalizedWindow
                 summary,
                 Text("Status uses the latest scan or monitoring reading. Not seen does not prove power-off. Scan again to locate missing miners. Restore verifies the MAC again.", 13),
                 search, filter,
-                Row(Button("Select visible", () => list.SelectAll()), Button("Select online", () => { list.SelectedItems?.Clear(); foreach (var p in displayed.Where(x => x.State == SavedProfileState.Online).ToList()) list.SelectedItems?.Add(Label(p)); }), Button("Clear selection", () => list.SelectedItems?.Clear()), Button("Refresh status", () => window.Close(true)))
+                Row(Button("Select visible", () => list.SelectAll()), Button("Select online", () => { list.SelectedItems?.Clear(); foreach (var p in displayed.Where(x => x.State == SavedProfileState.Online).ToList()) list.SelectedItems?.Add(Label(p)); }), Button("Clear selection", () => list.SelectedItems?.Clear()), Button("Refresh status", () => { profiles = poolRecovery.ListProfiles().ToList(); Refresh(); }))
             }
         };
         var actions = Row(Button("Restore selected pools & workers", async () =>
@@ -250,14 +250,15 @@ public sealed partial class MainWindow : LocalizedWindow
         {
             var chosen = Selected();
             var p = chosen.Count == 1 ? chosen[0] : null;
-            if (p is null) { await Message("Edit saved profile", "Select exactly one saved profile to edit."); return; }
+            // Without exactly one selected, the profiles matching the search and filter are offered.
+            if (p is null) { ShowSavedProfileBrowser(search.Text ?? "", filter.SelectedItem as string ?? "All profiles"); return; }
             // These states describe a device whose current setup must not be replaced, so editing
             // is refused for them.
             if (p.State is SavedProfileState.Mismatch or SavedProfileState.PreserveCurrentPool or SavedProfileState.Ambiguous) { await Message("Edit saved profile", $"{p.Detail}. Editing this copy cannot authorize changing this device."); return; }
             window.Close();
-            // The file is reloaded by its path, so the editor works on the stored copy, not on the
-            // list entry.
-            try { await EditSavedProfile(await Task.Run(() => poolRecovery.Load(p.SourcePath))); } catch (Exception exception) { await Message("Edit saved profile", exception.Message); }
+            // The editor works on the stored copy and refuses to save over a profile changed
+            // meanwhile.
+            ShowSavedProfile(p);
         }), Button("View saved data", async () =>
         {
             var chosen = Selected();
@@ -272,7 +273,7 @@ public sealed partial class MainWindow : LocalizedWindow
             // the whole delete.
             if (p.Count == 0 || unsafeAction) { await Message("Delete saved profiles", "Select only offline, not-seen or failed-check profiles that match no miner. Online, replacement or ambiguous MAC addresses must be kept."); return; }
             // Closing with true after deleting asks the caller to treat the list as changed.
-            if (await Confirm("Delete saved profiles", $"Delete {p.Count} saved pool recovery profile(s)? Saved pool addresses and optional workers will no longer be available. Miner settings are not changed. Nothing is deleted automatically.", "Delete")) { foreach (var item in p) poolRecovery.Delete(item.SourcePath); window.Close(true); }
+            if (await Confirm("Delete saved profiles", $"Delete {p.Count} saved pool recovery profile(s)? Saved pool addresses and optional workers will no longer be available. Miner settings are not changed. Nothing is deleted automatically.", "Delete")) { foreach (var item in p) poolRecovery.Delete(item.SourcePath); profiles = poolRecovery.ListProfiles().ToList(); Refresh(); }
         }), Button("Resume automatic saving", async () =>
         {
             if (await Confirm("Resume automatic saving", "Resume saving previously deleted miners on the next scan?", "Resume")) poolRecovery.ResumeAutomaticSaving();

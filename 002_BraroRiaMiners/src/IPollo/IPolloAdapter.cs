@@ -27,7 +27,8 @@ public sealed class IPolloAdapter(IPolloApi? api = null) : IDisposable
     static JsonObject? First(JsonObject o, string key) => (o[key] as JsonArray)?.OfType<JsonObject>().FirstOrDefault();
 
     /// <summary>
-    /// Hashrates are read in MH/s from the cgminer summary; the hottest device temperature wins.
+    /// Hashrates are read in MH/s from the cgminer summary and kept in TH/s, shown in MH/s; the
+    /// hottest device temperature wins.
     /// </summary>
     public static Miner Parse(string ip, JsonObject device, JsonObject summary, JsonObject devs, JsonObject pools)
     {
@@ -40,7 +41,7 @@ public sealed class IPolloAdapter(IPolloApi? api = null) : IDisposable
         return new Miner
         {
             Ip = ip, DeviceType = "iPollo", Model = model, Firmware = Text(device, "OSVERSION"), Mac = Text(device, "MAC").ToUpperInvariant(), Algorithm = "Ethash",
-            Hashrate = hash, AverageHashrate = Number(s, "MHS av"), HashrateUnit = "MH/s",
+            Hashrate = HashrateUnits.ToCanonical(hash, "MH/s"), AverageHashrate = HashrateUnits.ToCanonical(Number(s, "MHS av"), "MH/s"), HashrateUnit = "MH/s",
             Temperature = temperatures.Count == 0 ? -1 : (int)Math.Round(temperatures.Max()),
             UptimeSeconds = uptime, Uptime = AvalonAdapter.FormatUptime(uptime),
             Pool = poolList.Count == 0 ? "—" : string.Join(" | ", poolList.Select(p => Text(p, "URL"))), Worker = poolList.Count == 0 ? "—" : Text(poolList[0], "User"),
