@@ -146,8 +146,9 @@ public sealed class MobileSession : IDisposable {
             foreach(var row in partial) await initialReadings.Enqueue(row,scan.Token);
             await Change(()=>{ReadingDetails=partial.Count>0; DetailsTotal+=partial.Count; Status=$"{Miners.Count} found · {addresses.Count:N0} IPs · {result.Elapsed.TotalSeconds:F1}s discovery. Readings continue in the background.";});
             completed=true;
-        } catch(OperationCanceledException) {
-            // The pump is cancelled but not awaited. Status changes only when the whole session is
+        } catch(Exception e) when(e is OperationCanceledException || scan.IsCancellationRequested) {
+            // A probe that fails while the scan stops counts as the stop. The pump is cancelled but
+            // not awaited. Status changes only when the whole session is
             // being disposed.
             var cancelled=lifetime.IsCancellationRequested; await pumpStop.CancelAsync();
             await Change(()=>{ Busy=false; if(cancelled)Status="Scan stopped; partial results retained.";});
