@@ -314,13 +314,15 @@ public sealed partial class MainWindow : LocalizedWindow
             Children = { save, close }
         };
 
-        dialog.Content = new StackPanel
+        // The buttons are docked below, so the scrolling details never push them out of view.
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        dialog.Content = new DockPanel
         {
             Margin = new Thickness(18),
             Children =
             {
-                scroller,
-                buttons
+                buttons,
+                scroller
             }
         };
 
