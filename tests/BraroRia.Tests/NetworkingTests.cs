@@ -6,6 +6,7 @@ using BraroRia.Networking;
 
 namespace BraroRia.Tests;
 
+[Collection("stand-in")]
 public class NetworkingTests
 {
     [Fact]

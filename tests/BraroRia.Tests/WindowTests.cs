@@ -17,6 +17,7 @@ public static class HeadlessApp
 }
 
 /// <summary>Drives the real main window of the Linux program, with its own profile folder.</summary>
+[Collection("stand-in")]
 public class WindowTests
 {
     static readonly List<Window> opened = [];
@@ -27,13 +28,14 @@ public class WindowTests
         Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => { lock (opened) opened.Add(w); });
     }
 
-    static async Task Settle(int rounds = 10) { for (var i = 0; i < rounds; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); } }
-    static Window Last(string title) { lock (opened) return opened.LastOrDefault(w => w.IsVisible && (w.Title ?? "").Contains(title)) ?? throw new InvalidOperationException(title + " not open; open: " + string.Join(" | ", opened.Select(w => w.Title + " " + w.IsVisible + ": " + string.Join(" ", Texts(w).Take(3))))); }
-    static T Find<T>(Window w, Func<T, bool> match) where T : Control => w.GetVisualDescendants().OfType<T>().First(match);
-    static async Task Click(Window w, string label) { Find<Button>(w, b => b.Content as string == label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await Settle(); }
-    static IEnumerable<string> Texts(Window w) => w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
+    internal static async Task Settle(int rounds = 10) { for (var i = 0; i < rounds; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); } }
+    internal static async Task WaitFor(Func<bool> done, int seconds = 30) { for (var i = 0; i < seconds * 10 && !done(); i++) await Settle(5); Assert.True(done()); }
+    internal static Window Last(string title) { lock (opened) return opened.LastOrDefault(w => w.IsVisible && (w.Title ?? "").Contains(title)) ?? throw new InvalidOperationException(title + " not open; open: " + string.Join(" | ", opened.Select(w => w.Title + " " + w.IsVisible + ": " + string.Join(" ", Texts(w).Take(3))))); }
+    internal static T Find<T>(Window w, Func<T, bool> match) where T : Control => w.GetVisualDescendants().OfType<T>().First(match);
+    internal static async Task Click(Window w, string label) { Find<Button>(w, b => b.Content as string == label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await Settle(); }
+    internal static IEnumerable<string> Texts(Window w) => w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
 
-    static async Task<MainWindow> Accepted()
+    internal static async Task<MainWindow> Accepted()
     {
         File.Delete(DesktopPreferences.FilePath);
         var main = new MainWindow(); main.Show(); await Settle();
