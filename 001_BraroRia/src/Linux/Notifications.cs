@@ -23,7 +23,7 @@ public sealed class NotificationsWindow : LocalizedWindow
         Content = new ScrollViewer { Content = panel };
         // Subscribe before the first check so its Changed event is seen. This check is not forced,
         // and the panel is rebuilt once it has finished and been marked read.
-        Opened += async (_, _) => { service.Changed += CheckChanged; Render(); await service.CheckAsync(false); service.MarkRead(); Render(); };
+        Opened += async (_, _) => { service.Changed += CheckChanged; Render(); await service.CheckAsync(false, stop.Token); service.MarkRead(); Render(); };
         // Unsubscribing and cancelling stops queued callbacks from touching a closed window, and
         // aborts a running check or download.
         Closed += (_, _) => { service.Changed -= CheckChanged; stop.Cancel(); };
