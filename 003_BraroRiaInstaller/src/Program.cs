@@ -24,7 +24,20 @@ static class Program
                     return 0;
                 }
             }
+            if (args.Length == 2 && args[0] == "--render-review")
+            {
+                new InstallerWindow().RenderForReview(Path.GetFullPath(args[1]));
+                app.Shutdown();
+                return 0;
+            }
             var root = args.Length == 3 && args[0] == "--remove-owned" ? args[1] : AppContext.BaseDirectory;
+            // Run from a folder that holds no installation record, the setup opens its install
+            // wizard on the release it carries.
+            if (args.Length == 0 && !File.Exists(Path.Combine(root, SetupEngine.RecordName)))
+            {
+                app.Run(new InstallerWindow());
+                return 0;
+            }
             // Uses the same three-argument check as root; a non-numeric id makes int.Parse throw,
             // so the exit code is 1.
             int? parent = args.Length == 3 && args[0] == "--remove-owned" ? int.Parse(args[2]) : null;
