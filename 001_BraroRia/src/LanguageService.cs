@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 
-namespace BraroRia;
+namespace BraroRia.Localization;
 
 public sealed record LanguageOption(string Code, string Display);
 
@@ -10,7 +10,7 @@ public static class LanguageService
 {
     private static readonly IReadOnlyDictionary<string, Dictionary<string, string>> Packs = AppServices.AppLocalizer.Packs;
 
-    public static IReadOnlyCollection<string> TranslatedCodes => Packs.Keys;
+    public static IReadOnlyCollection<string> TranslatedCodes => Packs.Keys.ToList();
 
     public static IEnumerable<LanguageOption> Options => AppServices.AppLocalizer.Languages.Select(l => new LanguageOption(l.Code, l.Name));
 

@@ -6,6 +6,7 @@ using BraroRia.Storage;
 using Microsoft.Win32;
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;

@@ -67,39 +67,15 @@ public partial class MainWindow
         watchAllDevices = allDevices;
         FoundCaption.Text = allDevices ? "Devices found" : BraroRia.Localization.LanguageService.Text("MinersFound");
         using var diagnostics = new ScanDiagnostics(new { settings.ConcurrentScans, settings.FastTimeoutMs, settings.RetryTimeoutMs, settings.RetryPasses, settings.DeepRecovery }, ranges, allDevices ? "all-devices" : "miners");
-        adapter.DiscoveryTrace = (protocol, endpoint, stage, outcome) => diagnostics.Write(new { stage = "protocol", ip = endpoint, protocol, phase = stage, outcome });
+        adapter.DiscoveryTrace = (ip, protocol, stage, outcome) => diagnostics.Write(new { stage = "protocol", ip, protocol, phase = stage, outcome });
         Footer.ToolTip = diagnostics.FilePath is null ? "Scan diagnostics unavailable" : "Scan log: " + diagnostics.FilePath;
         var timer = Stopwatch.StartNew();
         var phase = new Progress<MinerScanPhase>(p => Dispatcher.Invoke(() =>
         {
-            ProgressText.Text = $"{p.Percent:F0}%";
-            ProgressPhase.Text = p.Message;
-            ProgressBar.IsIndeterminate = p.Indeterminate;
-            if (p.Indeterminate)
-                ProgressBar.Maximum = 100;
-            diagnostics.Write(new
-            {
-                stage = "phase",
-                phase = p.Message,
-                percent = p.Percent,
-                workers = p.ActiveWorkers,
-                selected = p.ProcessedHosts,
-                pass = p.Pass,
-                passes = p.TotalPasses,
-                passScanned = p.PassScanned,
-                passRemaining = p.PassRemaining,
-                found = p.Found,
-                identified = p.Identified,
-                devices = p.Devices,
-                elapsedSeconds = p.ElapsedSeconds,
-                estimatedRemainingSeconds = p.EstimatedRemainingSeconds,
-                requests = p.Requests,
-                successes = p.Successes,
-                timeouts = p.Timeouts,
-                refused = p.Refused,
-                errors = p.Errors,
-                restarts = p.WorkerRestarts
-            });
+            if (token.IsCancellationRequested) return;
+            ProgressPhase.Text = p.Retrying > 0 ? "Retrying slow devices" : "Identifying responding devices";
+            ScanState.Text = $"{p.Identified} miners found · {p.Responding} responding devices · {p.Retrying} slow devices retrying · {timer.Elapsed.TotalSeconds:F1}s. Remaining IP and identity checks continue to avoid missing miners; readings load separately.";
+            diagnostics.Write(new { stage = "phase", responding = p.Responding, identified = p.Identified, detailsRead = p.DetailsRead, retrying = p.Retrying, elapsedSeconds = timer.Elapsed.TotalSeconds });
         }));
         var progress = new Progress<ScanProgress>(p => Dispatcher.Invoke(() =>
         {
@@ -107,37 +83,27 @@ public partial class MainWindow
             // state.
             if (token.IsCancellationRequested)
                 return;
-            Checked.Text = $"{p.Checked:N0} / {p.TotalSelected:N0}";
-            // A zero total shows 0. For example, 250 checked of 1,000 selected gives 25.
-            ProgressBar.Value = p.TotalSelected == 0 ? 0 : p.Checked * 100d / p.TotalSelected;
-            if (!p.Indeterminate && FindingPhase && ProgressPhase.Text == BraroRia.Localization.LanguageService.Text("CheckingSelectedAddresses"))
-            {
-                ProgressBar.IsIndeterminate = false;
-                ProgressBar.Maximum = 100;
-            }
-            TimeSpan elapsed = timer.Elapsed;
-            // While selected progress isn't shown yet, the bar sits at 1 of 100 with the text
-            // "Working".
-            if (!ScanDisplay.ShowsSelectedProgress(FindingPhase, p.Checked, p.TotalSelected, elapsed.TotalSeconds))
-            {
-                ProgressText.Text = BraroRia.Localization.LanguageService.Text("Working");
-                ProgressBar.IsIndeterminate = false;
-                ProgressBar.Value = 1;
-            }
+            // A pass total of zero shows 100% instead of dividing by zero. For example, 45 of 180
+            // shows 25%.
+            Checked.Text = $"{p.Checked:N0} / {p.Total:N0}"; Found.Text = Miners.Count.ToString("N0"); ProgressText.Text = $"{(p.PassTotal == 0 ? 100 : p.PassDone * 100 / p.PassTotal)}%";
+            ProgressBar.Value = p.Total == 0 ? 0 : p.Checked * 100d / p.Total;
+            ProgressPhase.Text = p.Pass == 1 ? "Finding IPs" : "Rechecking unanswered IPs";
+            // The shown parallelism is capped at 32, so a setting of 50 displays 32.
+            ScanState.Text = $"Checking {p.CurrentIp} · {Math.Min(32, settings.ConcurrentScans)} parallel · {p.Elapsed.TotalSeconds:F1}s elapsed";
         }));
         // The cancellation token is ignored, so a save runs even after the scan stops.
         async Task SaveReading(Miner m, CancellationToken ct) => await SaveAsync(m, null);
         try
         {
             // Each miner joins the reading worker the instant its identity is read.
-            initialReadings = new MinerReadingQueue(ReadMinerAsync, SaveReading, lifetime.Token, 8, 6000);
+            initialReadings = new MinerReadingQueue(EnrichSingle, SaveReading, lifetime.Token, 8, 6000);
             // Concurrency is clamped to 1–32. A setting of 0 runs 1 worker, and 100 runs 32.
             await MinerScanPipeline.RunAsync(ranges,
-                async (ip, timeout, deep, attemptToken) => await adapter.ProbeAsync(ip, timeout, attemptToken, deep),
-                adapter.DiscoverAsync,
+                async (ip, timeout, deep, attemptToken) => (await deviceDiscovery.DiscoverAsync(ip, timeout, deep, attemptToken))!,
+                async (ip, timeout, retry, attemptToken) => (await adapter.DiscoverAsync(ip, timeout, retry, attemptToken))!,
                 initialReadings.Enqueue,
                 SaveReading, progress, token, allDevices,
-                Math.Clamp(settings.ConcurrentScans, 1, 32), timeoutMs: 6000, phaseProgress: phase, deepRecovery: true);
+                Math.Clamp(settings.ConcurrentScans, 1, 32), detailsTimeoutMs: 6000, phases: phase, deferReadings: true);
             // No more miners are enqueued after this, but readings already queued keep running.
             initialReadings.Complete();
             diagnostics.Write(new { stage = "complete", elapsedMs = timer.ElapsedMilliseconds, devices = Miners.Count, ips = Miners.Select(m => m.Ip).ToArray() });
@@ -146,8 +112,7 @@ public partial class MainWindow
             ProgressText.Text = "100%"; ProgressPhase.Text = "Complete";
             Found.Text = Miners.Count.ToString("N0");
             Checked.Text = $"{ranges.Count:N0} / {ranges.Count:N0}";
-            ScanState.Text = $"{Miners.Count:N0} responding IPs · {Miners.Count(m => m.IsSupported):N0} miners identified · {LastScanSeconds:F1}s total";
-            Footer.Text = "Double-click an IP to open its dashboard. Select supported miners for Pools & Workers.";
+            ScanState.Text = $"{Miners.Count:N0} responding IPs · {Miners.Count(m => m.IsAsic):N0} miners identified · {LastScanSeconds:F1}s total";
             // Newly connected miners are searched for starting from the end of this scan.
             lastNewMinerSweep = DateTimeOffset.UtcNow;
             monitor.Start();

@@ -116,10 +116,10 @@ public partial class MainWindow
         {
             // At most 12 miners are listed. For example, 15 unsupported gives 12 lines plus "and 3
             // more".
-            LocalizedMessageBox.Show(this, "No miners were restarted. The current verified restart action supports Antminer and IceRiver only. Remove unsupported miners from the selection and try again.\n\nUnsupported selection:\n" + string.Join("\n", unsupported.Take(12).Select(m => $"{m.Ip} â€” {m.DeviceType} {m.Model}")) + (unsupported.Count > 12 ? $"\nâ€¦and {unsupported.Count - 12} more" : ""), "Restart not available for every selected miner", icon: MessageBoxImage.Information);
+            LocalizedMessageBox.Show(this, "No miners were restarted. The current verified restart action supports Antminer and IceRiver only. Remove unsupported miners from the selection and try again.\n\nUnsupported selection:\n" + string.Join("\n", unsupported.Take(12).Select(m => $"{m.Ip} — {m.DeviceType} {m.Model}")) + (unsupported.Count > 12 ? $"\n…and {unsupported.Count - 12} more" : ""), "Restart not available for every selected miner", image: MessageBoxImage.Information);
             return;
         }
-        var list = string.Join("\n", targets.Take(12).Select(m => "â€¢ " + m.Ip + " â€” " + m.Model)) + (targets.Count > 12 ? $"\nâ€¦and {targets.Count - 12} more" : "");
+        var list = string.Join("\n", targets.Take(12).Select(m => "”¢ " + m.Ip + " — " + m.Model)) + (targets.Count > 12 ? $"\n…and {targets.Count - 12} more" : "");
         // No is the default button, so pressing Enter does not restart anything.
         if (LocalizedMessageBox.Show(this, $"You selected {targets.Count} miner{(targets.Count == 1 ? "" : "s")} to restart. Mining will stop temporarily while each miner reboots.\n\n{list}\n\nContinue?", "Confirm miner restart", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
 
@@ -143,7 +143,7 @@ public partial class MainWindow
                     // The continuation must stay on the UI thread because it updates miner status
                     // and the grid.
                     await reboot.RestartAsync(miner, lifetime.Token).ConfigureAwait(true);
-                    miner.Status = "Restart accepted â€” waiting for reconnect";
+                    miner.Status = "Restart accepted — waiting for reconnect";
                     results.Add(miner.Ip + ": restart request accepted; reconnect not yet verified.");
                 }
                 catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
@@ -154,7 +154,7 @@ public partial class MainWindow
                 MinersGrid.Items.Refresh();
             }
             // A Warning icon is shown if any line reports "not confirmed".
-            LocalizedMessageBox.Show(this, string.Join("\n", results), "Miner restart results", icon: results.Any(r => r.Contains("not confirmed", StringComparison.OrdinalIgnoreCase)) ? MessageBoxImage.Warning : MessageBoxImage.Information);
+            LocalizedMessageBox.Show(this, string.Join("\n", results), "Miner restart results", image: results.Any(r => r.Contains("not confirmed", StringComparison.OrdinalIgnoreCase)) ? MessageBoxImage.Warning : MessageBoxImage.Information);
         }
         finally
         {

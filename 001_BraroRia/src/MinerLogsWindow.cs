@@ -107,7 +107,7 @@ public sealed class MinerLogsWindow : Window
     /// <summary>
     /// Only index 1 maps to history. Every brand's label list must keep its history entry second.
     /// </summary>
-    private MinerLogKind Kind => source.SelectedIndex == 1 ? MinerLogKind.Historical : MinerLogKind.Current;
+    private MinerLogKind Kind => source.SelectedIndex == 1 ? MinerLogKind.History : MinerLogKind.Current;
     private void UpdateDates()
     {
         // Replacing the date list and resetting its selection both fire SelectionChanged. The flag

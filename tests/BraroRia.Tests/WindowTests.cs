@@ -11,6 +11,13 @@ using BraroRia.Linux;
 
 namespace BraroRia.Tests;
 
+/// <summary>One user profile folder of the tests' own for the whole run.</summary>
+public static class TestProfile
+{
+    static readonly Lazy<string> folder = new(() => { var path = Directory.CreateTempSubdirectory().FullName; Environment.SetEnvironmentVariable("XDG_DATA_HOME", path); return path; });
+    public static string Ensure() => folder.Value;
+}
+
 public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -23,7 +30,7 @@ public class WindowTests
     static readonly List<Window> opened = [];
     static WindowTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
+        TestProfile.Ensure();
         Directory.CreateDirectory(DesktopPreferences.DirectoryPath);
         Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => { lock (opened) opened.Add(w); });
     }
