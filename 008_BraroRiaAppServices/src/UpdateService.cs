@@ -96,7 +96,15 @@ public sealed class UpdateService
         }
         throw new InvalidDataException("Too many update redirects.");
     }
+    /// <summary>
+    /// Verifies with the key embedded in the build; without one, every feed is refused.
+    /// </summary>
     public static UpdateFeed Verify(byte[] bytes)
+    {
+        using var rsa = RSA.Create(); using var keyStream = typeof(UpdateService).Assembly.GetManifestResourceStream("BraroRia.AppServices.update-public.pem") ?? throw new InvalidDataException("Missing update verification key."); using var keyReader = new StreamReader(keyStream); rsa.ImportFromPem(keyReader.ReadToEnd());
+        return Verify(bytes, rsa);
+    }
+    public static UpdateFeed Verify(byte[] bytes, RSA rsa)
     {
         // Caps the feed at 256 KiB (262144 bytes), the same limit the download loop enforces.
         if (bytes.Length > 262144) throw new InvalidDataException("Update feed is too large.");
@@ -104,7 +112,6 @@ public sealed class UpdateService
         // The signature covers the decoded payload bytes, and the payload is parsed only after it
         // verifies.
         var payload = Convert.FromBase64String(signed.Payload);
-        using var rsa = RSA.Create(); using var keyStream = typeof(UpdateService).Assembly.GetManifestResourceStream("BraroRia.AppServices.update-public.pem") ?? throw new InvalidDataException("Missing update verification key."); using var keyReader = new StreamReader(keyStream); rsa.ImportFromPem(keyReader.ReadToEnd());
         if (!rsa.VerifyData(payload, Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw new InvalidDataException("The update signature could not be verified.");
         var feed = JsonSerializer.Deserialize<UpdateFeed>(payload) ?? throw new InvalidDataException("Invalid update payload.");
         // Allows one day of clock skew for PublishedAt before rejecting the feed.

@@ -1,5 +1,7 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using BraroRia.AppServices;
 
 namespace BraroRia.Tests;
@@ -39,9 +41,36 @@ public class AppServicesTests
         Assert.Equal(["GET /app/update-feed.json"], fake.Requests);
         var missing = Assert.Throws<InvalidDataException>(() => UpdateService.Verify(Encoding.UTF8.GetBytes("{\"Payload\":\"e30=\",\"Signature\":\"AA==\"}")));
         Assert.Equal("Missing update verification key.", missing.Message);
-        Assert.Throws<InvalidDataException>(() => UpdateService.Verify(new byte[262145]));
         Assert.Null(service.NewRelease("linux-x64", "1.2.1"));
         Assert.Equal(ReleaseHighlights.For("linux-x64", "1.2.1"), service.InstalledReleaseNotes("linux-x64", "1.2.1"));
+    }
+
+    /// <summary>A feed signed with the test's own key.</summary>
+    static byte[] Feed(RSA key, UpdateFeed feed, Func<byte[], byte[]>? tamper = null)
+    {
+        var payload = JsonSerializer.SerializeToUtf8Bytes(feed);
+        var signature = key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return JsonSerializer.SerializeToUtf8Bytes(new SignedFeed(Convert.ToBase64String((tamper ?? (p => p))(payload)), Convert.ToBase64String(signature)));
+    }
+    static ReleaseInfo Release(string url = "https://appvendor.example/app/BraroRia-1.3.0.zip", string sha = "", long size = 1000) =>
+        new("1.3.0", url, sha.Length > 0 ? sha : new string('a', 64), size, "Notes");
+
+    [Fact]
+    public void FeedsAreRefusedUnlessSignedAndWellFormed()
+    {
+        using var key = RSA.Create(2048);
+        UpdateFeed With(params ReleaseInfo[] releases) => new(1, DateTimeOffset.UtcNow, releases.Select((r, i) => ("p" + i, r)).ToDictionary(p => p.Item1, p => p.r), []);
+        Assert.Equal("1.3.0", UpdateService.Verify(Feed(key, With(Release())), key).Releases["p0"].Version);
+        string Refusal(byte[] feed) => Assert.Throws<InvalidDataException>(() => UpdateService.Verify(feed, key)).Message;
+        Assert.Equal("The update signature could not be verified.", Refusal(Feed(key, With(Release()), p => Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(p).Replace("1.3.0", "9.9.9")))));
+        using var other = RSA.Create(2048);
+        Assert.Equal("The update signature could not be verified.", Refusal(Feed(other, With(Release()))));
+        Assert.Equal("Invalid release information.", Refusal(Feed(key, With(Release(url: "http://appvendor.example/app/x.zip")))));
+        Assert.Equal("Invalid release information.", Refusal(Feed(key, With(Release(sha: "xyz")))));
+        Assert.Equal("Invalid release information.", Refusal(Feed(key, With(Release(size: 0)))));
+        Assert.Equal("Unsupported update feed.", Refusal(Feed(key, With(Release()) with { SchemaVersion = 2 })));
+        Assert.Equal("Unsupported update feed.", Refusal(Feed(key, With(Release()) with { PublishedAt = DateTimeOffset.UtcNow.AddDays(2) })));
+        Assert.Equal("Update feed is too large.", Refusal(new byte[262145]));
     }
 
     [Fact]
