@@ -119,7 +119,7 @@ public partial class MainWindow
             LocalizedMessageBox.Show(this, "No miners were restarted. The current verified restart action supports Antminer and IceRiver only. Remove unsupported miners from the selection and try again.\n\nUnsupported selection:\n" + string.Join("\n", unsupported.Take(12).Select(m => $"{m.Ip} — {m.DeviceType} {m.Model}")) + (unsupported.Count > 12 ? $"\n…and {unsupported.Count - 12} more" : ""), "Restart not available for every selected miner", image: MessageBoxImage.Information);
             return;
         }
-        var list = string.Join("\n", targets.Take(12).Select(m => "”¢ " + m.Ip + " — " + m.Model)) + (targets.Count > 12 ? $"\n…and {targets.Count - 12} more" : "");
+        var list = string.Join("\n", targets.Take(12).Select(m => "• " + m.Ip + " — " + m.Model)) + (targets.Count > 12 ? $"\n…and {targets.Count - 12} more" : "");
         // No is the default button, so pressing Enter does not restart anything.
         if (LocalizedMessageBox.Show(this, $"You selected {targets.Count} miner{(targets.Count == 1 ? "" : "s")} to restart. Mining will stop temporarily while each miner reboots.\n\n{list}\n\nContinue?", "Confirm miner restart", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
 
