@@ -66,7 +66,7 @@ public partial class MainWindow
             var results = new List<string>();
             foreach (var (miner, backup) in backups)
             {
-                try { results.Add($"{miner.Ip}: {(await service.RestorePoolsAsync(miner, backup, lifetime.Token)).Status}"); }
+                try { var outcome = await service.RestorePoolsAsync(miner, backup, lifetime.Token); results.Add($"{miner.Ip}: {outcome.Status}"); if (outcome.Verified) poolRecovery.Record(miner.Mac, SavedProfileState.Online, "Saved pools restored", miner.Ip); }
                 catch (Exception ex) { results.Add($"{miner.Ip}: restore not confirmed — {ex.Message}"); }
             }
             ShowMaintenanceResults("Pool restoration results", results);

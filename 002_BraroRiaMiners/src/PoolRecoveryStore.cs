@@ -285,7 +285,7 @@ public sealed class PoolRecoveryStore
         // All-zero and all-FF addresses are not real hardware addresses and are skipped.
         if (key is "000000000000" or "FFFFFFFFFFFF") return;
         var offline = miner.Status.Contains("unreachable", StringComparison.OrdinalIgnoreCase) || miner.Status.Contains("offline", StringComparison.OrdinalIgnoreCase);
-        Record(miner.Mac, offline ? SavedProfileState.Offline : SavedProfileState.Online, $"{miner.Status} · {miner.LastRead.ToLocalTime():g}", miner.Ip);
+        Record(miner.Mac, offline ? SavedProfileState.Offline : SavedProfileState.Online, $"{miner.Status} · {miner.LastRead.ToLocalTime():g}", miner.Ip, scan: true);
         lock (gate)
         {
             if (IsAutomaticPaused(miner.Mac)) return;
@@ -370,11 +370,12 @@ public sealed class PoolRecoveryStore
     readonly System.Collections.Concurrent.ConcurrentDictionary<string, (SavedProfileState State, string Detail, string Ip)> states = new();
     /// <summary>
     /// Records what the last scan, monitoring pass or recovery check found for this MAC; ListProfiles
-    /// reports it. Kept for this run only.
+    /// reports it. Kept for this run only. A scan or monitoring pass (scan) does not replace a state
+    /// that the recovery check set; a restore or a later recovery check does.
     /// </summary>
-    public void Record(string mac, SavedProfileState state, string detail, string ip = "—")
+    public void Record(string mac, SavedProfileState state, string detail, string ip = "—", bool scan = false)
     {
-        try { states[MacKey(mac)] = (state, detail, ip); } catch (ArgumentException) { }
+        try { states.AddOrUpdate(MacKey(mac), (state, detail, ip), (_, old) => scan && old.State is not (SavedProfileState.Online or SavedProfileState.Offline or SavedProfileState.NotSeen) ? old : (state, detail, ip)); } catch (ArgumentException) { }
     }
     /// <summary>
     /// After a completed scan, every saved MAC that the scan did not find is recorded as not seen.
@@ -383,7 +384,7 @@ public sealed class PoolRecoveryStore
     {
         var seen = found.Select(m => SavedProfileConnection.Normalize(m.Mac)).ToHashSet();
         foreach (var profile in ListProfiles().Where(p => !seen.Contains(MacKey(p.Mac))))
-            Record(profile.Mac, SavedProfileState.NotSeen, "Not found by the last scan");
+            Record(profile.Mac, SavedProfileState.NotSeen, "Not found by the last scan", scan: true);
     }
     public string ReadRedactedPublicIdentity(string path)
     {

@@ -4,11 +4,16 @@ namespace BraroRia.Diagnostics;
 
 /// <summary>
 /// The readable form of a log: terminal colour codes and control characters removed, runs of
-/// spaces folded, and each line that reports a problem marked with its severity in words.
+/// spaces folded, and each line that reports a problem marked with its severity in words. The
+/// header that Preview and Export put above the log, up to its blank line, stays as it is.
 /// </summary>
 public static class ReadableLog
 {
-    public static string Render(string text) => string.Join("\n", text.Replace("\r\n", "\n").Split('\n').Select(Line));
+    public static string Render(string text)
+    {
+        var header = text.StartsWith("BraroRia — ") ? text.IndexOf("\n\n") + 2 : 0;
+        return text[..header] + string.Join("\n", text[header..].Replace("\r\n", "\n").Split('\n').Select(Line));
+    }
 
     private static string Line(string line)
     {

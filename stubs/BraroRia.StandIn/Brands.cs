@@ -123,8 +123,8 @@ public static partial class StandIn
                 break;
             case "/cgi-bin/luci/admin/status/btminerstatus": await Text(c, "<input id=\"cbid.table.1.fanspeedin\" value=\"4800\"><input id=\"cbid.table.1.fanspeedout\" value=\"4790\">"); break;
             case "/cgi-bin/luci/admin/status/overview": await Text(c, "<table><tr><td>Model</td><td>WhatsMiner M50S</td></tr></table>"); break;
-            case "/cgi-bin/luci/admin/status/syslog": await Text(c, $"<textarea id=\"syslog\">{WebUtility.HtmlEncode(rig.Log)}</textarea>"); break;
-            case "/cgi-bin/luci/admin/status/minerlog": await Text(c, $"<div id=\"container.btminer.default.minerstate\"><textarea>{WebUtility.HtmlEncode(rig.Log)}</textarea></div>"); break;
+            case "/cgi-bin/luci/admin/status/syslog": await Text(c, $"<textarea id=\"syslog\">{WebUtility.HtmlEncode(rig.Log(true))}</textarea>"); break;
+            case "/cgi-bin/luci/admin/status/minerlog": await Text(c, $"<div id=\"container.btminer.default.minerstate\"><textarea>{WebUtility.HtmlEncode(rig.Log())}</textarea></div>"); break;
             default: await Text(c, "", 404); break;
         }
     }
@@ -150,7 +150,8 @@ public static partial class StandIn
             case "/cgi-bin/cgi-exec" when c.Request.Method == "POST":
                 var exec = await c.Request.ReadFormAsync();
                 if (exec["sessionid"] != id) { await Text(c, "", 403); return; }
-                await Text(c, exec["command"] == "/bin/dmesg -r" ? $"<6>[{rig.Uptime:F3}] cgminer running\n" : $"{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}:3:12\n");
+                await Text(c, exec["command"] == "/bin/dmesg -r" ? rig.Log(true, t => $"<6>[{(t - rig.Started).TotalSeconds:F3}]") + $"<6>[{rig.Uptime:F3}] cgminer running\n"
+                    : rig.Log(false, t => $"{t.ToUnixTimeSeconds()}:0:0") + $"{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}:3:12\n");
                 return;
             case "/ubus/" when c.Request.Method == "POST": break;
             default: await Text(c, "", 403); return;
@@ -159,7 +160,7 @@ public static partial class StandIn
         Task Result(JsonObject? value = null) => Json(c, new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["result"] = value is null ? new JsonArray(0) : new JsonArray(0, value) });
         if (call[0]?.ToString() != id) { await Json(c, new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["result"] = new JsonArray(6) }); return; }
         var staged = Staged.TryGetValue(rig, out var s) ? s : Staged[rig] = [];
-        void Apply() { foreach (var (key, value) in staged) { var i = key[8] - '1'; var field = key[9..]; var p = rig.Pools[i]; rig.Pools[i] = field == "url" ? (value!.ToString(), p.User, p.Pass) : field == "user" ? (p.Url, value!.ToString(), p.Pass) : (p.Url, p.User, value!.ToString()); } staged.Clear(); }
+        void Apply() { if (staged.Count == 0) return; var written = rig.Pools.ToList(); foreach (var (key, value) in staged) { var i = key[8] - '1'; var field = key[9..]; var p = written[i]; written[i] = field == "url" ? (value!.ToString(), p.User, p.Pass) : field == "user" ? (p.Url, value!.ToString(), p.Pass) : (p.Url, p.User, value!.ToString()); } staged.Clear(); rig.Pools = written; }
         switch ($"{call[1]}.{call[2]}")
         {
             case "ipolloeth.getSummary": await Result(new() { ["SUMMARY"] = new JsonArray(new JsonObject { ["MHS 5s"] = rig.Rate(3600), ["MHS av"] = rig.Rate(3590), ["Elapsed"] = (int)rig.Uptime }) }); break;

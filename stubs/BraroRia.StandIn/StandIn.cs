@@ -7,8 +7,8 @@ using System.Text.Json.Nodes;
 
 namespace BraroRia.StandIn;
 
-/// <summary>One simulated miner and its state.</summary>
-public sealed class Rig(string brand, string ip, int index)
+/// <summary>One simulated miner and its state; fed holds the lines of a log file given for it.</summary>
+public sealed class Rig(string brand, string ip, int index, IEnumerable<string>? fed = null)
 {
     public string Brand { get; } = brand;
     public string Ip { get; } = ip;
@@ -16,14 +16,27 @@ public sealed class Rig(string brand, string ip, int index)
     public string Serial { get; } = $"SN{index + 1000}";
     public DateTimeOffset Started { get; set; } = DateTimeOffset.UtcNow;
     public int Restarts { get; set; }
-    public List<(string Url, string User, string Pass)> Pools { get; set; } =
-        [("stratum+tcp://pool.example:3333", $"worker.{index + 1}", "x"), ("", "", ""), ("", "", "")];
-    public string Log { get; set; } = "";
+    List<(string Url, string User, string Pass)> pools = [("stratum+tcp://pool.example:3333", $"worker.{index + 1}", "x"), ("", "", ""), ("", "", "")];
+    /// <summary>The pools; each write is logged with its URLs and workers.</summary>
+    public List<(string Url, string User, string Pass)> Pools
+    {
+        get => pools;
+        set { pools = value; Note("pools written: " + string.Join(", ", value.Where(p => p.Url.Length > 0).Select(p => p.Url + " " + p.User))); }
+    }
+    /// <summary>What happened to the miner, oldest first, with times; a fed line has no time of its own.</summary>
+    readonly List<(DateTimeOffset? At, string Text)> events = [(DateTimeOffset.UtcNow, brand + " started"), .. (fed ?? []).Select(l => ((DateTimeOffset?)null, l))];
+    int boot;
+    public void Note(string text) { lock (events) events.Add((DateTimeOffset.UtcNow, text)); }
+    /// <summary>The log, whole or since the last start (current), each time written by stamp.</summary>
+    public string Log(bool current = false, Func<DateTimeOffset, string>? stamp = null)
+    {
+        lock (events) return string.Concat(events.Skip(current ? boot : 0).Select(e => (e.At is { } at ? (stamp?.Invoke(at) ?? $"{at:yyyy-MM-dd HH:mm:ss}") + " " : "") + e.Text + "\n"));
+    }
     public double Uptime => (DateTimeOffset.UtcNow - Started).TotalSeconds;
     /// <summary>A reading that moves a little between reads around a base rate.</summary>
     public double Rate(double base_) => Math.Round(base_ * (0.98 + Random.Shared.NextDouble() * 0.04), 2);
-    public void Restart() { Started = DateTimeOffset.UtcNow; Restarts++; Log += $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} restart requested\n"; }
-    public void Reset() { Pools = [("", "", ""), ("", "", ""), ("", "", "")]; Restart(); }
+    public void Restart() { Note("restart requested"); Started = DateTimeOffset.UtcNow; Restarts++; lock (events) boot = events.Count; Note(Brand + " started"); }
+    public void Reset() { pools = [("", "", ""), ("", "", ""), ("", "", "")]; Note("factory reset: pools cleared"); Restart(); }
 }
 
 public static partial class StandIn
@@ -36,11 +49,11 @@ public static partial class StandIn
         ["Avalon"] = ("root", "root"), ["IceRiver"] = ("admin", "12345678"), ["WhatsMiner"] = ("admin", "admin"), ["iPollo"] = ("root", "root")
     };
 
-    /// <summary>"Brand=ip" picks the brand; a bare address takes the next brand in order.</summary>
+    /// <summary>"Brand=ip" picks the brand, "Brand=ip=path" also feeds that log file's lines to its log; a bare address takes the next brand in order.</summary>
     public static List<Rig> Assign(IEnumerable<string> args) => args.Select((a, i) =>
     {
-        var parts = a.Split('=');
-        return parts.Length == 2 ? new Rig(parts[0], parts[1], i) : new Rig(Brands[i % Brands.Length], a, i);
+        var parts = a.Split('=', 3);
+        return parts.Length >= 2 ? new Rig(parts[0], parts[1], i, parts.Length == 3 ? File.ReadAllLines(parts[2]) : null) : new Rig(Brands[i % Brands.Length], a, i);
     }).ToList();
 
     public static async Task<IAsyncDisposable> StartAsync(IReadOnlyList<Rig> rigs)
@@ -158,8 +171,8 @@ public static partial class StandIn
             case "/cgi-bin/set_miner_conf.cgi": rig.Pools = ReadPools(JsonNode.Parse(await Body(c))!["pools"]); await Json(c, new JsonObject { ["stats"] = "success", ["code"] = "M000" }); break;
             case "/cgi-bin/reboot.cgi": rig.Restart(); await Text(c, "ok"); break;
             case "/cgi-bin/reset_conf.cgi": rig.Reset(); await Json(c, new JsonObject { ["stats"] = "success", ["code"] = "M000" }); break;
-            case "/cgi-bin/log.cgi": await Text(c, rig.Log + $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} chain 0 find 76 asic\n"); break;
-            case "/cgi-bin/hlog.cgi": await Text(c, rig.Log); break;
+            case "/cgi-bin/log.cgi": await Text(c, rig.Log(true) + $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} chain 0 find 76 asic\n"); break;
+            case "/cgi-bin/hlog.cgi": await Text(c, rig.Log()); break;
             default: await Text(c, "", 404); break;
         }
     }
@@ -190,8 +203,8 @@ public static partial class StandIn
             case "/mcb/pools" when c.Request.Method == "PUT": rig.Pools = ReadPools(JsonNode.Parse(await Body(c))); await Text(c, ""); break;
             case "/mcb/pools": await Json(c, PoolArray(rig, true)); break;
             case "/mcb/syslog" or "/mcb/minerlog" when !authorized: await Text(c, "", 401); break;
-            case "/mcb/syslog": await Text(c, rig.Log + "C0 init ok\n"); break;
-            case "/mcb/minerlog": await Text(c, rig.Log); break;
+            case "/mcb/syslog": await Text(c, rig.Log(true) + "C0 init ok\n"); break;
+            case "/mcb/minerlog": await Text(c, rig.Log()); break;
             default: await Text(c, "", 404); break;
         }
     }
@@ -214,13 +227,15 @@ public static partial class StandIn
                 break;
             case "/api/system" when c.Request.Method == "PATCH":
                 var changes = JsonNode.Parse(await Body(c))!.AsObject();
+                var written = rig.Pools.ToList();
                 for (var i = 0; i < 2; i++)
                 {
                     var slot = i == 0 ? "stratum" : "fallbackStratum";
-                    var (h, p) = Split(rig.Pools[i].Url);
+                    var (h, p) = Split(written[i].Url);
                     h = changes[slot + "URL"]?.ToString() ?? h; p = changes[slot + "Port"]?.GetValue<int>() ?? p;
-                    rig.Pools[i] = (h.Length == 0 ? "" : $"stratum+tcp://{h}:{p}", changes[slot + "User"]?.ToString() ?? rig.Pools[i].User, changes[slot + "Password"]?.ToString() ?? rig.Pools[i].Pass);
+                    written[i] = (h.Length == 0 ? "" : $"stratum+tcp://{h}:{p}", changes[slot + "User"]?.ToString() ?? written[i].User, changes[slot + "Password"]?.ToString() ?? written[i].Pass);
                 }
+                rig.Pools = written;
                 await Text(c, "");
                 break;
             case "/api/system/restart" when c.Request.Method == "POST": rig.Restart(); await Text(c, ""); break;

@@ -27,6 +27,8 @@ public class DiagnosticsTests
         Assert.Contains("Line 1: 2024-05-01 10:00:00 ERROR_FAN_LOST", explained);
         Assert.Empty(LogDiagnosis.Analyze(snapshot, "2024-05-02"));
         Assert.StartsWith("Problem: 2024-05-01 10:00:00 ERROR_FAN_LOST", ReadableLog.Render(log));
+        var errorLog = new MinerLogSnapshot("1714557600:1:2 fan error", "iPollo V2", "8", Ip, MinerLogKind.History, "iPollo dashboard Error Log");
+        Assert.Equal(errorLog.Header(false, null) + "Problem: 1714557600:1:2 fan error", ReadableLog.Render(errorLog.Export(false)));
     }
 
     [Fact]

@@ -160,6 +160,12 @@ public class MinersTests
         Assert.DoesNotContain("w.1", File.ReadAllText(Directory.GetFiles(dir, "*.amtprofile").Single()));
         var restored = await service.RestorePoolsAsync(AntminerRow, loaded);
         Assert.Equal("Already matches — no write needed", restored.Status);
+        // A scan or monitoring pass keeps the state the recovery check set; a restore replaces it.
+        store.Record(AntminerRow.Mac, SavedProfileState.ReadyToRestore, "Current pools differ from the saved profile", Ip);
+        store.SaveScan(AntminerRow);
+        Assert.Equal(SavedProfileState.ReadyToRestore, store.ListProfiles().Single().State);
+        store.Record(AntminerRow.Mac, SavedProfileState.Online, "Saved pools restored", Ip);
+        Assert.Equal(SavedProfileState.Online, store.ListProfiles().Single().State);
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.RestorePoolsAsync(new Miner { Ip = Ip, DeviceType = "Antminer", Mac = "AA:BB:CC:00:11:99" }, loaded));
     }
 

@@ -47,6 +47,9 @@ public class NetworkingTests
         Assert.Equal("—", IpReportListener.Parse(Encoding.ASCII.GetBytes("IP:192.168.1.22"), "x", IpReportListener.WhatsMinerPort)!.Mac);
         Assert.Null(IpReportListener.Parse(Encoding.ASCII.GetBytes("no address here"), "1.2.3.4", IpReportListener.Port));
         Assert.Null(IpReportListener.Parse(new byte[10], "1.2.3.4", IpReportListener.GoldshellPort));
+        Assert.Null(IpReportListener.Parse(new byte[32], "1.2.3.4", IpReportListener.GoldshellPort));
+        foreach (var text in new[] { "IP:10.99.3.12 MAC:02-00-00-00-00-0C", "IP:10.99.3.12 MAC:02:00:00:00:00:0C" })
+            Assert.Equal("02:00:00:00:00:0C", IpReportListener.Parse(Encoding.ASCII.GetBytes(text), "x", IpReportListener.Port)!.Mac);
         Assert.Null(IpReportListener.Parse(field, "1.2.3.4", 9999));
     }
 

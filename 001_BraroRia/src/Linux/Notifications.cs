@@ -129,7 +129,12 @@ public sealed class PoolPresetPicker : StackPanel
 internal static class Program
 {
     [STAThread]
-    public static void Main(string[] args) => AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace().StartWithClassicDesktopLifetime(args);
+    public static void Main(string[] args)
+    {
+        // Every call that finds the user's data folder gets "" while it is missing, so it is made first.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace().StartWithClassicDesktopLifetime(args);
+    }
 }
 public sealed class App : Avalonia.Application
 {

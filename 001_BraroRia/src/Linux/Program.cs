@@ -119,7 +119,7 @@ public sealed partial class MainWindow : LocalizedWindow
             foreach (var item in backups)
             {
                 // A failure on one miner is recorded, and the remaining miners are still restored.
-                try { var outcome = await service.RestorePoolsAsync(item.Miner, item.Backup); results.Add($"{item.Miner.Ip}: {outcome.Status}"); }
+                try { var outcome = await service.RestorePoolsAsync(item.Miner, item.Backup); results.Add($"{item.Miner.Ip}: {outcome.Status}"); if (outcome.Verified) poolRecovery.Record(item.Miner.Mac, SavedProfileState.Online, "Saved pools restored", item.Miner.Ip); }
                 catch (Exception exception) { results.Add($"{item.Miner.Ip}: restore not confirmed — {exception.Message}"); }
             }
             await Message("Pool restoration results", string.Join("\n\n", results));
