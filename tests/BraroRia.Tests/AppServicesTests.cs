@@ -22,7 +22,11 @@ public class AppServicesTests
             Assert.Equal("礦機列表", AppLocalizer.T("Miner list"));
             AppLocalizer.SetLanguage("ar", false);
             Assert.True(AppLocalizer.IsRtl);
-            Assert.Equal("Miner list", AppLocalizer.T("Miner list"));
+            Assert.Equal("قائمة أجهزة التعدين", AppLocalizer.T("Miner list"));
+            AppLocalizer.SetLanguage("de", false);
+            Assert.Equal("Minerliste", AppLocalizer.T("Miner list"));
+            // Every listed language has a row with a text for every label.
+            Assert.All(AppLocalizer.Languages, l => Assert.Equal(AppLocalizer.Packs["en"].Count, AppLocalizer.Packs[l.Code].Values.Count(v => v.Length > 0)));
             Assert.Equal("", AppLocalizer.T(null));
         }
         finally { AppLocalizer.SetLanguage("en", false); }
