@@ -96,6 +96,8 @@ public class SessionTests(StandInMiners standIn)
     {
         using var session = Session();
         await session.ScanAsync(string.Join(";", standIn.Rigs.Skip(1).Select(r => r.Ip)));
+        // The stand-in is shared: the other tests find the pools as they were.
+        var before = standIn.Rigs.Select(r => (r, r.Pools)).ToList();
         using var routes = new MobilePoolRoutes(session, session.Miners.ToList(), restartNerd: true);
         foreach (var miner in session.Miners)
         {
@@ -105,6 +107,7 @@ public class SessionTests(StandInMiners standIn)
         }
         Assert.All(standIn.Rigs.Skip(1), r => Assert.Equal(("stratum+tcp://backup.example:4444", "rig.9"), (r.Pools[1].Url, r.Pools[1].User)));
         Assert.Equal(1, standIn.Rigs[5].Restarts);
+        foreach (var (rig, pools) in before) rig.Pools = pools;
         Assert.Throws<ArgumentException>(() => new MobilePoolRoutes(session, [new Miner { Ip = "127.0.0.50", DeviceType = "Unknown" }]));
     }
 
@@ -123,9 +126,11 @@ public class SessionTests(StandInMiners standIn)
         Assert.True(restored.Verified, restored.Status);
         Assert.Equal(backup.Configuration["pools"]![0]!["url"]!.ToString(), rig.Pools[0].Url);
         var ice = await session.IdentifyMinerAsync(standIn.Rigs[3].Ip);
+        var icePools = standIn.Rigs[3].Pools;
         await service.RestartAsync(ice!, default);
         await service.FactoryResetAsync(ice!, 1, "RESET 1");
         Assert.Equal(("", 2), (standIn.Rigs[3].Pools[0].Url, standIn.Rigs[3].Restarts));
+        standIn.Rigs[3].Pools = icePools;
         session.LoginOverrides.Add(new("Antminer", rig.Ip, new("root", "wrong")));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.RestartAsync(miner!, default));
     }
