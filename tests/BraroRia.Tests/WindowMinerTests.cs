@@ -20,6 +20,8 @@ public class WindowMinerTests(StandInMiners standIn)
         Find<TextBox>(main, t => t.Watermark == "Add a single IP, range or CIDR").Text = "127.0.0.11-18";
         await Click(main, "Scan network");
         await WaitFor(() => Texts(main).Contains("Complete"));
+        // The recovery check saves each miner's pools after the scan.
+        await WaitFor(() => Texts(main).Any(t => t.Contains("· 0 pending")));
         return main;
     }
     static List<Miner> Rows(MainWindow main) => ((IEnumerable<Miner>)Find<DataGrid>(main, _ => true).ItemsSource!).ToList();
@@ -45,7 +47,7 @@ public class WindowMinerTests(StandInMiners standIn)
         await WaitFor(() => Texts(pools).Any(t => t.Contains("2 of 2 miners verified")));
         Assert.Equal(("stratum+tcp://window.example:3333", "desk.1"), (standIn.Rigs[2].Pools[0].Url, standIn.Rigs[2].Pools[0].User));
         Assert.Equal("desk.2", standIn.Rigs[5].Pools[0].User);
-        pools.Close();
+        await CloseAll();
     }
 
     [AvaloniaFact]
@@ -64,7 +66,7 @@ public class WindowMinerTests(StandInMiners standIn)
         Assert.Equal(["127.0.0.16"], Rows(main).Select(m => m.Ip));
         await Click(finder, "Stop IP Finder");
         await WaitFor(() => Texts(finder).Contains("Idle."));
-        finder.Close();
+        await CloseAll();
     }
 
     [AvaloniaFact]
@@ -86,6 +88,6 @@ public class WindowMinerTests(StandInMiners standIn)
         await Click(Last("Restore saved pools & workers"), "Restore");
         await WaitFor(() => Texts(Last("Pool restoration results")).Any(t => t.Contains("Verified")));
         Assert.Equal("kept.77", standIn.Rigs[0].Pools[0].User);
-        Last("Pool restoration results").Close();
+        await CloseAll();
     }
 }

@@ -38,6 +38,8 @@ public class WindowTests
     internal static async Task Settle(int rounds = 10) { for (var i = 0; i < rounds; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); } }
     internal static async Task WaitFor(Func<bool> done, int seconds = 30) { for (var i = 0; i < seconds * 10 && !done(); i++) await Settle(5); Assert.True(done()); }
     internal static Window Last(string title) { lock (opened) return opened.LastOrDefault(w => w.IsVisible && (w.Title ?? "").Contains(title)) ?? throw new InvalidOperationException(title + " not open; open: " + string.Join(" | ", opened.Select(w => w.Title + " " + w.IsVisible + ": " + string.Join(" ", Texts(w).Take(3))))); }
+    /// <summary>Closes what the test left open, so no window is laid out after the test's application is torn down.</summary>
+    internal static async Task CloseAll() { List<Window> open; lock (opened) open = opened.Where(w => w.IsVisible).Reverse().ToList(); foreach (var w in open) w.Close(); await WaitFor(() => open.All(w => !w.IsVisible)); }
     internal static T Find<T>(Window w, Func<T, bool> match) where T : Control => w.GetVisualDescendants().OfType<T>().First(match);
     internal static async Task Click(Window w, string label) { Find<Button>(w, b => b.Content as string == label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await Settle(); }
     internal static IEnumerable<string> Texts(Window w) => w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
@@ -67,6 +69,7 @@ public class WindowTests
         await Accepted();
         Assert.Equal(MainWindow.PolicyVersion, DesktopPreferences.Load().AcceptedPolicy);
         Assert.Equal("1.2.0", DesktopPreferences.Load().IntroductionVersion);
+        await CloseAll();
     }
 
     [AvaloniaFact]
@@ -94,6 +97,7 @@ public class WindowTests
         Find<Button>(dialog, b => b.Content as string == "Remove" && b.Parent is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text == "10.9.0.1-20")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Settle();
         Assert.DoesNotContain(DesktopPreferences.Load().Ranges, r => r.Expression == "10.9.0.1-20");
+        await CloseAll();
     }
 
     [AvaloniaFact]
@@ -125,5 +129,6 @@ public class WindowTests
         Assert.Equal("root", pass.Text);
         target.Text = "10.0.0.5"; target.RaiseEvent(new RoutedEventArgs(Avalonia.Input.InputElement.LostFocusEvent)); await Settle();
         Assert.Equal("secret", pass.Text);
+        await CloseAll();
     }
 }
