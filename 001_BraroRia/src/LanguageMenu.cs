@@ -64,6 +64,10 @@ public sealed class LanguageMenu : UserControl
             FlowDirection = FlowDirection.LeftToRight };
         Content = toggle;
         popup.PlacementTarget = toggle;
+        // The open list closes on a press outside it; the toggle ignores that press, so it does not
+        // reopen the list at once.
+        popup.Opened += (_, _) => toggle.IsHitTestVisible = false;
+        popup.Closed += (_, _) => toggle.IsHitTestVisible = true;
         var panel = new DockPanel { Width = 360, Background = Brushes.White };
         var header = new StackPanel();
         DockPanel.SetDock(header, Dock.Top);

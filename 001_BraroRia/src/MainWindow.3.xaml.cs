@@ -46,8 +46,10 @@ namespace BraroRia
                     var result=await adapter.DiscoverAsync(ip,settings.DeepRecovery?2500:1600,true,ct).ConfigureAwait(false);
                     if(result==null)
                     {
+                        // A row identified as a miner meanwhile keeps its identity, and a pass
+                        // from an older generation changes nothing.
                         if(row!=null)
-                            await Dispatcher.InvokeAsync(()=>{row.Status="IP reachable — miner not identified";row.Model="Unidentified network device";row.IdentityUpdated();});
+                            await Dispatcher.InvokeAsync(()=>{if(current!=generation||ct.IsCancellationRequested||row.IsAsic)return;row.Status="IP reachable — miner not identified";row.Model="Unidentified network device";row.IdentityUpdated();});
                         return;
                     }
                     await Dispatcher.InvokeAsync(()=>

@@ -128,8 +128,10 @@ public partial class MainWindow
             adapter.DiscoveryTrace = null;
             // Success retains the scanner connection used by monitoring; every other
             // outcome stops it immediately so abandoned scans cannot overlap a restart.
+            // A reading that failed while stopping leaves the queue stopped all the same, so it
+            // is dropped and the scan below is still cleared.
             if (!scanCompleted && initialReadings is not null)
-                await initialReadings.StopAsync();
+                try { await initialReadings.StopAsync(); } catch (Exception) { initialReadings.Dispose(); initialReadings = null; }
             // Clearing scan here reopens the guard at the top of Start.
             scan.Cancel(); scan.Dispose(); scan = null; SetBusy(false);
             // Pool recovery is checked only after a completed scan, once the busy state is

@@ -204,11 +204,12 @@ public partial class MainWindow : Window
             // - Checked, for example 10 - 7 = 3.
             var progress = new Progress<RecoveryBatchProgress>(p => RecoverySummary.Text = $"Automatically saved: {savedScans} miners · recovery configurations: {p.Ready} ready · {p.Total - p.Checked} pending · {p.Failed} failed · {p.Matching} need review");
             var batch = await service.CheckRecoveryBatchAsync(Miners.ToList(), poolRecovery, progress, recoveryStop.Token);
-            // recoveryPrompts.Add fails for a key already seen. Each backup, keyed by MAC plus
-            // saved time, is offered only once until the set is cleared.
-            var candidates = batch.Candidates.Where(c => recoveryPrompts.Add(c.Backup.Mac + c.Backup.SavedAt.UtcTicks)).ToList();
+            // Each backup, keyed by MAC plus saved time, is offered only once until the set is
+            // cleared; it is recorded when the review is shown.
+            var candidates = batch.Candidates.Where(c => !recoveryPrompts.Contains(c.Backup.Mac + c.Backup.SavedAt.UtcTicks)).ToList();
             // State is checked again because a scan or editor may have started during the awaits.
             if (candidates.Count == 0 || scan is not null || factoryResetRunning || poolEditorOpen || recoveryStop.IsCancellationRequested) return;
+            foreach (var c in candidates) recoveryPrompts.Add(c.Backup.Mac + c.Backup.SavedAt.UtcTicks);
             ShowRecoveryReview(candidates);
         }
         catch (OperationCanceledException) { RecoverySummary.Text = "Recovery preparation paused. Scan again to continue; only Ready backups are available."; }

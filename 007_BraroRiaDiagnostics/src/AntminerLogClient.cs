@@ -51,10 +51,10 @@ public sealed class AntminerLogClient : IMinerLogClient
         var credential = _credentials(ip) ??
             throw new InvalidOperationException("Enable the Antminer login profile in Settings first.");
         var baseUri = new Uri($"http://{address}/");
+        // Only Digest is answered: Basic would send the login in clear text over plain HTTP.
         var credentials = new CredentialCache
         {
             { baseUri, "Digest", credential },
-            { baseUri, "Basic", credential },
         };
         // A supplied factory's handler is used as it is, so the credentials, redirect and proxy
         // settings below only apply to the default handler.

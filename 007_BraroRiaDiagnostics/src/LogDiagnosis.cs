@@ -398,7 +398,7 @@ public static class LogDiagnosis
         // Without full timestamps no range is printed, instead of an invented one.
         if (timed.Length == 0)
             sb.AppendLine("\nNo supported full timestamps found. No dates have been invented.");
-        else sb.AppendLine($"\nRecorded timestamps: {timed.Min(l => l.MinerTime):yyyy-MM-dd HH:mm:ss} to {timed.Max(l => l.MinerTime):yyyy-MM-dd HH:mm:ss}. Miner clock/timezone may differ from your computer.");
+        else sb.AppendLine(FormattableString.Invariant($"\nRecorded timestamps: {timed.Min(l => l.MinerTime):yyyy-MM-dd HH:mm:ss} to {timed.Max(l => l.MinerTime):yyyy-MM-dd HH:mm:ss}. Miner clock/timezone may differ from your computer."));
 
         foreach (var f in findings)
         {

@@ -11,7 +11,7 @@ namespace BraroRia.Diagnostics;
 /// <summary>Line retaining the original UTF-8 text for accurate evidence.</summary>
 public sealed record LogLine(int Number, string Text, DateTime? MinerTime, string? PartialDate = null)
 {
-    public string? DateKey => MinerTime?.ToString("yyyy-MM-dd") ?? PartialDate;
+    public string? DateKey => MinerTime?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? PartialDate;
 }
 
 public static class MinerLogClients

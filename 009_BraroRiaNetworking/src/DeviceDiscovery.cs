@@ -36,7 +36,7 @@ public sealed class DeviceDiscovery
         // failures leave the MAC null.
         if (!alive && mac is not null) return new Miner { Ip = ip, IsAsic = false, DeviceType = "Unidentified device", Model = "Identifying network neighbor…", Mac = mac, IdentityStatus = "Local neighbor cache candidate; current miner identity not yet verified", ResponseMs = watch.Elapsed.TotalMilliseconds, Status = "Neighbor observed — verifying", Algorithm = "—" };
         if (!alive) return null;
-        return new Miner { Ip = ip, IsAsic = false, DeviceType = "Unidentified device", Model = "Identifying device…", IdentityStatus = "IP is responding; miner identity is not yet verified", ResponseMs = watch.Elapsed.TotalMilliseconds, Status = "IP found — identifying", Algorithm = "—" };
+        return new Miner { Ip = ip, IsAsic = false, DeviceType = "Unidentified device", Model = "Identifying device…", Mac = mac ?? "—", IdentityStatus = "IP is responding; miner identity is not yet verified", ResponseMs = watch.Elapsed.TotalMilliseconds, Status = "IP found — identifying", Algorithm = "—" };
     }
     /// <summary>
     /// A presence check with the retry budget when timeoutMs is 0; a found device is enriched with

@@ -148,11 +148,11 @@ public sealed class MobileSession : IDisposable {
             completed=true;
         } catch(Exception e) when(e is OperationCanceledException || scan.IsCancellationRequested) {
             // A probe that fails while the scan stops counts as the stop. The pump is cancelled but
-            // not awaited. Status changes only when the whole session is
+            // not awaited. Status changes unless the whole session is
             // being disposed.
             var cancelled=lifetime.IsCancellationRequested; await pumpStop.CancelAsync();
-            await Change(()=>{ Busy=false; if(cancelled)Status="Scan stopped; partial results retained.";});
-        } finally { if(Busy) await Change(()=>Busy=false); if(initialReadings!=null) await initialReadings.CompleteAsync(); await Change(()=>{ReadingDetails=false; ScanCompleted=completed && !scan.IsCancellationRequested;}); if(ScanCompleted) try{ScanArchive.RecordUnseen(await SnapshotAsync());}catch(Exception){} }
+            await Change(()=>{ Busy=false; if(!cancelled)Status="Scan stopped; partial results retained.";});
+        } finally { pumpStop.Cancel(); if(Busy) await Change(()=>Busy=false); if(initialReadings!=null) await initialReadings.CompleteAsync(); await Change(()=>{ReadingDetails=false; ScanCompleted=completed && !scan.IsCancellationRequested;}); if(ScanCompleted) try{ScanArchive.RecordUnseen(await SnapshotAsync());}catch(Exception){} }
     }
     /// <summary>
     /// Requests are clamped to 1..32, so the default 64 runs as 32.
@@ -196,9 +196,9 @@ public sealed class MobileSession : IDisposable {
                     var presence=await presenceScanner.FindAsync(ip,0,null,ct);
                     if(ct.IsCancellationRequested || presence==null)return;
                     await dispatch(()=>{if(ct.IsCancellationRequested)return; row=Miners.FirstOrDefault(m=>m.Ip==ip); if(row==null){row=presence; Miners.Add(row);}});
-                    // Any existing row at this IP is relabelled, because the miner probe found
-                    // nothing there.
-                    if(row!=null)await dispatch(()=>{row!.Model="Unidentified network device"; row.Status="IP reachable — miner not identified"; row.IdentityUpdated();});
+                    // An existing row at this IP is relabelled, because the miner probe found
+                    // nothing there, unless it was identified as a miner meanwhile.
+                    if(row!=null)await dispatch(()=>{if(row!.IsAsic)return; row.Model="Unidentified network device"; row.Status="IP reachable — miner not identified"; row.IdentityUpdated();});
                 }
             }catch(OperationCanceledException){throw;}catch(Exception){failed=true;}
             // The row is looked up again because the failure may have happened before it was

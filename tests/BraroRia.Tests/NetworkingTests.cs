@@ -37,6 +37,14 @@ public class NetworkingTests
     }
 
     [Fact]
+    public async Task AnAnsweringHostKeepsItsNeighbourMac()
+    {
+        // Nothing listens on port 1, so the refusal is the answer.
+        var device = await new DeviceDiscovery([1], false, _ => "02:00:00:00:00:AA").DiscoverAsync("127.0.0.1", 650, false, default);
+        Assert.Equal("02:00:00:00:00:AA", device!.Mac);
+    }
+
+    [Fact]
     public void IpReportsAreDecodedByPort()
     {
         var ant = IpReportListener.Parse(Encoding.ASCII.GetBytes("192.168.1.20,aa:bb:cc:dd:ee:ff"), "192.168.1.20", IpReportListener.Port);

@@ -133,5 +133,8 @@ public class SessionTests(StandInMiners standIn)
         standIn.Rigs[3].Pools = icePools;
         session.LoginOverrides.Add(new("Antminer", rig.Ip, new("root", "wrong")));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.RestartAsync(miner!, default));
+        // Its pages refuse the login, yet its readings still come over the control port.
+        var unread = await session.IdentifyMinerAsync(rig.Ip);
+        Assert.Equal(("Update Antminer credentials in Settings", true), (unread!.IdentityStatus, double.IsFinite(unread.Hashrate)));
     }
 }

@@ -6,6 +6,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using BraroRia.Core;
 using BraroRia.Linux;
+using BraroRia.Miners;
+using BraroRia.StandIn;
 using static BraroRia.Tests.WindowTests;
 
 namespace BraroRia.Tests;
@@ -89,5 +91,32 @@ public class WindowMinerTests(StandInMiners standIn)
         await WaitFor(() => Texts(Last("Pool restoration results")).Any(t => t.Contains("Verified")));
         Assert.Equal("kept.77", standIn.Rigs[0].Pools[0].User);
         await CloseAll();
+    }
+
+    [AvaloniaFact]
+    public async Task AProfileOfAMacThatTwoMinersReportIsKept()
+    {
+        // Two Antminers report one MAC and hold no pools, so no recovery check replaces the state.
+        var twins = new[] { new Rig("Antminer", "127.0.0.21", 20), new Rig("Antminer", "127.0.0.22", 20) };
+        foreach (var rig in twins) rig.Reset();
+        await using (await StandIn.StandIn.StartAsync(twins))
+        {
+            var main = await Accepted();
+            Find<TextBox>(main, t => t.Watermark == "Add a single IP, range or CIDR").Text = "127.0.0.21-22";
+            await Click(main, "Scan network");
+            await WaitFor(() => Texts(main).Any(t => t.Contains("· 0 pending")));
+            await Click(main, "Manage saved profiles");
+            var manager = Last("Manage saved profiles");
+            // A full MAC with its colons finds the profile.
+            Find<TextBox>(manager, t => t.Watermark == "Search miner, MAC, current or saved IP").Text = twins[0].Mac;
+            await Click(manager, "Edit saved pools & workers");
+            Last(twins[0].Mac).Close();
+            var list = Find<ListBox>(manager, _ => true);
+            list.SelectedItems!.Add(((IEnumerable<string>)list.ItemsSource!).Single());
+            await Click(manager, "Delete selected");
+            Assert.Contains(Texts(Last("Delete saved profiles")), t => t.StartsWith("Select only offline"));
+            await CloseAll();
+        }
+        new PoolRecoveryStore(Path.Combine(TestProfile.Ensure(), "BraroRia", "pool-recovery")).Forget(twins[0].Mac);
     }
 }

@@ -51,12 +51,13 @@ public sealed partial class MainWindow : LocalizedWindow
             int savedScans = await Task.Run(() => poolRecovery.ListScans().Count);
             var progress = new Progress<RecoveryBatchProgress>(p => recoverySummary.Text = $"Automatically saved: {savedScans} miners · recovery configurations: {p.Ready} ready · {p.Total - p.Checked} pending · {p.Failed} failed · {p.Matching} need review");
             var result = await service.CheckRecoveryBatchAsync(session.Miners.ToList(), poolRecovery, progress, timeout.Token);
-            // Add acts as the filter. A backup, keyed by MAC plus save time, is offered only the
-            // first time it is reported, so later scans do not prompt for it again.
-            var candidates = result.Candidates.Where(c => recoveryPrompts.Add(c.Backup.Mac + c.Backup.SavedAt.UtcTicks)).ToList();
+            // A backup, keyed by MAC plus save time, is offered only the first time it is shown,
+            // so later scans do not prompt for it again.
+            var candidates = result.Candidates.Where(c => !recoveryPrompts.Contains(c.Backup.Mac + c.Backup.SavedAt.UtcTicks)).ToList();
             // State is checked again because the batch check can take long enough for a reboot,
             // the pool editor or closing to begin.
             if (candidates.Count == 0 || session.Busy || rebooting || poolEditorOpen || closing) return;
+            foreach (var c in candidates) recoveryPrompts.Add(c.Backup.Mac + c.Backup.SavedAt.UtcTicks);
 
             var dialog = new LocalizedWindow { Title="Miner recovery — matching backups", Width=860, Height=560, WindowStartupLocation=WindowStartupLocation.CenterOwner };
             var rows = new StackPanel { Spacing=6 };
@@ -77,8 +78,9 @@ public sealed partial class MainWindow : LocalizedWindow
             // Closing the window without a button gives null, which matches no action below.
             string? action = await dialog.ShowDialog<string?>(this);
             var chosen = choices.Where(c => c.Box.IsChecked == true).Select(c => c.Candidate).ToList();
-            // With nothing ticked, the existing miner selection is left untouched.
-            if (chosen.Count == 0) return;
+            // With nothing ticked, or with Later or the window closed, the existing miner
+            // selection is left untouched.
+            if (chosen.Count == 0 || action is null or "later") return;
             // Replaces the grid selection with the chosen miners, matching MACs
             // case-insensitively, because the restore, save and setup actions work on selected
             // miners.

@@ -268,9 +268,9 @@ public sealed partial class MainWindow : LocalizedWindow
         }), Button("Delete selected", async () =>
         {
             var p = Selected();
-            var unsafeAction = p.Any(x => x.State is SavedProfileState.Online or SavedProfileState.Mismatch or SavedProfileState.PreserveCurrentPool);
-            // An empty selection, or any online, mismatched or preserve-current profile, blocks
-            // the whole delete.
+            var unsafeAction = p.Any(x => x.State is SavedProfileState.Online or SavedProfileState.Mismatch or SavedProfileState.PreserveCurrentPool or SavedProfileState.Ambiguous);
+            // An empty selection, or any online, mismatched, preserve-current or ambiguous
+            // profile, blocks the whole delete.
             if (p.Count == 0 || unsafeAction) { await Message("Delete saved profiles", "Select only offline, not-seen or failed-check profiles that match no miner. Online, replacement or ambiguous MAC addresses must be kept."); return; }
             // Closing with true after deleting asks the caller to treat the list as changed.
             if (await Confirm("Delete saved profiles", $"Delete {p.Count} saved pool recovery profile(s)? Saved pool addresses and optional workers will no longer be available. Miner settings are not changed. Nothing is deleted automatically.", "Delete")) { foreach (var item in p) poolRecovery.Delete(item.SourcePath); profiles = poolRecovery.ListProfiles().ToList(); Refresh(); }

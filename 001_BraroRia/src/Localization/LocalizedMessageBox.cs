@@ -29,11 +29,11 @@ public static class LocalizedMessageBox
         var window = new Window
         {
             Title = AppLocalizer.T(caption), Width = 540, SizeToContent = SizeToContent.Height, MaxHeight = 650,
-            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
+            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = owner?.IsVisible != true ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
             ShowInTaskbar = false, Background = Brushes.White, FlowDirection = AppLocalizer.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
         };
         // WPF throws when Owner is set to a window that has never been shown, so a hidden owner is
-        // used only for centering.
+        // not attached and the box centers on the screen.
         if (owner?.IsVisible == true) window.Owner = owner;
         var panel = new StackPanel { Margin = new Thickness(22) };
         panel.Children.Add(new TextBlock { Text = AppLocalizer.T(caption), FontSize = 20, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 12) });

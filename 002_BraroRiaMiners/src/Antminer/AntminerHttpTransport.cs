@@ -9,9 +9,8 @@ public static class AntminerHttpTransport
     public static SocketsHttpHandler CreateHandler(Uri origin, NetworkCredential login)
     {
         var cache = new CredentialCache();
-        // Both schemes are registered so whichever challenge the device sends gets answered.
+        // Only Digest is registered: Basic would send the login in clear text over plain HTTP.
         cache.Add(origin, "Digest", login);
-        cache.Add(origin, "Basic", login);
         // The timeout limits connecting only, not the whole request.
         return new SocketsHttpHandler
         {

@@ -220,7 +220,8 @@ public sealed class AntminerTcpAdapter : IMinerAdapter
             var parsed = Parse(ip, stats, pl, sm); miner.UpdateReading(parsed);
         }
         // Emit identity independently; an unauthenticated system endpoint must not hide CGMiner data.
-        ApplyIdentity(miner, identity);
+        // A page that is not JSON counts as an unavailable identity endpoint.
+        try { ApplyIdentity(miner, identity); } catch (JsonException) { miner.IdentityStatus = "Identity endpoint unavailable"; }
         miner.IdentityUpdated();
     }
 
