@@ -16,10 +16,10 @@ namespace BraroRia.Tests;
 [Collection("stand-in")]
 public class WindowMinerTests(StandInMiners standIn)
 {
-    static async Task<MainWindow> Scanned()
+    static async Task<MainWindow> Scanned(string range = "127.0.0.11-18")
     {
         var main = await Accepted();
-        Find<TextBox>(main, t => t.Watermark == "Add a single IP, range or CIDR").Text = "127.0.0.11-18";
+        Find<TextBox>(main, t => t.Watermark == "Add a single IP, range or CIDR").Text = range;
         await Click(main, "Scan network");
         await WaitFor(() => Texts(main).Contains("Complete"));
         // The recovery check saves each miner's pools after the scan.
@@ -101,10 +101,7 @@ public class WindowMinerTests(StandInMiners standIn)
         foreach (var rig in twins) rig.Reset();
         await using (await StandIn.StandIn.StartAsync(twins))
         {
-            var main = await Accepted();
-            Find<TextBox>(main, t => t.Watermark == "Add a single IP, range or CIDR").Text = "127.0.0.21-22";
-            await Click(main, "Scan network");
-            await WaitFor(() => Texts(main).Any(t => t.Contains("· 0 pending")));
+            var main = await Scanned("127.0.0.21-22");
             await Click(main, "Manage saved profiles");
             var manager = Last("Manage saved profiles");
             // A full MAC with its colons finds the profile.
