@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BraroRia.Core;
 
 namespace BraroRia.Core;
 
