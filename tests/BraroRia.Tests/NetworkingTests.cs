@@ -47,17 +47,17 @@ public class NetworkingTests
     [Fact]
     public void IpReportsAreDecodedByPort()
     {
-        var ant = IpReportListener.Parse(Encoding.ASCII.GetBytes("192.168.1.20,aa:bb:cc:dd:ee:ff"), "192.168.1.20", IpReportListener.Port);
+        var ant = IpReportListener.Parse(Encoding.ASCII.GetBytes("192.168.1.20,aa:bb:cc:dd:ee:ff"), "192.168.1.20", IpReportListener.AntminerPort);
         Assert.Equal(("192.168.1.20", "AA:BB:CC:DD:EE:FF", "Antminer"), (ant!.Ip, ant.Mac, ant.Brand));
         var field = new byte[40]; Encoding.ASCII.GetBytes("aa-bb-cc-dd-ee-01").CopyTo(field, 0);
         var ice = IpReportListener.Parse(field, "192.168.1.21", IpReportListener.IceRiverPort);
         Assert.Equal(("192.168.1.21", "AA:BB:CC:DD:EE:01", "IceRiver"), (ice!.Ip, ice.Mac, ice.Brand));
         Assert.Equal("—", IpReportListener.Parse(Encoding.ASCII.GetBytes("IP:192.168.1.22"), "x", IpReportListener.WhatsMinerPort)!.Mac);
-        Assert.Null(IpReportListener.Parse(Encoding.ASCII.GetBytes("no address here"), "1.2.3.4", IpReportListener.Port));
+        Assert.Null(IpReportListener.Parse(Encoding.ASCII.GetBytes("no address here"), "1.2.3.4", IpReportListener.AntminerPort));
         Assert.Null(IpReportListener.Parse(new byte[10], "1.2.3.4", IpReportListener.GoldshellPort));
         Assert.Null(IpReportListener.Parse(new byte[32], "1.2.3.4", IpReportListener.GoldshellPort));
         foreach (var text in new[] { "IP:10.99.3.12 MAC:02-00-00-00-00-0C", "IP:10.99.3.12 MAC:02:00:00:00:00:0C" })
-            Assert.Equal("02:00:00:00:00:0C", IpReportListener.Parse(Encoding.ASCII.GetBytes(text), "x", IpReportListener.Port)!.Mac);
+            Assert.Equal("02:00:00:00:00:0C", IpReportListener.Parse(Encoding.ASCII.GetBytes(text), "x", IpReportListener.AntminerPort)!.Mac);
         Assert.Null(IpReportListener.Parse(field, "1.2.3.4", 9999));
     }
 

@@ -4,11 +4,11 @@ using System.Net.Sockets;
 using System.Text;
 namespace BraroRia.Networking;
 public sealed record IpReport(string Ip,string? Mac,string Sender,DateTimeOffset Received){public string Brand{get;init;}="Antminer";}
-public static partial class IpReportListener{public const int Port=14235,IceRiverPort=11503,WhatsMinerPort=8888,IBeLinkPort=6667,GoldshellPort=1314;
-public static async Task ListenAsync(Action<IpReport> received,CancellationToken token,Action? started=null,int port=Port){using UdpClient udp=new(new IPEndPoint(IPAddress.Any,port));started?.Invoke();
+public static partial class IpReportListener{public const int AntminerPort=14235,IceRiverPort=11503,WhatsMinerPort=8888,IBeLinkPort=6667,GoldshellPort=1314;
+public static async Task ListenAsync(Action<IpReport> received,CancellationToken token,Action? started=null,int port=AntminerPort){using UdpClient udp=new(new IPEndPoint(IPAddress.Any,port));started?.Invoke();
 while(!token.IsCancellationRequested){var r=await udp.ReceiveAsync(token);var m=Parse(r.Buffer,r.RemoteEndPoint.Address.ToString(),port);if(m!=null)received(m);}}
 public static async Task ListenAllAsync(Action<IpReport> received,CancellationToken token,Action<IReadOnlyList<int>,IReadOnlyList<string>>? started=null,IReadOnlyList<int>? ports=null)
-{using var stop=CancellationTokenSource.CreateLinkedTokenSource(token);var sockets=new List<UdpClient>();var bound=new List<int>();var errors=new List<string>();try{foreach(var port in(ports??[Port,IceRiverPort,WhatsMinerPort,IBeLinkPort,GoldshellPort]).Distinct())
+{using var stop=CancellationTokenSource.CreateLinkedTokenSource(token);var sockets=new List<UdpClient>();var bound=new List<int>();var errors=new List<string>();try{foreach(var port in(ports??[AntminerPort,IceRiverPort,WhatsMinerPort,IBeLinkPort,GoldshellPort]).Distinct())
 {try{var udp=new UdpClient(new IPEndPoint(IPAddress.Any,port));sockets.Add(udp);bound.Add(((IPEndPoint)udp.Client.LocalEndPoint!).Port);}catch(SocketException ex){errors.Add($"UDP {port}: {ex.Message}");}}
 if(sockets.Count==0)throw new IOException("No IP Report ports could be opened. "+string.Join("; ",errors));
 started?.Invoke(bound,errors);

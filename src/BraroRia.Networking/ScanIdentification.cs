@@ -15,7 +15,6 @@ public static class ScanIdentification{
    try { miner=await identify(ip,timeout,true,token).ConfigureAwait(false); } catch(Exception) when(!token.IsCancellationRequested){}
    token.ThrowIfCancellationRequested();
    if(miner?.IsAsic==true && miner.Ip==ip) return miner;
-   miner=null;
   }
   return null;
  }
