@@ -61,8 +61,7 @@ public sealed class MobileSession : IDisposable {
     /// answers.
     /// </summary>
     public async Task<Miner> LookupAsync(string ip, CancellationToken token,Action<Miner>? discovered=null) {
-        var detected=await fleet.DiscoverAsync(ip,2500,true,token);
-        var miner=detected ?? throw new IOException("No supported miner response.");
+        var miner=await fleet.DiscoverAsync(ip,2500,true,token) ?? throw new IOException("No supported miner response.");
         discovered?.Invoke(Clone(miner));
         await fleet.EnrichAsync(miner,token);
         discovered?.Invoke(Clone(miner));

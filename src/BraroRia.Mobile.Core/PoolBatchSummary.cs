@@ -6,11 +6,11 @@ public static class PoolBatchSummary
     {
         var verified = results.Where(r => r.Verified).ToList();
         var uncertain = results.Where(r => r.Submitted && !r.Verified).ToList();
-        var not = results.Where(r => !r.Submitted && !r.Verified).ToList();
+        var notApplied = results.Where(r => !r.Submitted && !r.Verified).ToList();
         var lines = new List<string> { $"{verified.Count} of {total} miners verified matching the reviewed settings." };
         Add("Verified", verified);
         Add("Submitted, not verified — check dashboard before retrying", uncertain);
-        Add("Not applied", not);
+        Add("Not applied", notApplied);
         // Fewer results than total means the batch stopped early.
         if (results.Count < total)
             lines.Add($"{total - results.Count} miners were not processed. Check their dashboards before retrying if the operation was interrupted.");
