@@ -76,13 +76,13 @@ public sealed class WhatsMinerLogClient : IMinerLogClient
             using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
             // Content-Length is checked first, and the bytes are also counted while reading,
             // because the header may be absent.
-            if ((response.Content.Headers.ContentLength ?? 0) > 8 * 1024 * 1024)
+            if ((response.Content.Headers.ContentLength ?? 0) > AntminerLogClient.MaxBytes)
                 throw new InvalidDataException("WhatsMiner response exceeds the 8 MB limit.");
             await using var stream = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
             using var memory = new MemoryStream(); var buffer = new byte[16 * 1024]; int n;
             while ((n = await stream.ReadAsync(buffer, token).ConfigureAwait(false)) != 0)
             {
-                if (memory.Length + n > 8 * 1024 * 1024) throw new InvalidDataException("WhatsMiner response exceeds the 8 MB limit.");
+                if (memory.Length + n > AntminerLogClient.MaxBytes) throw new InvalidDataException("WhatsMiner response exceeds the 8 MB limit.");
                 memory.Write(buffer, 0, n);
             }
             // Strict UTF-8 decoding throws on invalid bytes instead of substituting characters.

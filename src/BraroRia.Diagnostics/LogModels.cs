@@ -44,7 +44,7 @@ public sealed class MinerLogSnapshot
     public MinerLogSnapshot(string text, string model, string firmware, string ip, MinerLogKind kind, string? source = null)
     {
         // The limit counts UTF-8 bytes, not characters.
-        if (Encoding.UTF8.GetByteCount(text) > 8 * 1024 * 1024) throw new InvalidDataException("Log exceeds the 8 MB limit. Use the miner dashboard to export it.");
+        if (Encoding.UTF8.GetByteCount(text) > AntminerLogClient.MaxBytes) throw new InvalidDataException("Log exceeds the 8 MB limit. Use the miner dashboard to export it.");
         Text = text; Model = model; Firmware = firmware; Ip = ip; Kind = kind; Source = source ?? (kind == MinerLogKind.History ? "Antminer history log" : Kind == MinerLogKind.Current ? "Antminer current log" : "Imported log");
         // The hash covers the whole unsplit text, so it stays the same whatever filter or masking
         // is applied later.

@@ -56,7 +56,7 @@ public sealed class IPolloLogClient : IMinerLogClient
         using JsonDocument device=JsonDocument.Parse(deviceJson);JsonElement root=device.RootElement;
         if(!root.TryGetProperty("Model",out JsonElement model)||model.ValueKind!=JsonValueKind.String||!model.GetString()!.StartsWith("iPollo",StringComparison.OrdinalIgnoreCase)||!root.TryGetProperty("OSVERSION",out JsonElement firmware)||firmware.ValueKind!=JsonValueKind.String) throw new InvalidDataException("iPollo device identity was not verified; no log command was sent.");
         string command=kind==MinerLogKind.Current?"/bin/dmesg -r":"/bin/cat /tmp/errorlog.txt";
-        string text=(await Send("cgi-bin/cgi-exec",new(){["sessionid"]=session.Groups[1].Value,["command"]=command},8*1024*1024).ConfigureAwait(false)).Body;
+        string text=(await Send("cgi-bin/cgi-exec",new(){["sessionid"]=session.Groups[1].Value,["command"]=command},AntminerLogClient.MaxBytes).ConfigureAwait(false)).Body;
         ValidateLog(text,kind);
         return new MinerLogSnapshot(text,model.GetString()!,firmware.GetString()!,ip,kind,kind==MinerLogKind.Current?"iPollo dashboard Running Log (kernel ring buffer; boot-relative timestamps, not a complete mining log)":"iPollo dashboard Error Log (retained coded events; not a complete history archive; epoch dates decoded as UTC)");
     }
