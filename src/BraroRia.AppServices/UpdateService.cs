@@ -28,9 +28,8 @@ public sealed class UpdateService
     private readonly Func<HttpClient> createClient;
     private readonly SemaphoreSlim busy = new(1, 1);
     private DateTimeOffset lastAttempt = DateTimeOffset.MinValue;
-    private string DirectoryPath => directory;
-    private string CachePath => Path.Combine(DirectoryPath, "feed.json");
-    private string SeenPath => Path.Combine(DirectoryPath, "seen.txt");
+    private string CachePath => Path.Combine(directory, "feed.json");
+    private string SeenPath => Path.Combine(directory, "seen.txt");
     public event Action? Changed;
     /// <summary>
     /// True when any announcement Id is missing from the seen file.
@@ -66,7 +65,7 @@ public sealed class UpdateService
     /// <summary>
     /// Overwrites the list with the current feed's Ids, so Ids no longer in the feed are dropped.
     /// </summary>
-    public void MarkRead() { if (Feed is null) return; try { Directory.CreateDirectory(DirectoryPath); File.WriteAllLines(SeenPath, Feed.Announcements.Select(a => a.Id)); } catch (IOException) { } catch (UnauthorizedAccessException) { } Changed?.Invoke(); }
+    public void MarkRead() { if (Feed is null) return; try { Directory.CreateDirectory(directory); File.WriteAllLines(SeenPath, Feed.Announcements.Select(a => a.Id)); } catch (IOException) { } catch (UnauthorizedAccessException) { } Changed?.Invoke(); }
     /// <summary>
     /// Only HTTPS on port 443, with no user info and one of two hosts, passes.
     /// </summary>
@@ -156,7 +155,7 @@ public sealed class UpdateService
             if (Feed is not null && feed.PublishedAt < Feed.PublishedAt) throw new InvalidDataException("An older update feed was rejected.");
             // Writing to a temporary file and then moving it keeps the previous cache intact if
             // the write fails.
-            Directory.CreateDirectory(DirectoryPath); await File.WriteAllBytesAsync(CachePath + ".tmp", bytes, token); File.Move(CachePath + ".tmp", CachePath, true);
+            Directory.CreateDirectory(directory); await File.WriteAllBytesAsync(CachePath + ".tmp", bytes, token); File.Move(CachePath + ".tmp", CachePath, true);
             // The finally block treats this exact text as success, so both places must change
             // together.
             Feed = feed; Status = "Update check completed.";
@@ -176,11 +175,11 @@ public sealed class UpdateService
     {
         var uri = new Uri(release.Url);
         if (!Allowed(uri)) throw new InvalidDataException("Update address is not trusted.");
-        Directory.CreateDirectory(DirectoryPath);
+        Directory.CreateDirectory(directory);
         var fileName = Path.GetFileName(uri.AbsolutePath);
         // The name comes from the last path segment, so a URL ending in "/" is rejected.
         if (string.IsNullOrWhiteSpace(fileName) || fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidDataException("Invalid update filename.");
-        var target = Path.Combine(DirectoryPath, fileName); var temporary = target + ".partial";
+        var target = Path.Combine(directory, fileName); var temporary = target + ".partial";
         try
         {
             using var client = createClient(); using var response = await Get(client, uri, token);
