@@ -40,7 +40,7 @@ public sealed class PoolRecoveryStore
     {
         MacKey(backup.Mac);
         var pools = backup.Configuration["pools"] as JsonArray;
-        if (pools is null || pools.Count != 3 || pools.Any(p => p is not JsonObject || new[] { "url", "user", "pass" }.Any(k => p[k] is not JsonValue))) throw new InvalidDataException("A complete three-slot pool profile is required.");
+        if (pools is null || pools.Count != PoolRecoveryBackup.MinerPoolSlots || pools.Any(p => p is not JsonObject || new[] { "url", "user", "pass" }.Any(k => p[k] is not JsonValue))) throw new InvalidDataException("A complete three-slot pool profile is required.");
     }
 
     public string Save(PoolRecoveryBackup backup)
@@ -216,8 +216,8 @@ public sealed class PoolRecoveryStore
     public static bool SameAssignments(JsonObject left, JsonObject right)
     {
         // Returns false unless both sides have exactly three slots. Passwords are not compared.
-        if (left["pools"] is not JsonArray a || right["pools"] is not JsonArray b || a.Count != 3 || b.Count != 3) return false;
-        for (var i = 0; i < 3; i++)
+        if (left["pools"] is not JsonArray a || right["pools"] is not JsonArray b || a.Count != PoolRecoveryBackup.MinerPoolSlots || b.Count != PoolRecoveryBackup.MinerPoolSlots) return false;
+        for (var i = 0; i < PoolRecoveryBackup.MinerPoolSlots; i++)
         {
             if (NormalUrl(a[i]?["url"]?.ToString()) != NormalUrl(b[i]?["url"]?.ToString()) ||
                 a[i]?["user"]?.ToString() != b[i]?["user"]?.ToString()) return false;
@@ -236,9 +236,9 @@ public sealed class PoolRecoveryStore
 
     public static PoolRecoveryBackup EditAssignments(PoolRecoveryBackup backup, IReadOnlyList<(string Url, string Worker)> slots)
     {
-        if (slots.Count != 3) throw new ArgumentException("Enter all three pool slots.");
+        if (slots.Count != PoolRecoveryBackup.MinerPoolSlots) throw new ArgumentException("Enter all three pool slots.");
         var editable = (JsonObject)backup.Configuration.DeepClone();
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < PoolRecoveryBackup.MinerPoolSlots; i++)
         {
             var url = slots[i].Url.Trim();
             var worker = slots[i].Worker.Trim();

@@ -209,7 +209,7 @@ public sealed class MinerMaintenanceService : IDisposable
         // three or more asterisks is taken as masked and rejected.
         var applied = (await PoolTransport(miner).ReadAsync(miner.Ip, token).ConfigureAwait(false))
             ["pools"] as JsonArray;
-        if (applied is null || applied.Count != 3 || applied.Any(p =>
+        if (applied is null || applied.Count != PoolRecoveryBackup.MinerPoolSlots || applied.Any(p =>
             p is not JsonObject || p["url"] is null || p["user"] is null ||
             p["pass"] is null || Regex.IsMatch(p["pass"]!.ToString(), "^\\*{3,}$")))
             throw new InvalidDataException(
