@@ -10,7 +10,7 @@ namespace BraroRia.Linux;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class bj
+    private sealed partial class PoolBatchReview
     {
         internal async void ReviewChanges()
         {

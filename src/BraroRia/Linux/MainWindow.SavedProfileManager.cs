@@ -12,7 +12,7 @@ namespace BraroRia.Linux;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class bx
+    private sealed partial class SavedProfileManager
     {
         public ListBox list;
         public Dictionary<string, SavedProfileEntry> labels;
