@@ -258,7 +258,7 @@ public partial class MainWindow : Window
     private async Task<Miner?> FindSingle(string ip, int milliseconds, bool retry, CancellationToken ct)
         => await deviceDiscovery.DiscoverAsync(ip, milliseconds, retry, ct);
 
-    private string ToolSettingsWarning()
+    private string ShowScanSaveWarning()
         => RecoverySummary.Text = "Some miner data could not be saved. Check device storage and scan again.";
 
     private async Task EnrichSingle(Miner row, CancellationToken ct)

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         var fields = new List<(TextBox Url, TextBox Worker)>();
         // The editor always shows three pools. Configuration must hold at least three pools, each
         // with url and user, or building the dialog throws.
-        for (var index = 0; index < 3; index++)
+        for (var index = 0; index < PoolRecoveryBackup.MinerPoolSlots; index++)
         {
             var stack = new StackPanel();
             stack.Children.Add(ProfileText(index == 0 ? "01   Primary pool" : $"0{index + 1}   Backup pool {index}", 18));

@@ -49,7 +49,7 @@ public sealed partial class MainWindow : LocalizedWindow
             // throws here, before any scan starts, and the catch below shows the message.
             ScanPlan.Parse(expression);
             batch = DateTime.UtcNow.Ticks;
-            bool all = other.IsChecked == true;
+            bool all = allDevices.IsChecked == true;
             // Task.Run starts the scan off the UI thread so the window stays responsive.
             await Task.Run(() => session.ScanAsync(expression, all));
             // ToDictionary stores a separate copy, so preferences do not share the live history

@@ -310,7 +310,7 @@ public sealed partial class MainWindow : LocalizedWindow
         var fields = new List<(TextBox Url, TextBox User)>();
         // Exactly three pool slots are shown. The saved configuration must hold at least three
         // pool entries with url and user, or building the dialog throws.
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < PoolRecoveryBackup.MinerPoolSlots; i++)
         {
             body.Children.Add(Text(i == 0 ? "01  Primary pool" : $"0{i + 1}  Backup pool {i}", 18));
             body.Children.Add(Text("Pool server address", 13));
