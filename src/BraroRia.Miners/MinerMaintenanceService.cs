@@ -103,12 +103,11 @@ public sealed class MinerMaintenanceService : IDisposable
         var groups = miners.Where(m => SupportsFactoryReset(m) && !store.IsAutomaticPaused(m.Mac))
             .GroupBy(m => m.Mac.Replace('-', ':'), StringComparer.OrdinalIgnoreCase).ToList();
         var eligible = groups.Select(g => g.First()).ToList();
-        foreach (var g in groups.Where(g => g.Count() > 1)) store.Record(g.Key, SavedProfileState.Ambiguous, "Several miners report this MAC: " + string.Join(", ", g.Select(m => m.Ip)));
         var candidates = new ConcurrentBag<PoolRecoveryCandidate>();
         int done = 0, ready = 0, failed = 0;
         var gate = new object();
         progress?.Report(new RecoveryBatchProgress(0, eligible.Count, 0, 0, 0));
-        await Parallel.ForEachAsync(eligible,
+        var checks = Parallel.ForEachAsync(eligible,
             new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = token },
             async (miner, ct) =>
             {
@@ -148,7 +147,11 @@ public sealed class MinerMaintenanceService : IDisposable
                     progress?.Report(new RecoveryBatchProgress(
                         done, eligible.Count, ready, failed, candidates.Count));
                 }
-            }).ConfigureAwait(false);
+            });
+        // A MAC that several miners report is recorded last, so Ambiguous stands over what the
+        // check of its first miner recorded, also when the check is cancelled.
+        try { await checks.ConfigureAwait(false); }
+        finally { foreach (var g in groups.Where(g => g.Count() > 1)) store.Record(g.Key, SavedProfileState.Ambiguous, "Several miners report this MAC: " + string.Join(", ", g.Select(m => m.Ip))); }
         // Bag order follows completion order, so candidates are sorted by IP.
         return new RecoveryBatchResult(
             candidates.OrderBy(c => c.Miner.IpSortKey).ToList(),

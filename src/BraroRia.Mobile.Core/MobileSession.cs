@@ -128,7 +128,7 @@ public sealed class MobileSession : IDisposable {
             if(addresses.Count==0) throw new IOException("Enter one IPv4 address, a CIDR range, or an inclusive last-octet range such as 192.168.1.100-200.");
             // Miners is cleared only after parsing succeeds, so an invalid range keeps the
             // previous results.
-            await Change(()=>{ScanCompleted=false; watchedAddresses=addresses; CheckedAddresses=0; TotalAddresses=addresses.Count; Miners.Clear(); Status=$"Scanning {addresses.Count:N0} addresses…";}); var pump=PumpAsync();
+            await Change(()=>{ScanCompleted=false; watchedAddresses=addresses; watchAllDevices=allDevices; CheckedAddresses=0; TotalAddresses=addresses.Count; Miners.Clear(); Status=$"Scanning {addresses.Count:N0} addresses…";}); var pump=PumpAsync();
             await fleet.WaitForIdleAsync(scan.Token);
             var result=await fleet.DiscoverFastAsync(addresses,2500,allDevices:allDevices,maximumParallelism:ScanParallelism(allDevices,Concurrency),progress:progress,preferredAddresses:PreferredAddresses,cancellationToken:scan.Token,phaseProgress:phases,miner:DeliverAsync,discovered:PublishSoonAsync);
             // Forces a final progress update from the result, in case the last report was never
@@ -194,7 +194,9 @@ public sealed class MobileSession : IDisposable {
                     // Keep a network presence so their readings return when it reopens.
                     var presence=await presenceScanner.FindAsync(ip,0,null,ct);
                     if(ct.IsCancellationRequested || presence==null)return;
-                    await dispatch(()=>{if(ct.IsCancellationRequested)return; row=Miners.FirstOrDefault(m=>m.Ip==ip); if(row==null){row=presence; Miners.Add(row);}});
+                    // A device that is no miner gets a row of its own only when the last scan asked
+                    // for all devices.
+                    await dispatch(()=>{if(ct.IsCancellationRequested)return; row=Miners.FirstOrDefault(m=>m.Ip==ip); if(row==null&&watchAllDevices){row=presence; Miners.Add(row);}});
                     // An existing row at this IP is relabelled, because the miner probe found
                     // nothing there, unless it was identified as a miner meanwhile.
                     if(row!=null)await dispatch(()=>{if(row!.IsAsic)return; row.Model="Unidentified network device"; row.Status="IP reachable — miner not identified"; row.IdentityUpdated();});

@@ -54,16 +54,18 @@ public class SessionTests(StandInMiners standIn)
     public async Task MonitoringRefreshesAndFindsNewMiners()
     {
         using var session = Session();
-        await session.ScanAsync(standIn.Rigs[5].Ip + "; " + standIn.Rigs[6].Ip);
+        // Nothing plays a miner at 127.0.0.99, and the scan did not ask for all devices.
+        await session.ScanAsync(standIn.Rigs[5].Ip + "; " + standIn.Rigs[6].Ip + "; 127.0.0.99");
         var nerd = session.Miners.Single(m => m.DeviceType == "NerdQaxe");
         var first = nerd.LastRead;
         var ibelink = session.Miners.Single(m => m.DeviceType == "iBeLink");
         session.Miners.Remove(ibelink);
         await session.StartMonitoringAsync(1);
-        for (var i = 0; i < 100 && (nerd.LastRead == first || session.Miners.Count < 2); i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && (nerd.LastRead == first || !session.Miners.Any(m => m.DeviceType == "iBeLink") || !session.Status.StartsWith("Live monitoring")); i++) await Task.Delay(100);
         await session.StopMonitoringAsync();
         Assert.NotEqual(first, nerd.LastRead);
         Assert.Contains(session.Miners, m => m.DeviceType == "iBeLink");
+        Assert.DoesNotContain(session.Miners, m => m.Ip == "127.0.0.99");
         Assert.False(session.Monitoring);
     }
 

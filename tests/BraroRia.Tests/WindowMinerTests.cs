@@ -94,16 +94,33 @@ public class WindowMinerTests(StandInMiners standIn)
     }
 
     [AvaloniaFact]
+    public async Task AScanStopsMonitoringAndAStoppedScanLeavesItOff()
+    {
+        var main = await Scanned("127.0.0.16-17");
+        string Monitoring() => (string)Find<Button>(main, b => b.Content is "Start monitoring" or "Stop monitoring" or "Starts after scan").Content!;
+        await WaitFor(() => Monitoring() == "Stop monitoring");
+        Find<TextBox>(main, t => t.Watermark == "Add a single IP, range or CIDR").Text = "127.0.0.16-17; 127.0.32.0/22";
+        await Click(main, "Scan network");
+        await WaitFor(() => Monitoring() == "Starts after scan");
+        await Click(main, "Stop scan");
+        await WaitFor(() => Texts(main).Contains("Scan stopped; partial results retained."));
+        Assert.Equal("Start monitoring", Monitoring());
+        Assert.DoesNotContain(Rows(main), m => m.Model == "Unidentified network device");
+        await CloseAll();
+    }
+
+    [AvaloniaFact]
     public async Task AProfileOfAMacThatTwoMinersReportIsKept()
     {
-        // Two Antminers report one MAC and hold no pools, so no recovery check replaces the state.
+        // Two Antminers report one MAC; the recovery check saves a profile for it from the first.
         var twins = new[] { new Rig("Antminer", "127.0.0.21", 20), new Rig("Antminer", "127.0.0.22", 20) };
-        foreach (var rig in twins) rig.Reset();
         await using (await StandIn.StandIn.StartAsync(twins))
         {
             var main = await Scanned("127.0.0.21-22");
             await Click(main, "Manage saved profiles");
             var manager = Last("Manage saved profiles");
+            await Click(manager, "Refresh status");
+            Assert.Contains(Texts(manager), t => t.Contains("· 0 online ·") && t.Contains("· 1 unsafe"));
             // A full MAC with its colons finds the profile.
             Find<TextBox>(manager, t => t.Watermark == "Search miner, MAC, current or saved IP").Text = twins[0].Mac;
             await Click(manager, "Edit saved pools & workers");

@@ -48,6 +48,8 @@ public sealed partial class MainWindow : LocalizedWindow
             // This call only validates the input and its result is discarded. A malformed range
             // throws here, before any scan starts, and the catch below shows the message.
             ScanPlan.Parse(expression);
+            // Monitoring stops before the scan starts; only a completed scan restarts it below.
+            await session.StopMonitoringAsync();
             batch = DateTime.UtcNow.Ticks;
             bool all = allDevices.IsChecked == true;
             // Task.Run starts the scan off the UI thread so the window stays responsive.
